@@ -15,8 +15,6 @@ using Monocle;
 using NLua;
 using Celeste.Mod.CrossoverCollab.Deathwish;
 using Celeste.Mod.CrossoverCollab.Terraria;
-using Celeste.Mod.CrossoverCollab.Variety;
-using Celeste.Mod.CrossoverCollab.HollowKnight;
 using Celeste.Mod.CrossoverCollab.Code.lobby;
 using Celeste.Mod.CrossoverCollab.Code.Pets;
 using Celeste.Mod.CrossoverCollab.Lobby;
@@ -57,29 +55,17 @@ public class CrossoverCollabModule : EverestModule {
         typeof(GravityHelperImports).ModInterop();
         typeof(GameHelperImports).ModInterop();
 
-        On.Celeste.Player.JumpThruBoostBlockedCheck += Ladder.HookJumpThruBoostCheck;
-        Everest.Events.Player.OnRegisterStates += Ladder.RegisterLadderState;
-
         Everest.Events.MainMenu.OnCreateButtons += MainMenu_OnCreateButtons;
         Everest.Events.Level.OnCreatePauseMenuButtons += OnCreatePauseMenuButtons;
 
         DeathwishBerry.Hook();
-        ShadowCloakController.Hook();
-        FallingDashCrystal.Load();
-        RouxlsController.Load();
-        BonusTetris.TetrisScreen.Load();
-        HKMapCutscene.Hook();
         TerrariaHooks.Hook();
-        OuiHooks.Hook();
-        RandomFixHooks.Hook();
-        WarningPostcard.Hook();
+        YumeNikkiHooks.Hook();
 
         Pet.Load();
 
         On.Celeste.Level.LoadLevel += ApplyLengthIfHK;
         On.Celeste.Session.SetFlag += ChangeToFinalSwing;
-
-        On.Celeste.Player.UpdateSprite += Ladder.OnPlayerSpriteUpdate;
 
         foreach (string s in blacklist)
         {
@@ -156,7 +142,7 @@ public class CrossoverCollabModule : EverestModule {
                                     player,
                                     controller.roomName,
                                     controller.introType,
-                                    new Vector2(controller.closestSpawnY, controller.closestSpawnX)
+                                    new Vector2(controller.closestSpawnX, controller.closestSpawnY)
                                 );
                             };
                             level.Paused = false;
@@ -168,26 +154,14 @@ public class CrossoverCollabModule : EverestModule {
     }
 
     public override void Unload() {
-        On.Celeste.Player.JumpThruBoostBlockedCheck -= Ladder.HookJumpThruBoostCheck;
-        Everest.Events.Player.OnRegisterStates -= Ladder.RegisterLadderState;
-
         Everest.Events.MainMenu.OnCreateButtons -= MainMenu_OnCreateButtons;
         Everest.Events.Level.OnCreatePauseMenuButtons -= OnCreatePauseMenuButtons;
 
         DeathwishBerry.Unhook();
-        ShadowCloakController.Unhook();
-        FallingDashCrystal.Unload();
-        RouxlsController.Unload();
-        BonusTetris.TetrisScreen.Unload();
-        HKMapCutscene.Unhook();
         TerrariaHooks.Unhook();
-        OuiHooks.Unhook();
-        RandomFixHooks.Unhook();
-        WarningPostcard.Unhook();
+        YumeNikkiHooks.Unhook();
 
         Pet.Unload();
-
-        On.Celeste.Player.UpdateSprite -= Ladder.OnPlayerSpriteUpdate;
 
         On.Celeste.Level.LoadLevel -= ApplyLengthIfHK;
         On.Celeste.Session.SetFlag -= ChangeToFinalSwing;

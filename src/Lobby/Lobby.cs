@@ -11,7 +11,6 @@ using System.Xml;
 using Celeste.Mod.Entities;
 using Celeste.Mod.CrossoverCollab.Code;
 using FMOD.Studio;
-using Celeste.Mod.CrossoverCollab.Code.Entities;
 using Microsoft.Xna.Framework.Input;
 using Celeste.Mod.DoonvHelper.Utils;
 
@@ -21,7 +20,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby;
 [Tracked]
 public class Lobby : Entity
 {
-    public abstract class Component(Lobby lobby)
+    public abstract class Component(Lobby lobby) : Framework
     {
         protected Lobby lobby = lobby;
         public abstract void Render();

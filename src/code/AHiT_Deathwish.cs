@@ -175,14 +175,6 @@ namespace Celeste.Mod.CrossoverCollab.Deathwish {
 
         private void showInfoText(float duration = 5f) {
             Level level = SceneAs<Level>();
-            if (level.Entities.FindFirst<FlameHeart>()?.inCollectAnimation == true) {
-                if (level.Entities.FindAll<TextDisplayInLevel>().Any(t => DynamicData.For(t).Get<string>("id").StartsWith("deathwish"))) {
-                    for (int i = 0; i < textColors.Length; i++) {
-                        DynamicData.For(text[i]).Set("fillColor", textColors[i]);
-                    }
-                    return;
-                }
-            }
             for (int i = 0; i < tasks; i++) {
                 text[i]?.RemoveSelf();
                 text[i] = null;

@@ -11,7 +11,7 @@ using static Celeste.Mod.CrossoverCollab.Lobby.Framework;
 
 namespace Celeste.Mod.CrossoverCollab.Lobby;
 
-public class Desktop : Component
+public class Desktop : Lobby.Component
 {
     public class Icon(string textureID, string name, Action app = null)
     {

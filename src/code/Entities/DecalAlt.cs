@@ -34,6 +34,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.DecalAlt {
             listener = new TransitionListener();
             listener.OnOutBegin = OnOutThing;
             levelEndingHook = new LevelEndingHook(Level_End);
+            Add(listener, levelEndingHook);
             
             id = Id;
 

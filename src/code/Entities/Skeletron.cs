@@ -3,7 +3,6 @@ using System.Collections;
 using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.Utils;
-using Celeste.Mod.GameHelper.Utils;
 using Celeste.Mod.XaphanHelper.Entities;
 using VivHelper.Entities;
 

@@ -61,12 +61,6 @@ namespace Celeste.Mod.CrossoverCollab.Lobby
                 case "notepad":
                     actionToGo = () => { lobby.Apps.Add(new Apps.Notepad(lobby, node, null)); };
                     break;
-                case "mapStats":
-                    actionToGo = () => { lobby.Apps.Add(new Apps.Stats(lobby, null)); };
-                    break;
-                case "chess":
-                    actionToGo = () => { lobby.Apps.Add(new Apps.Chess(lobby, null)); };
-                    break;
                 case "explorer":
                     actionToGo = () => { lobby.Apps.Add(new Apps.Explorer(lobby, node.Name == "MyMountain" ? node.ParentNode.ParentNode.ParentNode.ParentNode.ParentNode : node, null)); };
                     break;
@@ -113,15 +107,6 @@ namespace Celeste.Mod.CrossoverCollab.Lobby
                     break;
                 case "calculator":
                     actionToGo = () => { lobby.Apps.Add(new Apps.SimpleCalculator(lobby, null)); };
-                    break;
-                case "snake":
-                    actionToGo = () => { lobby.Apps.Add(new Apps.Snake(lobby, null)); };
-                    break;
-                case "tictactoe":
-                    actionToGo = () => { lobby.Apps.Add(new Apps.TicTacToe(lobby, null)); };
-                    break;
-                case "pacman":
-                    actionToGo = () => { lobby.Apps.Add(new Apps.Pacman(lobby, null)); };
                     break;
                 case "berryChat":
                     actionToGo = () => { lobby.Apps.Add(new Apps.BerryChat(lobby, null)); };

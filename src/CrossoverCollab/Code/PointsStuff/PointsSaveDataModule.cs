@@ -1,5 +1,4 @@
 using Celeste.Mod.CollabUtils2;
-using Celeste.Mod.CommunalHelper;
 using Celeste.Mod.CrossoverCollab.Code.Pets;
 using Celeste.Mod.XaphanHelper;
 using FMOD;
@@ -358,7 +357,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
             }
             if (!isFirst)
             {
-                fishes.Add(new Fish(name, amount));
+                fishes.Add(new Fish(name, amount) { Price = price });
             }
         }
         public int GetFishAmount(string name)

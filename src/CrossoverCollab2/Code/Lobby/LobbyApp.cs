@@ -406,7 +406,7 @@ public class LobbyApp : Lobby.Component
 	public class Button : AppComponent
 	{
 		public event Action OnPressed;
-		public event Action OnReleased;
+		public Action OnReleased;
 
 		public string Text;
 		public Colors UnpressedColors;

@@ -77,9 +77,9 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
             }
             MinimumSize = new Point(100, 100);
             WindowIcon = Framework.GetTexture(isMail ? "icons/mail" : "icons/notepad");
-            verticalScrollBar = new ScrollBar(this, TextHeight, vertical: false);
-            horizontalScrollBar = new ScrollBar(this, GetMaxLineWidth(), vertical: true);
-            AppComponent[] upperMenuButtonRow = CreateButtonRow("Save", "Theme", "About");
+            verticalScrollBar = new ScrollBar(this, TextHeight, horizontal: false);
+            horizontalScrollBar = new ScrollBar(this, GetMaxLineWidth(), horizontal: true);
+            Button[] upperMenuButtonRow = CreateButtonRow("Save", "Theme", "About");
 
             upperMenuButtonRow[0].OnPressed += () =>
             {
@@ -100,7 +100,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
                     if (PointsModule.SaveData.Settings_Sounds) Audio.Play("event:/ui/main/savefile_rename_start");
                     if (lobby.Apps.Count <= 7)
                     {
-                        lobby.Apps.Add(new InfoMessage(lobby, message: $"Document saved to:\\nCeleste/CrossoverCollab/\\n{filePath.Substring(16)}", sender: "Notepad"));
+                        lobby.Apps.Add(new InfoMessage(lobby, msg: $"Document saved to:\\nCeleste/CrossoverCollab/\\n{filePath.Substring(16)}", title: "Notepad"));
                         lobby.SelectNewApp();
                     }
 
@@ -110,7 +110,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
                     Logger.Warn("CrossoverCollab", $"[Notepad] Error saving note: {err}");
                     if (lobby.Apps.Count <= 7)
                     {
-                        lobby.Apps.Add(new InfoMessage(lobby, type: InfoMessage.MessageType.Error, message: "Failed to save note. Check log.txt for details.", sender: "Notepad"));
+                        lobby.Apps.Add(new InfoMessage(lobby, msgType: InfoMessage.MessageType.Error, msg: "Failed to save note. Check log.txt for details.", title: "Notepad"));
                         lobby.SelectNewApp();
                     }
                 }
@@ -125,7 +125,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
             {
                 if (lobby.Apps.Count <= 7)
                 {
-                    lobby.Apps.Add(new InfoMessage(lobby, message: "In order to write an empty file,\\nopen notepad.exe in C:\\BerryOS\\.\\nClipboard pasting is supported.\\nClick on Save to save your note\\nto an external disk.", sender: "Notepad"));
+                    lobby.Apps.Add(new InfoMessage(lobby, msg: "In order to write an empty file,\\nopen notepad.exe in C:\\BerryOS\\.\\nClipboard pasting is supported.\\nClick on Save to save your note\\nto an external disk.", title: "Notepad"));
                     lobby.SelectNewApp();
                 }
             };

@@ -24,16 +24,8 @@ public class TestCrossoverWipes : Scene
         yield return 1f;
         while (true)
         {
-            ScreenWipe.WipeColor = Color.Black;
-            new CatBirdWipe(this, wipeIn).Duration = dur;
-            yield return dur;
-            lastColor = ScreenWipe.WipeColor;
             ScreenWipe.WipeColor = Calc.HexToColor("ff0034");
             new DadishWipe(this, wipeIn).Duration = dur;
-            yield return dur;
-            lastColor = ScreenWipe.WipeColor;
-            ScreenWipe.WipeColor = Calc.HexToColor("0b0960");
-            new CatBirdWipe(this, wipeIn).Duration = dur;
             yield return dur;
             lastColor = ScreenWipe.WipeColor;
             ScreenWipe.WipeColor = Calc.HexToColor("ff0034");

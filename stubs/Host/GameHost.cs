@@ -1,0 +1,55 @@
+// Stand-in for Celeste's game class with Everest: the Engine that, once its window and GraphicsDevice exist, loads the
+// game's content (atlases, dialog, input) and the mod like Everest, enters levels, and saves and unloads on exit.
+using System;
+using System.Reflection;
+using Celeste.Mod;
+using Monocle;
+
+namespace Celeste;
+
+public partial class GameHost : Engine
+{
+    public readonly string ModRoot;
+    private readonly Assembly mod;
+
+    public GameHost(string modRoot, Assembly mod)
+    {
+        ModRoot = modRoot;
+        this.mod = mod;
+    }
+
+    protected override void Initialize()
+    {
+        base.Initialize();
+        ContentDirectory = ModRoot;
+        GFX.Load(ModRoot);
+        Dialog.Load(ModRoot);
+        Input.Initialize();
+        Everest.Loader.LoadMod(ModRoot, mod);
+    }
+
+    /// <summary>Starts the area's session at the given room, as choosing a chapter does.</summary>
+    public static Session Enter(AreaData area, string room = null)
+    {
+        Session session = new Session(new AreaKey(area.ID), room);
+        Scene = new LevelLoader(session);
+        return session;
+    }
+
+    /// <summary>Writes every module's settings and save data, then unloads the mods.</summary>
+    public static void SaveAndUnload()
+    {
+        foreach (EverestModule module in Everest.Modules)
+        {
+            module.SaveSettings();
+            module.WriteSaveData(0);
+        }
+        Everest.Loader.UnloadMods();
+    }
+
+    protected override void OnExiting(object sender, Microsoft.Xna.Framework.ExitingEventArgs args)
+    {
+        SaveAndUnload();
+        base.OnExiting(sender, args);
+    }
+}
