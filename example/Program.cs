@@ -56,7 +56,11 @@ internal class ExampleGame(string modRoot) : GameHost(modRoot, typeof(CrossoverC
         LevelData room = new("lobby", new Rectangle(0, 0, 320, 184));
         room.Spawns.Add(new Vector2(160, 160));
         room.Add(new EntityData { ID = 1, Name = "CrossoverCollab/LobbyEntity", Position = new Vector2(160, 160) });
-        room.Add(new EntityData { ID = 2, Name = "CrossoverCollab/DreamJournalEntity", Position = new Vector2(80, 160), Width = 16, Height = 16 });
+        room.Add(new EntityData
+        {
+            ID = 2, Name = "CrossoverCollab/DreamJournalEntity", Position = new Vector2(80, 160), Width = 16, Height = 16,
+            Values = new() { ["columns"] = 6, ["rows"] = 5 }
+        });
         MapData map = new(default);
         map.Levels.Add(room);
         return AreaData.Register("CrossoverCollab/0-Lobbies/0-Lobby", map);

@@ -73,6 +73,7 @@ public static class Host
             if (module.SaveDataType != null) module._SaveData = (EverestModuleSaveData)Activator.CreateInstance(module.SaveDataType);
             if (module.SessionType != null) module._Session = (EverestModuleSession)Activator.CreateInstance(module.SessionType);
         }
+        Audio.Played.Clear();
         Engine.Scene = null;
         Step();
         Keys();
@@ -101,8 +102,8 @@ public static class Host
         MapData map = new(default);
         map.Levels.Add(room);
         AreaData.Areas.RemoveAll(area => area.SID == sid);
-        GameHost.Enter(AreaData.Register(sid, map));
-        for (int i = 0; i < 5 && Engine.Scene is not Level; i++) Step();
+        Session session = GameHost.Enter(AreaData.Register(sid, map));
+        for (int i = 0; i < 5 && (Engine.Scene as Level)?.Session != session; i++) Step();
         Step();
         return Assert.IsType<Level>(Engine.Scene);
     }

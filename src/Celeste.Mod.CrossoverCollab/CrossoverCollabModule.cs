@@ -226,6 +226,7 @@ public class CrossoverCollabModule : EverestModule {
         string currentMap = self.Session.Area.SID;
 
         if (isFromLoader && currentMap.Contains("Knight") && currentMap.Contains("Crossover")) {
+            longerSwing?.Dispose();
             longerSwing = new ILHook(typeof(Nail).GetMethod("SwingBegin", BindingFlags.Public | BindingFlags.Static),
                 MakeLongerSwing);
 
@@ -249,6 +250,7 @@ public class CrossoverCollabModule : EverestModule {
     private static void ChangeToFinalSwing(On.Celeste.Session.orig_SetFlag orig, Session self, string flag, bool setTo) {
         if (self.Area.SID.Contains("Knight") && self.Area.SID.Contains("Crossover") && flag == "MakePlayerNailGiantWowSoSuchSize500pix") {
             if (setTo) {
+                finalSwing?.Dispose();
                 finalSwing =
                     new ILHook(typeof(Nail).GetMethod("NailCollide", BindingFlags.Public | BindingFlags.Static),
                         MakeFinalSwing);

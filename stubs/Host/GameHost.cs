@@ -1,5 +1,6 @@
 // Stand-in for Celeste's game class with Everest: the Engine that, once its window and GraphicsDevice exist, loads the
-// game's content (atlases, dialog, input) and the mod like Everest, enters levels, and saves and unloads on exit.
+// game's content (atlases, dialog, input) and the mod like Everest, builds the main menu, enters levels, and saves and
+// unloads on exit.
 using System;
 using System.Reflection;
 using Celeste.Mod;
@@ -26,6 +27,7 @@ public partial class GameHost : Engine
         Dialog.Load(ModRoot);
         Input.Initialize();
         Everest.Loader.LoadMod(ModRoot, mod);
+        new OuiMainMenu().CreateButtons();
     }
 
     /// <summary>Starts the area's session at the given room, as choosing a chapter does.</summary>

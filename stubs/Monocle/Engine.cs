@@ -43,7 +43,18 @@ public partial class Engine : Game
             PreferredBackBufferWidth = Width,
             PreferredBackBufferHeight = Height
         };
+        Graphics.DeviceReset += (_, _) => UpdateView();
         Content.RootDirectory = "Content";
+    }
+
+    /// <summary>The view follows the back buffer (a resized window): the largest 16:9 part of it, HUD space scaled to it.</summary>
+    private static void UpdateView()
+    {
+        PresentationParameters buffer = Instance.GraphicsDevice.PresentationParameters;
+        float scale = Math.Min(buffer.BackBufferWidth / (float)Width, buffer.BackBufferHeight / (float)Height);
+        ViewWidth = (int)(Width * scale);
+        ViewHeight = (int)(Height * scale);
+        ScreenMatrix = Matrix.CreateScale(scale);
     }
 
     protected override void Initialize()

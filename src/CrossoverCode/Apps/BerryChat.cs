@@ -31,7 +31,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
 
         private void onInput(char c) {
             if (!Selected || !appOpened) return;
-            switch ((byte)c) {
+            switch ((int)c) {
                 case 8:
                 case 127:
                     if (userInput.Length > 0) userInput = userInput.Remove(userInput.Length - 1);

@@ -124,10 +124,11 @@ public partial class Level : Scene
     }
 
     /// <summary>Moves the player (and the strawberries following it) to the spawn of another room nearest to
-    /// nearestSpawn, given relative to that room.</summary>
+    /// nearestSpawn, given relative to that room.  Arriving by any intro but Transition, she starts afresh (normal state).</summary>
     public void TeleportTo(Player player, string nextLevel, Player.IntroTypes introType, Vector2? nearestSpawn = null)
     {
         UnloadLevel(WithFollowers(player));
+        if (introType != Player.IntroTypes.Transition) player.StateMachine.State = Player.StNormal;
         Session.Level = nextLevel;
         Session.FirstLevel = false;
         LevelData room = Session.LevelData ?? throw new InvalidOperationException($"No room '{nextLevel}'");
@@ -183,7 +184,8 @@ public partial class Level : Scene
                     LevelData next = Session.MapData?.Levels.FirstOrDefault(l => l != Session.LevelData && l.Bounds.Contains((int)player.X, (int)player.Y));
                     if (next != null) TransitionTo(next, player);
                 }
-                UpdateCamera(player);
+                // a cutscene holding the player (dummy state) keeps the camera where it puts it, unless it forces the follow
+                if (player?.StateMachine.State != Player.StDummy || player.ForceCameraUpdate) UpdateCamera(player);
             }
         }
         foreach (Renderer renderer in Renderers.ToArray())

@@ -327,7 +327,6 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
         public void SpendMoney(int money)
         {
             moneySpent += money;
-            moneyTotal -= money;
         }
         public bool CheckMoney(int money)
         {

@@ -39,7 +39,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
             Draw.Rect(innerDimensions, Color98.LightGray);
             if(PointsModule.SaveData.StrawberryClickerAmount > 1000000000) {
 
-                Font3.Draw(PointsModule.SaveData.GetStrawberryClickerTotal() + " strawberries\n" + PointsModule.SaveData.GetSPS() + " berries per second", new Point(innerDimensions.Left + 4, innerDimensions.Top + 4), Color98.Red, innerDimensions);
+                Font3.Draw(PointsModule.SaveData.GetStrawberryClickerAmount() + " strawberries\n" + PointsModule.SaveData.GetSPS() + " berries per second", new Point(innerDimensions.Left + 4, innerDimensions.Top + 4), Color98.Red, innerDimensions);
             } else {
                 Font3.Draw(PointsModule.SaveData.StrawberryClickerAmount.ToString() + " strawberries\n" +
                     PointsModule.SaveData.currentSPS.ToString() + " berries per second", new Point(innerDimensions.Left + 4, innerDimensions.Top + 4), Color98.Red, innerDimensions);
@@ -104,6 +104,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
                 return;
             }
 
+            buttons?.ForEach(b => b.Disabled = true);
             buttons = new List<Button>();
 
             int yOffset = 0;
@@ -154,6 +155,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
                 return;
             }
 
+            upgradeButtons.ForEach(b => b.Disabled = true);
             upgradeButtons = new List<Button>();
 
             int yOffset = 0;

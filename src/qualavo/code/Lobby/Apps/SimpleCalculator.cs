@@ -155,7 +155,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
 						expression = lastResult + expression;
 
 					double result = EvaluateExpression(expression);
-					lastResult = result.ToString();
+					lastResult = result.ToString(System.Globalization.CultureInfo.InvariantCulture);
 					currentInput = "";
 				}
 				catch (Exception)
