@@ -31,7 +31,10 @@ internal class ExampleGame(string modRoot) : GameHost(modRoot, typeof(CrossoverC
         Window.Title = "Crossover Collab";
         Window.TextInput += (_, e) => TextInput.ReceiveChar(e.Character);
         IsMouseVisible = true;
-        Enter(Lobby(), "lobby");
+        AreaData lobby = Lobby();
+        foreach (string sid in new[] { "CrossoverCollab/1-Submissions/Dadish", "CrossoverCollab/2-Extras/zzz_BonusTetris" })
+            Chapter(sid);
+        Enter(lobby, "lobby");
         new System.Threading.Thread(() =>
         {
             for (string line; (line = Console.ReadLine()) != null;) commands.Enqueue(line);
@@ -64,5 +67,15 @@ internal class ExampleGame(string modRoot) : GameHost(modRoot, typeof(CrossoverC
         MapData map = new(default);
         map.Levels.Add(room);
         return AreaData.Register("CrossoverCollab/0-Lobbies/0-Lobby", map);
+    }
+
+    /// <summary>A chapter that the computer's map launcher can start: one empty room.</summary>
+    private static void Chapter(string sid)
+    {
+        LevelData room = new("start", new Rectangle(0, 0, 320, 184));
+        room.Spawns.Add(new Vector2(40, 160));
+        MapData map = new(default);
+        map.Levels.Add(room);
+        AreaData.Register(sid, map);
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml;
 using Celeste;
 using Celeste.Mod;
@@ -11,9 +10,7 @@ using Celeste.Mod.CrossoverCollab.Lobby;
 using Celeste.Mod.CrossoverCollab.Lobby.Apps;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using Monocle;
 using Xunit;
-using Lobby = Celeste.Mod.CrossoverCollab.Lobby.Lobby;
 
 namespace CrossoverCollab.Tests;
 
@@ -21,18 +18,6 @@ namespace CrossoverCollab.Tests;
 // the lobby computer and driven by mouse, keys and typed characters.
 public class AppsTextTests
 {
-    // Sits at the lobby computer with Quick Start on and returns the BerryOS desktop.
-    private static Lobby Boot()
-    {
-        PointsModule.SaveData.Settings_SkipIntro = true;
-        Level level = Host.Enter("CrossoverCollab/0-Lobby", Host.Data("CrossoverCollab/LobbyEntity", 160, 160));
-        Host.Press(Keys.X);
-        Host.Step(2);
-        Lobby lobby = level.Tracker.GetEntity<Lobby>();
-        Assert.True(lobby.RenderMainDesktop);
-        return lobby;
-    }
-
     // Runs the action of a FileSystem.xml node as the desktop does, and returns the app it opened.
     private static T Open<T>(Lobby lobby, string xpath) where T : LobbyApp => Open<T>(lobby, Framework.FileSystem.Fs.SelectSingleNode(xpath));
 
@@ -43,11 +28,7 @@ public class AppsTextTests
         return Assert.IsType<T>(lobby.Apps.Last());
     }
 
-    // Clicks a point of the BerryOS screen (in its 540x405 pixels).
-    private static void Click(Lobby lobby, Point at) =>
-        Host.Click(lobby.Mouse.ScreenTransform.Location.ToVector2() + at.ToVector2() * 2 + Vector2.One);
-
-    private static void Click(Lobby lobby, LobbyApp.AppComponent button) => Click(lobby, button.AbsoluteDimensions.Center);
+    private static void Click(LobbyApp.AppComponent button) => Host.ClickOnBerryOS(button.AbsoluteDimensions.Center);
 
     private static LobbyApp.Button MenuButton(LobbyApp app, string text) =>
         app.UpperMenuBar.SelectMany(row => row).OfType<LobbyApp.Button>().Single(b => b.Text == text);
@@ -58,28 +39,20 @@ public class AppsTextTests
         Host.Step();
     }
 
-    private static T Field<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
+    private static List<Explorer.ExplorerIcon> Icons(Explorer e) => Host.Field<List<Explorer.ExplorerIcon>>(e, "icons");
 
-    private static List<Explorer.ExplorerIcon> Icons(Explorer e) => Field<List<Explorer.ExplorerIcon>>(e, "icons");
-
-    private static string Path(Explorer e) => Field<string>(e, "currentPath");
+    private static string Path(Explorer e) => Host.Field<string>(e, "currentPath");
 
     // Double-clicks an explorer icon by its name: the first click selects it, the second opens it.
-    private static void OpenIcon(Lobby lobby, Explorer e, string name)
+    private static void OpenIcon(Explorer e, string name)
     {
         Point at = Icons(e).Single(i => i.Name == name).GetIconSelectionHitbox().Center;
-        Click(lobby, at);
-        Click(lobby, at);
+        Host.ClickOnBerryOS(at);
+        Host.ClickOnBerryOS(at);
     }
 
     // A pixel of the BerryOS screen as last drawn.
-    private static Color Pixel(Lobby lobby, Point at)
-    {
-        Color[] pixel = new Color[1];
-        Field<VirtualRenderTarget>(lobby, "desktopTarget").Target.GetData(0, new Rectangle(at.X, at.Y, 1, 1), pixel, 0, 1);
-        return pixel[0];
-    }
+    private static Color Pixel(Lobby lobby, Point at) => Host.Pixels(Host.BerryOSScreen(lobby), new(at.X, at.Y, 1, 1))[0];
 
     // The top app, a note of that (internal) kind.
     private static Notepad Note(Lobby lobby, string kind)
@@ -88,24 +61,24 @@ public class AppsTextTests
         return (Notepad)lobby.Apps.Last();
     }
 
-    private static void CloseTop(Lobby lobby) => Click(lobby, lobby.Apps.Last().CloseButton);
+    private static void CloseTop(Lobby lobby) => Click(lobby.Apps.Last().CloseButton);
 
     [Fact]
     public void ExplorerWalksTheDisksByMouseAndKeys() => Host.Run(() =>
     {
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         Explorer e = Open<Explorer>(lobby, "//Desktop/MyMountain");
-        List<LobbyApp.Button> buttons = Field<List<LobbyApp.Button>>(e, "buttons"); // Disk, Info, View, Back, Forward, Up
+        List<LobbyApp.Button> buttons = Host.Field<List<LobbyApp.Button>>(e, "buttons"); // Disk, Info, View, Back, Forward, Up
         Assert.Equal("MyMountain", Path(e));
         Assert.Equal(["C:/", "D:/"], Icons(e).Select(i => i.Name));
-        OpenIcon(lobby, e, "C:/");
-        OpenIcon(lobby, e, "Users");
+        OpenIcon(e, "C:/");
+        OpenIcon(e, "Users");
         Assert.Equal("C:\\Users\\", Path(e));
-        Click(lobby, buttons[5]);
+        Click(buttons[5]);
         Assert.Equal("C:\\", Path(e));
-        Click(lobby, buttons[3]);
+        Click(buttons[3]);
         Assert.Equal("C:\\Users\\", Path(e));
-        Click(lobby, buttons[4]);
+        Click(buttons[4]);
         Assert.Equal("C:\\", Path(e));
         Host.Press(Keys.C); // Jump: up
         Assert.Equal("MyMountain", Path(e));
@@ -113,53 +86,53 @@ public class AppsTextTests
         Host.Press(Keys.Right);
         Host.Press(Keys.Enter);
         Assert.Equal("D:\\", Path(e));
-        Click(lobby, buttons[0]);
+        Click(buttons[0]);
         Assert.Equal("C:\\", Path(e));
         int wide = Icons(e)[1].Position.X - Icons(e)[0].Position.X;
-        Click(lobby, buttons[2]);
+        Click(buttons[2]);
         Assert.Equal(wide / 2, Icons(e)[1].Position.X - Icons(e)[0].Position.X);
-        Click(lobby, buttons[1]);
+        Click(buttons[1]);
         Assert.Equal(Dialog.Clean("CC_Lobby_Intro_Explorer_Info"), Assert.IsType<InfoMessage>(lobby.Apps.Last()).message);
     });
 
     [Fact]
     public void ExplorerOpensDiskDsLocksByTheFlagsItsNotesGrantOnce() => Host.Run(() =>
     {
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         Explorer e = Open<Explorer>(lobby, "//Desktop/MyMountain");
-        OpenIcon(lobby, e, "D:/");
-        LobbyApp.Button up = Field<List<LobbyApp.Button>>(e, "buttons")[5];
-        OpenIcon(lobby, e, "Ruby_Door");
+        OpenIcon(e, "D:/");
+        LobbyApp.Button up = Host.Field<List<LobbyApp.Button>>(e, "buttons")[5];
+        OpenIcon(e, "Ruby_Door");
         Assert.Equal(Dialog.Clean("CC_Lobby_Intro_Error_Requirement"), Assert.IsType<InfoMessage>(lobby.Apps.Last()).message);
         CloseTop(lobby);
-        OpenIcon(lobby, e, "Cave");
+        OpenIcon(e, "Cave");
         Assert.False(Icons(e).Single(i => i.Name == "Strange_Wall").Show);
-        OpenIcon(lobby, e, "Torch");
+        OpenIcon(e, "Torch");
         Assert.StartsWith("You pick up a torch.", Note(lobby, "DTorch").Text);
         CloseTop(lobby);
-        OpenIcon(lobby, e, "Torch");
+        OpenIcon(e, "Torch");
         Assert.Equal("You already have this", Note(lobby, "DTorch").Text);
         CloseTop(lobby);
-        Click(lobby, up);
-        OpenIcon(lobby, e, "Cave");
+        Click(up);
+        OpenIcon(e, "Cave");
         Assert.True(Icons(e).Single(i => i.Name == "Strange_Wall").Show);
-        OpenIcon(lobby, e, "Vines");
-        OpenIcon(lobby, e, "Ruby_Key");
+        OpenIcon(e, "Vines");
+        OpenIcon(e, "Ruby_Key");
         Assert.Equal("Key - Ruby", Note(lobby, "DKey").WindowTitle);
         CloseTop(lobby);
-        Click(lobby, up);
-        Click(lobby, up);
-        OpenIcon(lobby, e, "Ruby_Door");
-        OpenIcon(lobby, e, "Temple_Gate");
+        Click(up);
+        Click(up);
+        OpenIcon(e, "Ruby_Door");
+        OpenIcon(e, "Temple_Gate");
         Assert.IsType<InfoMessage>(lobby.Apps.Last());
         CloseTop(lobby);
-        OpenIcon(lobby, e, "Library");
-        OpenIcon(lobby, e, "Tome");
+        OpenIcon(e, "Library");
+        OpenIcon(e, "Tome");
         Note(lobby, "Tome");
         CloseTop(lobby);
-        Click(lobby, up);
-        OpenIcon(lobby, e, "Temple_Gate");
-        OpenIcon(lobby, e, "Enlightenment");
+        Click(up);
+        OpenIcon(e, "Temple_Gate");
+        OpenIcon(e, "Enlightenment");
         Assert.StartsWith("You made it", Note(lobby, "Enlightenment").Text);
         Assert.Equal(["Ruby", "Tome", "Torch"], PointsModule.SaveData.Flags.Order()); // Enlightenment grants none
     });
@@ -167,19 +140,23 @@ public class AppsTextTests
     [Fact]
     public void NotepadTypesSavesAndSwitchesTheme() => Host.Run(() =>
     {
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         Notepad note = Open<Notepad>(lobby, "//BerryOS/notepad.exe");
         Assert.Equal("notepad.exe - Notepad", note.WindowTitle);
         TextInput.SetClipboardText("\tberry");
-        Type("Hi\rthere\b\u0016");
+        Type("Hi\rthere\b");
+        Host.Keys(Keys.LeftControl, Keys.V);
+        Host.Step();
+        Host.Keys();
+        Host.Step();
         Assert.Equal("Hi\ntherberry", note.Text);
         string folder = System.IO.Path.GetFullPath("CrossoverCollab"); // the code writes relative to the game's folder
         string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
-        Click(lobby, MenuButton(note, "Save"));
+        Click(MenuButton(note, "Save"));
         string saved = Assert.Single(Directory.GetFiles(folder).Except(before));
         try
         {
-            Assert.Matches(@"note_[0-9-]+_[0-9.]+\.txt$", saved);
+            Assert.Matches(@"note_\d{4}-\d\d-\d\d_.+\.txt$", saved);
             Assert.Equal("Hi\ntherberry", File.ReadAllText(saved));
             Assert.EndsWith(System.IO.Path.GetFileName(saved), Assert.IsType<InfoMessage>(lobby.Apps.Last()).message);
         }
@@ -191,16 +168,16 @@ public class AppsTextTests
         CloseTop(lobby);
         Point blank = note.InnerDimensions.Center;
         Assert.Equal(Framework.Color98.White, Pixel(lobby, blank));
-        Click(lobby, MenuButton(note, "Theme"));
+        Click(MenuButton(note, "Theme"));
         Assert.Equal(Framework.Color98.Black, Pixel(lobby, blank));
-        Click(lobby, MenuButton(note, "About"));
+        Click(MenuButton(note, "About"));
         Assert.StartsWith("In order to write an empty file", Assert.IsType<InfoMessage>(lobby.Apps.Last()).message);
     });
 
     [Fact]
     public void NotesComeFromModAssetsAndMailFromTheInbox() => Host.Run(() =>
     {
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         string yaml = File.ReadAllText(System.IO.Path.Combine(Host.ModRoot, "everest.yaml")).Trim().Replace("\t", "");
         Assert.Equal(yaml, Open<Notepad>(lobby, "//BerryOS/version.txt").Text);
         XmlElement gone = new XmlDocument().CreateElement("gone.txt");
@@ -209,7 +186,7 @@ public class AppsTextTests
         Assert.Equal("[File not found]", Open<Notepad>(lobby, gone).Text);
         Explorer inbox = Open<Explorer>(lobby, "//Desktop/Inbox");
         Assert.Equal(["Welcome"], Icons(inbox).Select(i => i.Name)); // the other mails wait for their flags
-        OpenIcon(lobby, inbox, "Welcome");
+        OpenIcon(inbox, "Welcome");
         Notepad mail = Assert.IsType<Notepad>(lobby.Apps.Last());
         Assert.Equal("Welcome - Mail", mail.WindowTitle);
         Assert.StartsWith("Welcome to BerryOS!\n", mail.Text);
@@ -219,17 +196,17 @@ public class AppsTextTests
     [Fact]
     public void CalculatorTakesButtonsAndKeysAndCarriesItsResult() => Host.Run(() =>
     {
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         SimpleCalculator calc = Open<SimpleCalculator>(lobby, "//Desktop/Calculator");
-        List<LobbyApp.Button> buttons = Field<List<LobbyApp.Button>>(calc, "buttons");
-        foreach (string key in new[] { "1", "2", "+", "3", "=" }) Click(lobby, buttons.Single(b => b.Text == key));
-        Assert.Equal("15", Field<string>(calc, "lastResult"));
+        List<LobbyApp.Button> buttons = Host.Field<List<LobbyApp.Button>>(calc, "buttons");
+        foreach (string key in new[] { "1", "2", "+", "3", "=" }) Click(buttons.Single(b => b.Text == key));
+        Assert.Equal("15", Host.Field<string>(calc, "lastResult"));
         Type("*2\r");
-        Assert.Equal("30", Field<string>(calc, "lastResult"));
-        Click(lobby, buttons.Single(b => b.Text == "C"));
+        Assert.Equal("30", Host.Field<string>(calc, "lastResult"));
+        Click(buttons.Single(b => b.Text == "C"));
         Type("5/=");
-        Assert.Equal("Error!", Field<string>(calc, "errorMessage"));
-        Assert.Equal("", Field<string>(calc, "lastResult"));
+        Assert.Equal("Error!", Host.Field<string>(calc, "errorMessage"));
+        Assert.Equal("", Host.Field<string>(calc, "lastResult"));
     });
 
     [Fact]
@@ -239,11 +216,11 @@ public class AppsTextTests
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
-            Lobby lobby = Boot();
+            Lobby lobby = Host.StartBerryOS();
             SimpleCalculator calc = Open<SimpleCalculator>(lobby, "//Desktop/Calculator");
             Type("5/2=+1=");
-            Assert.Equal("", Field<string>(calc, "errorMessage"));
-            Assert.Equal("3.5", Field<string>(calc, "lastResult"));
+            Assert.Equal("", Host.Field<string>(calc, "errorMessage"));
+            Assert.Equal("3.5", Host.Field<string>(calc, "lastResult"));
         }
         finally { CultureInfo.CurrentCulture = language; }
     });
@@ -252,9 +229,9 @@ public class AppsTextTests
     public void BerryChatAnswersByKeywordAndWrapsLongLines() => Host.Run(() =>
     {
         PointsModule.SaveData.AddFlag("points50");
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         BerryChat chat = Open<BerryChat>(lobby, "//Desktop/BerryChat");
-        List<string> history = Field<List<string>>(chat, "chatHistory");
+        List<string> history = Host.Field<List<string>>(chat, "chatHistory");
         Type("hello there\r");
         Assert.Equal("You: hello there", history[0]);
         Assert.Contains(history[1], new[] { "Stranger: hi!", "Stranger: hi hi :3", "Stranger: hello", "Stranger: oh hey there :)", "Stranger: yo!" });
@@ -270,10 +247,10 @@ public class AppsTextTests
     public void BerryChatTakesLettersBeyondAsciiAsLetters() => Host.Run(() =>
     {
         PointsModule.SaveData.AddFlag("points50");
-        Lobby lobby = Boot();
+        Lobby lobby = Host.StartBerryOS();
         BerryChat chat = Open<BerryChat>(lobby, "//Desktop/BerryChat");
         Type("\u010D\u0108"); // č and Ĉ: their low bytes are Enter and Backspace
-        Assert.Equal("\u010D\u0108", Field<string>(chat, "userInput"));
-        Assert.Empty(Field<List<string>>(chat, "chatHistory"));
+        Assert.Equal("\u010D\u0108", Host.Field<string>(chat, "userInput"));
+        Assert.Empty(Host.Field<List<string>>(chat, "chatHistory"));
     });
 }

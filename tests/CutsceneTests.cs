@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Celeste;
 using Celeste.Mod.CrossoverCollab.Lobby;
 using Celeste.Mod.CrossoverCollab.Lobby.DreamJournal;
@@ -13,35 +12,6 @@ namespace CrossoverCollab.Tests;
 public class CutsceneTests
 {
     private static Entity Find(Level level, string typeName) => level.Entities.FirstOrDefault(e => e.GetType().Name == typeName);
-
-    private static T Field<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
-    private static EntityData Sized(EntityData data, int width, int height)
-    {
-        data.Width = width;
-        data.Height = height;
-        return data;
-    }
-
-    /// <summary>Like Host.Enter, with a room of the given size.</summary>
-    private static Level EnterRoom(string sid, int width, int height, params EntityData[] entities)
-    {
-        LevelData room = new("a", new Rectangle(0, 0, width, height));
-        room.Spawns.Add(new Vector2(160, 160));
-        for (int i = 0; i < entities.Length; i++)
-        {
-            entities[i].ID = i + 1;
-            room.Add(entities[i], entities[i].Name.EndsWith("Trigger"));
-        }
-        MapData map = new(default);
-        map.Levels.Add(room);
-        AreaData.Areas.RemoveAll(area => area.SID == sid);
-        GameHost.Enter(AreaData.Register(sid, map));
-        for (int i = 0; i < 5 && Engine.Scene is not Level; i++) Host.Step();
-        Host.Step();
-        return Assert.IsType<Level>(Engine.Scene);
-    }
 
     private static Level EnterJournal(params string[] hearts)
     {
@@ -101,7 +71,7 @@ public class CutsceneTests
     public void TheSecretPageOpensOnlyOnceEveryOtherPageIsUnlocked() => Host.Run(() =>
     {
         Level level = EnterJournal();
-        string[] pages = Field<string[]>(Find(level, "DreamJournal"), "levelNames");
+        string[] pages = Host.Field<string[]>(Find(level, "DreamJournal"), "levelNames");
         foreach (string page in pages[2..^1]) level.Session.SetFlag(page + "_heart");
         Go(Keys.X);
         Host.Step(5);
@@ -124,7 +94,7 @@ public class CutsceneTests
     [Fact]
     public void CreditsRollAsThePlayerFallsAndFreeHerInTheLobby() => Host.Run(() =>
     {
-        Level level = EnterRoom("CrossoverCollab/0-Lobbies/0-Lobby", 320, 9000, Sized(Host.Data("CrossoverCollab/CreditsTrigger", 140, 140), 40, 30));
+        Level level = Host.Enter("CrossoverCollab/0-Lobbies/0-Lobby", "a", new Rectangle(0, 0, 320, 9000), null, Host.Sized(Host.Data("CrossoverCollab/CreditsTrigger", 140, 140), 40, 30));
         Player player = Host.Player;
         Assert.True(level.Session.GetFlag("credits_block") && level.Session.GetFlag("creditsStyle"));
         Host.Step();
@@ -134,16 +104,16 @@ public class CutsceneTests
 
         player.Speed.Y = 240f;
         Host.Step(10, true);
-        CreditsItem rainbow = level.Entities.OfType<CreditsItem>().First(i => Field<string>(i, "name") == "Quillmark");
+        CreditsItem rainbow = level.Entities.OfType<CreditsItem>().First(i => Host.Field<string>(i, "name") == "Quillmark");
         Assert.Equal(2, level.Entities.OfType<CreditsPfp>().Count());
-        Assert.NotEqual(Color.White, Field<Color>(rainbow, "color"));
+        Assert.NotEqual(Color.White, Host.Field<Color>(rainbow, "color"));
         Host.Step(22, true);
-        Assert.Equal("ADMINS", Field<string>(admins, "showText"));
+        Assert.Equal("ADMINS", Host.Field<string>(admins, "showText"));
         Host.Step(10, true);
         Assert.Null(admins.Scene);
         player.Speed.Y = 480f;
 
-        for (int i = 0; i < 1000 && !level.Entities.OfType<CreditsItem>().Any(e => Field<string>(e, "name") == "THANKS FOR PLAYING"); i++) Host.Step();
+        for (int i = 0; i < 1000 && !level.Entities.OfType<CreditsItem>().Any(e => Host.Field<string>(e, "name") == "THANKS FOR PLAYING"); i++) Host.Step();
         player.Speed.Y = 0f;
         for (int i = 0; i < 1000 && level.Entities.OfType<CreditsCutscene>().Any(); i++) Host.Step(1, i % 20 == 0);
         Assert.Empty(level.Entities.OfType<CreditsCutscene>());
@@ -161,8 +131,8 @@ public class CutsceneTests
     [Fact]
     public void DeltaruneEndFadesToTheFountainWalksMadelineInAndTalks() => Host.Run(() =>
     {
-        Level level = EnterRoom("CrossoverCollab/1-Submissions/Inferno_", 960, 184,
-            Sized(Host.Data("eventTrigger", 150, 140, ("event", "CrossoverCollab/DeltaruneEndCutscene")), 20, 30),
+        Level level = Host.Enter("CrossoverCollab/1-Submissions/Inferno_", "a", new Rectangle(0, 0, 960, 184), null,
+            Host.Sized(Host.Data("eventTrigger", 150, 140, ("event", "CrossoverCollab/DeltaruneEndCutscene")), 20, 30),
             Host.Data("cutsceneNode", 800, 120, ("nodeName", "fountain")));
         Player player = Host.Player;
         Assert.True(player.StateMachine.Locked);
@@ -196,7 +166,7 @@ public class CutsceneTests
     [Fact]
     public void CreditsOutsideTheLobbyGiveTheHeartAndCompleteTheArea() => Host.Run(() =>
     {
-        Level level = EnterRoom("CrossoverCollab/0-Lobbies/Credits", 320, 9000, Sized(Host.Data("CrossoverCollab/CreditsTrigger", 140, 140), 40, 30));
+        Level level = Host.Enter("CrossoverCollab/0-Lobbies/Credits", "a", new Rectangle(0, 0, 320, 9000), null, Host.Sized(Host.Data("CrossoverCollab/CreditsTrigger", 140, 140), 40, 30));
         Host.Step();
         Go(Keys.Escape);
         Go(Keys.Down, Keys.Enter);

@@ -15,21 +15,10 @@ namespace CrossoverCollab.Tests;
 
 public class MapMechanicsMoreTests
 {
-    /// <summary>A second room "b" right of room "a", its spawn at (480, 160).</summary>
-    private static void AddRoomB(Level level, params EntityData[] entities)
-    {
-        LevelData room = new("b", new Rectangle(320, 0, 320, 184));
-        room.Spawns.Add(new Vector2(480, 160));
-        foreach (EntityData data in entities) room.Add(data);
-        level.Session.MapData.Levels.Add(room);
-    }
-
     [Fact]
     public void DecalAltIsBorderedAndKeptOutOfReloadingUntilItsRoomIsLeft() => Host.Run(() =>
     {
-        EntityData data = Host.Data("CrossoverCollab/DecalAlt", 40, 40, ("outerTexture", "CC/test/"), ("outerTop", true));
-        data.Width = 32;
-        data.Height = 24;
+        EntityData data = Host.Sized(Host.Data("CrossoverCollab/DecalAlt", 40, 40, ("outerTexture", "CC/test/"), ("outerTop", true)), 32, 24);
         Level level = Host.Enter("CrossoverCollab/1-Submissions/DecalTest", data);
         DecalAlt decal = level.Tracker.GetEntity<DecalAlt>();
         Sprite[] cells = decal.OfType<Sprite>().ToArray();
@@ -43,7 +32,7 @@ public class MapMechanicsMoreTests
         Host.Step();
         Assert.Same(decal, Assert.Single(level.Tracker.GetEntities<DecalAlt>()));
 
-        AddRoomB(level);
+        Host.AddRoom(level, "b", new Rectangle(320, 0, 320, 184));
         Host.Player.Position = new Vector2(330, 160);
         Host.Step(2);
         Assert.Empty(level.Tracker.GetEntities<DecalAlt>());
@@ -66,7 +55,7 @@ public class MapMechanicsMoreTests
                 ("Target_Room", "b"), ("Target_X", 100), ("Target_Y", 170)));
         EntityData inner = Host.Data("CrossoverCollab/PMDoor", 100, 170, ("Lock_Enabled", true));
         inner.ID = 2;
-        AddRoomB(level, inner);
+        Host.AddRoom(level, "b", new Rectangle(320, 0, 320, 184), inner);
         Player player = Host.Player;
         player.Position = new Vector2(110, 165);
         Host.Press(Keys.X);
@@ -98,7 +87,7 @@ public class MapMechanicsMoreTests
     {
         Level level = Host.Enter("CrossoverCollab/1-Submissions/PaperMario",
             Host.Data("CrossoverCollab/PMDoor", 120, 170, ("Flipped", true), ("Target_Room", "b"), ("Target_X", 60), ("Target_Y", 170)));
-        AddRoomB(level);
+        Host.AddRoom(level, "b", new Rectangle(320, 0, 320, 184));
         Host.Step();
         Assert.IsType<UpsideDownTalkComponentUI>(level.Tracker.GetEntity<MarioDoor.PMDoor>().Get<TalkComponent>().UI);
         Host.Player.Position = new Vector2(110, 165);
@@ -114,7 +103,7 @@ public class MapMechanicsMoreTests
     {
         Level level = Host.Enter("CrossoverCollab/1-Submissions/PaperMario",
             Host.Data("CrossoverCollab/PMDoor", 120, 170, ("Transition_From_Right_Side", true), ("Target_Room", "b"), ("Target_X", 160), ("Target_Y", 160)));
-        AddRoomB(level);
+        Host.AddRoom(level, "b", new Rectangle(320, 0, 320, 184));
         Host.Player.Position = new Vector2(110, 165);
         Host.Press(Keys.X);
         Host.Step(120);

@@ -31,21 +31,6 @@ public class MapMechanicsTests
         return Host.Enter(sid, entities);
     }
 
-    private static Level EnterRoom(string sid, string room, Rectangle bounds, string checkpoint, params EntityData[] entities)
-    {
-        LevelData data = new(room, bounds) { Spawns = { new Vector2(bounds.X + 116, bounds.Y + 160) } };
-        for (int i = 0; i < entities.Length; i++)
-        {
-            entities[i].ID = i + 1;
-            data.Add(entities[i]);
-        }
-        MapData map = new(default) { Levels = { data } };
-        AreaData.Areas.RemoveAll(area => area.SID == sid);
-        GameHost.Enter(AreaData.Register(sid, map), checkpoint);
-        Host.Step(3);
-        return Assert.IsType<Level>(Engine.Scene);
-    }
-
     private static EntityData Berry(int type, float x) => Host.Data("CrossoverCollab/DeathwishBerry", x, 155, ("typeIndex", type));
 
     private static DeathwishBerry Pon(Level level, int type) => level.Tracker.GetEntities<DeathwishBerry>().Cast<DeathwishBerry>().First(b => b.TypeIndex == type);
@@ -134,9 +119,7 @@ public class MapMechanicsTests
     [Fact]
     public void BellAndFullClearTriggerLoseTheirBerries() => Host.Run(() =>
     {
-        EntityData trigger = Host.Data("CrossoverCollab/DeathwishFcTrigger", 100, 140);
-        trigger.Width = 16;
-        trigger.Height = 30;
+        EntityData trigger = Host.Sized(Host.Data("CrossoverCollab/DeathwishFcTrigger", 100, 140), 16, 30);
         Level level = EnterCompleted(AHiT, Berry(0, 160), Berry(2, 160), Berry(4, 160), Host.Data("strawberry", 40, 60),
             Host.Data("CherryHelper/EntityToggleBell", 260, 155, ("flag", "bell")), trigger);
         Host.Step(2);
@@ -155,9 +138,9 @@ public class MapMechanicsTests
     [Fact]
     public void SkeletronTalkerSpawnsTheBossThatIsFoughtToDefeat() => Host.Run(() =>
     {
-        EntityData talker = Host.Data("CrossoverCollab/SkeletronTalker", 100, 120);
+        EntityData talker = Host.Data("CrossoverCollab/SkeletronTalker", 144, 120);
         (talker.Width, talker.Height, talker.Nodes) = (32, 48, [new(150, 40), new(130, 120)]);
-        Level level = EnterRoom(Terraria, "Dungeon4-11", new Rectangle(-10176, 296, 320, 184), null, talker);
+        Level level = Host.Enter(Terraria, "Dungeon4-11", new Rectangle(-10176, 296, 320, 184), null, talker);
         level.Add(new Solid(new Vector2(-10176, 456), 320, 24), new Solid(new Vector2(-9896, 296), 8, 160));
         Host.Step();
         Assert.Empty(level.Tracker.GetComponents<TalkComponent>());
@@ -203,10 +186,10 @@ public class MapMechanicsTests
         Host.Enter(Terraria);
         Assert.Empty(PointsModule.SaveData.fishes);
         XaphanModule.ModSaveData.SavedFlags.Add("CrossoverCollab/1-Submissions_Upgrade_Bombs");
-        EnterRoom(Knight, "a", new Rectangle(0, 0, 320, 184), "a");
+        Host.Enter(Knight, "a", new Rectangle(0, 0, 320, 184), "a");
         Assert.Empty(XaphanModule.ModSaveData.SavedFlags);
         XaphanModule.ModSaveData.SavedFlags.Add("knight");
-        Level level = EnterRoom(Terraria, "a", new Rectangle(0, 0, 320, 184), "a");
+        Level level = Host.Enter(Terraria, "a", new Rectangle(0, 0, 320, 184), "a");
         Assert.Contains("knight", PointsModule.SaveData.XaphanHK.SavedFlags);
         HashSet<string> flags = XaphanModule.ModSaveData.SavedFlags;
         Assert.Equal(["CrossoverCollab/1-Submissions_Upgrade_Bombs"], flags);
@@ -239,12 +222,12 @@ public class MapMechanicsTests
         level.Session.SetFlag("BandOfRegeneration");
         Host.Step();
         Assert.Equal(1, Host.Player.Dashes);
-        level = EnterRoom(Knight, "a", new Rectangle(0, 0, 320, 184), null, Host.Data("XaphanHelper/UpgradeCollectable", 80, 40));
+        level = Host.Enter(Knight, Host.Data("XaphanHelper/UpgradeCollectable", 80, 40));
         Assert.Empty(GameHelperExports.GenerateDebugDecals(level.Session, level.Session.LevelData));
     });
 
     private static Level Weather(string room, params (string, object)[] attrs) =>
-        EnterRoom(Terraria, room, new Rectangle(0, 0, 320, 184), null, Host.Data("CrossoverCollab/WeatherMusicController", 0, 0, attrs));
+        Host.Enter(Terraria, room, new Rectangle(0, 0, 320, 184), null, Host.Data("CrossoverCollab/WeatherMusicController", 0, 0, attrs));
 
     private static int StepUntil(System.Func<bool> done)
     {

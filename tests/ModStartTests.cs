@@ -23,8 +23,8 @@ public class ModStartTests
         Assert.Contains(Everest.Modules, m => m is PointsModule);
         Assert.True(On.HookList.TotalCount > 0);
         Assert.True(EverestEventSubscribers() > 0);
-        SpriteBank bosses = (SpriteBank)typeof(CrossoverCollabModule).GetField("CyretixBossBank", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        SpriteBank flames = (SpriteBank)typeof(CrossoverCollabModule).GetField("FlameSprites", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        SpriteBank bosses = Host.Field<SpriteBank>(typeof(CrossoverCollabModule), "CyretixBossBank");
+        SpriteBank flames = Host.Field<SpriteBank>(typeof(CrossoverCollabModule), "FlameSprites");
         Assert.True(bosses.Create("skeletron").Animating);
         Assert.NotNull(flames.Create("deathPonNormal_0"));
 

@@ -2,7 +2,6 @@ using System.Linq;
 using Celeste;
 using Celeste.Mod.CrossoverCollab;
 using Celeste.Mod.CrossoverCollab.Wipes;
-using Celeste.Mod.Kelper.Components;
 using Celeste.Mod.Kelper.Mechanics;
 using Microsoft.Xna.Framework;
 using Monocle;

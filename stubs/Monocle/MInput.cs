@@ -22,6 +22,9 @@ public static partial class MInput
             Mouse.PreviousState = Mouse.CurrentState;
             Mouse.CurrentState = Microsoft.Xna.Framework.Input.Mouse.GetState();
         }
+        // the platform's text input types Ctrl+V as the paste character (MonoGame's window sends no character for it)
+        if ((Keyboard.Check(Keys.LeftControl) || Keyboard.Check(Keys.RightControl)) && Keyboard.Pressed(Keys.V))
+            Celeste.Mod.TextInput.ReceiveChar((char)22);
         VirtualButton.UpdateAll();
     }
 

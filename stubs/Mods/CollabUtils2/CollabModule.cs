@@ -1,5 +1,7 @@
 // Stand-in for CollabUtils2's module and session: the "save and return to lobby" pause button of maps entered from a lobby.
 using System;
+using Microsoft.Xna.Framework;
+using YamlDotNet.Serialization;
 
 namespace Celeste.Mod.CollabUtils2;
 
@@ -33,4 +35,10 @@ public partial class CollabModule : EverestModule
 public partial class CollabModuleSession : EverestModuleSession
 {
     public bool SaveAndReturnToLobbyAllowed = true;
+
+    // the lobby a map was entered from and the player's place there, kept with the save file's session
+    [YamlIgnore]
+    public Session LobbySession;
+    [YamlIgnore]
+    public Vector2? LobbyPosition;
 }

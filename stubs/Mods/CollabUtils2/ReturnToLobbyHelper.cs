@@ -1,6 +1,5 @@
 // Stand-in for CollabUtils2's ReturnToLobbyHelper export: enters a map from the lobby (new or saved) and returns to the lobby.
 using System.Collections.Generic;
-using Microsoft.Xna.Framework;
 using Monocle;
 using MonoMod.ModInterop;
 
@@ -10,10 +9,9 @@ namespace Celeste.Mod.CollabUtils2;
 public static partial class ReturnToLobbyHelper
 {
     public static readonly Dictionary<string, Session> SavedStates = new();
-    private static Session lobbySession;
-    private static Vector2? lobbyPosition;
+    private static CollabModuleSession state => CollabModule.Instance.Session;
 
-    public static bool FromLobby => lobbySession != null;
+    public static bool FromLobby => state.LobbySession != null;
 
     public static bool HasSavedState(string sid) => SavedStates.ContainsKey(sid);
 
@@ -21,8 +19,8 @@ public static partial class ReturnToLobbyHelper
     {
         if (returnToLobby && Engine.Scene is Level lobby)
         {
-            lobbySession = lobby.Session;
-            lobbyPosition = lobby.Tracker.GetEntity<Player>()?.Position;
+            state.LobbySession = lobby.Session;
+            state.LobbyPosition = lobby.Tracker.GetEntity<Player>()?.Position;
         }
         if (!useSavedState || !SavedStates.Remove(sid, out Session session))
         {
@@ -34,11 +32,11 @@ public static partial class ReturnToLobbyHelper
 
     public static void TriggerReturnToLobby()
     {
-        if (lobbySession == null)
+        if (state.LobbySession == null)
             return;
-        Session lobby = lobbySession;
-        lobbySession = null;
-        Engine.Scene = new LevelLoader(lobby, lobbyPosition);
+        Session lobby = state.LobbySession;
+        state.LobbySession = null;
+        Engine.Scene = new LevelLoader(lobby, state.LobbyPosition);
     }
 
     public static void SaveAndReturnToLobby()

@@ -164,7 +164,7 @@ public class LobbyApp : Lobby.Component
 		Selected = false;
 
 		int taskbarIndex = lobby.Apps.FindIndex(app => app == this);
-		Rectangle taskbarButton = new(66 + (40 * taskbarIndex), 381, 49, 22);
+		Rectangle taskbarButton = new(66 + (40 * taskbarIndex), 381, 35, 22);
 
 		if (taskbarButton.Contains(lobby.Mouse.X, lobby.Mouse.Y))
 		{
