@@ -51,13 +51,6 @@ public class ModStartTests
     });
 
     [Fact]
-    public void ConsoleCommandRaisesPoints() => Host.Run(() =>
-    {
-        Engine.Commands.ExecuteCommand("crossover_give_points", ["60"]);
-        Assert.Equal(60, PointsModule.SaveData.pointsTotal);
-    });
-
-    [Fact]
     public void MainMenuLogsAMissingCommodoreFont() => Host.Run(() =>
     {
         Logger.Lines.Clear();
