@@ -31,10 +31,18 @@ internal class ExampleGame(string modRoot) : GameHost(modRoot, typeof(CrossoverC
         Window.Title = "Crossover Collab";
         Window.TextInput += (_, e) => TextInput.ReceiveChar(e.Character);
         IsMouseVisible = true;
-        AreaData lobby = Lobby();
-        foreach (string sid in new[] { "CrossoverCollab/1-Submissions/Dadish", "CrossoverCollab/2-Extras/zzz_BonusTetris" })
-            Chapter(sid);
-        Enter(lobby, "lobby");
+        // the lobby holds the computer, with the player at it, and the Dream Journal; the desktop's map launcher starts
+        // Dadish and Bonus Tetris
+        AreaData lobby = Map("CrossoverCollab/0-Lobbies/0-Lobby",
+            new EntityData { ID = 1, Name = "CrossoverCollab/LobbyEntity", Position = new Vector2(160, 160) },
+            new EntityData
+            {
+                ID = 2, Name = "CrossoverCollab/DreamJournalEntity", Position = new Vector2(80, 160), Width = 16, Height = 16,
+                Values = new() { ["columns"] = 6, ["rows"] = 5 }
+            });
+        Map("CrossoverCollab/1-Submissions/Dadish");
+        Map("CrossoverCollab/2-Extras/zzz_BonusTetris");
+        Enter(lobby);
         new System.Threading.Thread(() =>
         {
             for (string line; (line = Console.ReadLine()) != null;) commands.Enqueue(line);
@@ -53,29 +61,14 @@ internal class ExampleGame(string modRoot) : GameHost(modRoot, typeof(CrossoverC
         base.Update(gameTime);
     }
 
-    /// <summary>The collab's lobby as its map places it: one room with the computer, the Dream Journal and the player's spawn.</summary>
-    private static AreaData Lobby()
+    /// <summary>A one-room map as a map file would give it: the player's spawn at (160, 160) and the entities placed by name.</summary>
+    private static AreaData Map(string sid, params EntityData[] entities)
     {
-        LevelData room = new("lobby", new Rectangle(0, 0, 320, 184));
+        LevelData room = new("a", new Rectangle(0, 0, 320, 184));
         room.Spawns.Add(new Vector2(160, 160));
-        room.Add(new EntityData { ID = 1, Name = "CrossoverCollab/LobbyEntity", Position = new Vector2(160, 160) });
-        room.Add(new EntityData
-        {
-            ID = 2, Name = "CrossoverCollab/DreamJournalEntity", Position = new Vector2(80, 160), Width = 16, Height = 16,
-            Values = new() { ["columns"] = 6, ["rows"] = 5 }
-        });
+        foreach (EntityData entity in entities) room.Add(entity);
         MapData map = new(default);
         map.Levels.Add(room);
-        return AreaData.Register("CrossoverCollab/0-Lobbies/0-Lobby", map);
-    }
-
-    /// <summary>A chapter that the computer's map launcher can start: one empty room.</summary>
-    private static void Chapter(string sid)
-    {
-        LevelData room = new("start", new Rectangle(0, 0, 320, 184));
-        room.Spawns.Add(new Vector2(40, 160));
-        MapData map = new(default);
-        map.Levels.Add(room);
-        AreaData.Register(sid, map);
+        return AreaData.Register(sid, map);
     }
 }

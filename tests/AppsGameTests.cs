@@ -5,7 +5,6 @@ using Celeste.Mod.CrossoverCollab.Lobby;
 using Celeste.Mod.CrossoverCollab.Lobby.Apps;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Input;
 using Monocle;
 using Xunit;
 using Field = Celeste.Mod.CrossoverCollab.Lobby.Apps.Minesweeper.MinesweeperField;
@@ -18,11 +17,9 @@ public class AppsGameTests
 {
     private static void RightClick(int x, int y)
     {
-        foreach (ButtonState right in new[] { ButtonState.Pressed, ButtonState.Released })
+        foreach (bool down in new[] { true, false })
         {
-            Vector2 at = Host.OnBerryOS(new(x, y));
-            MInput.Mouse.PreviousState = MInput.Mouse.CurrentState;
-            MInput.Mouse.CurrentState = new MouseState((int)at.X, (int)at.Y, 0, ButtonState.Released, ButtonState.Released, right, ButtonState.Released, ButtonState.Released);
+            Host.Mouse(Host.OnBerryOS(new(x, y)), right: down);
             Host.Step();
         }
     }

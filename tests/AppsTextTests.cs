@@ -194,33 +194,23 @@ public class AppsTextTests
     });
 
     [Fact]
-    public void CalculatorTakesButtonsAndKeysAndCarriesItsResult() => Host.Run(() =>
-    {
-        Lobby lobby = Host.StartBerryOS();
-        SimpleCalculator calc = Open<SimpleCalculator>(lobby, "//Desktop/Calculator");
-        List<LobbyApp.Button> buttons = Host.Field<List<LobbyApp.Button>>(calc, "buttons");
-        foreach (string key in new[] { "1", "2", "+", "3", "=" }) Click(buttons.Single(b => b.Text == key));
-        Assert.Equal("15", Host.Field<string>(calc, "lastResult"));
-        Type("*2\r");
-        Assert.Equal("30", Host.Field<string>(calc, "lastResult"));
-        Click(buttons.Single(b => b.Text == "C"));
-        Type("5/=");
-        Assert.Equal("Error!", Host.Field<string>(calc, "errorMessage"));
-        Assert.Equal("", Host.Field<string>(calc, "lastResult"));
-    });
-
-    [Fact]
-    public void CalculatorCarriesADecimalResultWhateverTheLanguage() => Host.Run(() =>
+    public void CalculatorTakesButtonsAndKeysAndCarriesItsResultWhateverTheLanguage() => Host.Run(() =>
     {
         CultureInfo language = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a decimal comma must not reach the next expression
         try
         {
             Lobby lobby = Host.StartBerryOS();
             SimpleCalculator calc = Open<SimpleCalculator>(lobby, "//Desktop/Calculator");
-            Type("5/2=+1=");
-            Assert.Equal("", Host.Field<string>(calc, "errorMessage"));
-            Assert.Equal("3.5", Host.Field<string>(calc, "lastResult"));
+            List<LobbyApp.Button> buttons = Host.Field<List<LobbyApp.Button>>(calc, "buttons");
+            foreach (string key in new[] { "1", "2", "+", "3", "=" }) Click(buttons.Single(b => b.Text == key));
+            Assert.Equal("15", Host.Field<string>(calc, "lastResult"));
+            Type("/2=+1\r");
+            Assert.Equal("8.5", Host.Field<string>(calc, "lastResult"));
+            Click(buttons.Single(b => b.Text == "C"));
+            Type("5/=");
+            Assert.Equal("Error!", Host.Field<string>(calc, "errorMessage"));
+            Assert.Equal("", Host.Field<string>(calc, "lastResult"));
         }
         finally { CultureInfo.CurrentCulture = language; }
     });
@@ -232,8 +222,8 @@ public class AppsTextTests
         Lobby lobby = Host.StartBerryOS();
         BerryChat chat = Open<BerryChat>(lobby, "//Desktop/BerryChat");
         List<string> history = Host.Field<List<string>>(chat, "chatHistory");
-        Type("hello there\r");
-        Assert.Equal("You: hello there", history[0]);
+        Type("hello there \u010D\u0108\r"); // č and Ĉ: their low bytes are Enter and Backspace
+        Assert.Equal("You: hello there \u010D\u0108", history[0]);
         Assert.Contains(history[1], new[] { "Stranger: hi!", "Stranger: hi hi :3", "Stranger: hello", "Stranger: oh hey there :)", "Stranger: yo!" });
         string said = string.Join(" ", Enumerable.Repeat("strawberry", 12));
         Type(said + "\r");
@@ -241,16 +231,5 @@ public class AppsTextTests
         Assert.Equal(3, lines.Count);
         Assert.All(lines, line => Assert.InRange(line.Length, 1, 60));
         Assert.Equal("You: " + said, string.Join(" ", lines));
-    });
-
-    [Fact]
-    public void BerryChatTakesLettersBeyondAsciiAsLetters() => Host.Run(() =>
-    {
-        PointsModule.SaveData.AddFlag("points50");
-        Lobby lobby = Host.StartBerryOS();
-        BerryChat chat = Open<BerryChat>(lobby, "//Desktop/BerryChat");
-        Type("\u010D\u0108"); // č and Ĉ: their low bytes are Enter and Backspace
-        Assert.Equal("\u010D\u0108", Host.Field<string>(chat, "userInput"));
-        Assert.Empty(Host.Field<List<string>>(chat, "chatHistory"));
     });
 }

@@ -106,6 +106,8 @@ public class DesktopTests
         Assert.False(app.Selected);
         Host.ClickOnBerryOS(new(200, 150));
         Assert.True(lobby.Apps.Last() == app && app.Selected);
+        Host.ClickOnBerryOS(new(66 + 40 + 2, 392)); // the taskbar buttons are 35 wide, 40 apart: only its own is hit
+        Assert.Same(app, lobby.Apps.Last());
 
         Host.DragOnBerryOS(new(100, 55), new(120, 75));
         Host.DragOnBerryOS(new(373, 150), new(470, 150));
@@ -152,17 +154,6 @@ public class DesktopTests
         Host.Step(300);
         AssertPlayerGivenBack(level);
         Assert.False(level.Paused || level.InCutscene);
-    });
-
-    // The taskbar buttons are 35 pixels wide, 40 apart: a click on one must not also pick the window before it.
-    [Fact]
-    public void TaskbarButtonSelectsOnlyItsOwnWindow() => Host.Run(() =>
-    {
-        Lobby lobby = Host.StartBerryOS();
-        Host.DoubleClickIcon(0, 3);
-        LobbyApp app = lobby.Apps.Last();
-        Host.ClickOnBerryOS(new(66 + 40 + 2, 392));
-        Assert.Same(app, lobby.Apps.Last());
     });
 
     [Fact]

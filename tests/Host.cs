@@ -166,11 +166,11 @@ public static class Host
     }
 
     /// <summary>The mouse from the next frame on, at a point of the 1920x1080 screen.</summary>
-    public static void Mouse(Vector2 at, bool left = false)
+    public static void Mouse(Vector2 at, bool left = false, bool right = false)
     {
         MInput.Mouse.PreviousState = MInput.Mouse.CurrentState;
         MInput.Mouse.CurrentState = new MouseState((int)at.X, (int)at.Y, 0,
-            left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+            left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released);
     }
 
     /// <summary>Clicks at a point of the screen: moves there, presses and releases the left button.</summary>

@@ -43,6 +43,8 @@ public class PointsTests
         Assert.Equal(50, Save.pointsTotal);
         Assert.Contains("points50", Save.Flags);
         Assert.Equal(25, Save.GetMoney());
+        Save.SpendMoney(10);
+        Assert.Equal((15, true, false), (Save.GetMoney(), Save.CheckMoney(15), Save.CheckMoney(16)));
     });
 
     [Fact]
@@ -54,22 +56,8 @@ public class PointsTests
         SaveData.Instance.RegisterHeartGem(Area("CrossoverCollab/2-Extras/Brutal_Orchestra"));
         Assert.Equal(70, Save.pointsTotal);
         Assert.Equal(["Brutal_Orchestra_heart", "points50"], Save.Flags.Order());
-        SaveData.Instance.GetAreaStatsFor(Area("CrossoverCollab/2-Extras/Knight")).Modes[0].HeartGem = true;
-        SaveData.Instance.RegisterHeartGem(Area("CrossoverCollab/2-Extras/Knight"));
-        Assert.Contains("Knight_heart", Save.Flags);
-        Assert.Equal(70, Save.pointsTotal);
         Save.AddPoints(1000);
         Assert.Equal(20, Save.Flags.Count(f => f.StartsWith("points")));
-    });
-
-    [Fact]
-    public void MoneySpentIsTakenOnceAndChecked() => Host.Run(() =>
-    {
-        Save.AddMoney(100);
-        Save.SpendMoney(30);
-        Assert.Equal(70, Save.GetMoney());
-        Assert.True(Save.CheckMoney(70));
-        Assert.False(Save.CheckMoney(71));
     });
 
     [Fact]

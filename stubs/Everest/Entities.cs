@@ -3,7 +3,7 @@ using System;
 
 namespace Celeste.Mod.Entities;
 
-/// <summary>Names the map entity a type is built for: "Name" (built by its constructor) or "Name = GeneratorMethod".</summary>
+/// <summary>Names the map entities a type is built for (by its constructor).</summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public partial class CustomEntityAttribute(params string[] ids) : Attribute
 {

@@ -18,11 +18,7 @@ public static partial class Everest
 
     public static partial class Loader
     {
-        private delegate Entity EntityLoader(global::Celeste.Level level, LevelData levelData, Vector2 offset, EntityData data);
-        private delegate Entity EventLoader(EventTrigger trigger, global::Celeste.Player player, string eventID);
-
-        private static readonly Dictionary<string, EntityLoader> entityLoaders = new();
-        private static readonly Dictionary<string, EventLoader> eventLoaders = new();
+        private static readonly Dictionary<string, ConstructorInfo> entityConstructors = new(), eventConstructors = new();
         private static bool helpersLoaded;
 
         /// <summary>Loads a mod as Everest does: its everest.yaml, every EverestModule in its assembly (after the helper
@@ -30,11 +26,10 @@ public static partial class Everest
         public static List<EverestModule> LoadMod(string modRoot, Assembly assembly)
         {
             Content.ModRoot = modRoot;
-            EverestModuleMetadata[] entries = ReadMetadata(Path.Combine(modRoot, "everest.yaml"));
+            List<EverestModuleMetadata> entries = (List<EverestModuleMetadata>)YamlFile.Read(Path.Combine(modRoot, "everest.yaml"), typeof(List<EverestModuleMetadata>));
             string dll = Path.GetFileName(assembly.Location);
             EverestModuleMetadata meta = entries.FirstOrDefault(m => m.DLL != null && Path.GetFileName(m.DLL) == dll)
                 ?? entries.FirstOrDefault() ?? new EverestModuleMetadata { Name = assembly.GetName().Name };
-            meta.PathDirectory = modRoot;
 
             List<EverestModule> created = new();
             if (!helpersLoaded)
@@ -61,13 +56,6 @@ public static partial class Everest
             return created;
         }
 
-        private static EverestModuleMetadata[] ReadMetadata(string path)
-        {
-            if (!File.Exists(path)) return Array.Empty<EverestModuleMetadata>();
-            using StreamReader reader = new(path);
-            return YamlFile.Deserializer.Deserialize<EverestModuleMetadata[]>(reader) ?? Array.Empty<EverestModuleMetadata>();
-        }
-
         private static IEnumerable<EverestModule> CreateModules(Assembly assembly, EverestModuleMetadata meta)
         {
             foreach (Type type in assembly.GetTypes().Where(t => typeof(EverestModule).IsAssignableFrom(t) && !t.IsAbstract))
@@ -88,8 +76,8 @@ public static partial class Everest
                 Modules[i].Unload();
                 Modules.RemoveAt(i);
             }
-            entityLoaders.Clear();
-            eventLoaders.Clear();
+            entityConstructors.Clear();
+            eventConstructors.Clear();
             helpersLoaded = false;
         }
 
@@ -98,74 +86,39 @@ public static partial class Everest
             Modules.Any(m => m.Metadata?.Name == dependency.Name
                 && (dependency.Version == null || (m.Metadata.Version.Major == dependency.Version.Major && m.Metadata.Version >= dependency.Version)));
 
+        /// <summary>Builds the custom entity registered under data.Name with its constructor taking (EntityData, Vector2,
+        /// EntityID), (EntityData, Vector2), (EntityData) or nothing; null for a name no type registered.</summary>
         public static Entity CreateCustomEntity(EntityData data, Vector2 offset, global::Celeste.Level level, LevelData levelData) =>
-            data?.Name != null && entityLoaders.TryGetValue(data.Name, out EntityLoader loader) ? loader(level, levelData, offset, data) : null;
+            Create(entityConstructors, data.Name, data, offset, new EntityID(levelData?.Name ?? data.Level?.Name, data.ID));
 
+        /// <summary>Builds the cutscene registered under eventID with its constructor taking (EventTrigger, Player, string).</summary>
         public static Entity CreateCustomEvent(EventTrigger trigger, global::Celeste.Player player, string eventID) =>
-            eventID != null && eventLoaders.TryGetValue(eventID, out EventLoader loader) ? loader(trigger, player, eventID) : null;
+            Create(eventConstructors, eventID, trigger, player, eventID);
+
+        private static Entity Create(Dictionary<string, ConstructorInfo> constructors, string name, params object[] args) =>
+            name != null && constructors.TryGetValue(name, out ConstructorInfo ctor) ? (Entity)ctor.Invoke(args[..ctor.GetParameters().Length]) : null;
 
         private static void RegisterCustomTypes(Assembly assembly)
         {
             foreach (Type type in assembly.GetTypes())
             {
-                foreach (CustomEntityAttribute attribute in type.GetCustomAttributes<CustomEntityAttribute>())
-                foreach (string id in attribute.IDs)
-                {
-                    (string name, string generator) = SplitID(id);
-                    EntityLoader loader = generator != null ? EntityGenerator(type, generator) : EntityConstructor(type);
-                    if (loader != null) entityLoaders[name] = loader;
-                    else Logger.Warn("loader", $"Custom entity {name} ({type.FullName}) has no usable constructor or generator");
-                }
-                foreach (CustomEventAttribute attribute in type.GetCustomAttributes<CustomEventAttribute>())
-                foreach (string id in attribute.IDs)
-                {
-                    (string name, string generator) = SplitID(id);
-                    EventLoader loader = generator != null ? EventGenerator(type, generator) : EventConstructor(type);
-                    if (loader != null) eventLoaders[name] = loader;
-                    else Logger.Warn("loader", $"Custom event {name} ({type.FullName}) has no usable constructor or generator");
-                }
+                Register(entityConstructors, type, type.GetCustomAttributes<CustomEntityAttribute>().SelectMany(a => a.IDs),
+                    [typeof(EntityData), typeof(Vector2), typeof(EntityID)], [typeof(EntityData), typeof(Vector2)], [typeof(EntityData)], Type.EmptyTypes);
+                Register(eventConstructors, type, type.GetCustomAttributes<CustomEventAttribute>().SelectMany(a => a.IDs),
+                    [typeof(EventTrigger), typeof(global::Celeste.Player), typeof(string)]);
             }
         }
 
-        private static (string, string) SplitID(string id)
+        /// <summary>Registers the type under each ID with its first constructor whose parameters are one of the lists.</summary>
+        private static void Register(Dictionary<string, ConstructorInfo> constructors, Type type, IEnumerable<string> ids, params Type[][] parameterLists)
         {
-            string[] parts = id.Split('=');
-            return (parts[0].Trim(), parts.Length > 1 ? parts[1].Trim() : null);
-        }
-
-        private const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-        private const BindingFlags AnyStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-
-        private static EntityLoader EntityConstructor(Type type)
-        {
-            if (type.GetConstructor(AnyInstance, null, [typeof(EntityData), typeof(Vector2), typeof(EntityID)], null) is { } withID)
-                return (_, levelData, offset, data) => (Entity)withID.Invoke([data, offset, new EntityID(levelData?.Name ?? data.Level?.Name, data.ID)]);
-            if (type.GetConstructor(AnyInstance, null, [typeof(EntityData), typeof(Vector2)], null) is { } withOffset)
-                return (_, _, offset, data) => (Entity)withOffset.Invoke([data, offset]);
-            if (type.GetConstructor(AnyInstance, null, [typeof(EntityData)], null) is { } withData)
-                return (_, _, _, data) => (Entity)withData.Invoke([data]);
-            if (type.GetConstructor(AnyInstance, null, Type.EmptyTypes, null) is { } plain)
-                return (_, _, _, _) => (Entity)plain.Invoke([]);
-            return null;
-        }
-
-        private static EntityLoader EntityGenerator(Type type, string name)
-        {
-            MethodInfo method = type.GetMethod(name, AnyStatic, null,
-                [typeof(global::Celeste.Level), typeof(LevelData), typeof(Vector2), typeof(EntityData)], null);
-            return method == null ? null : (level, levelData, offset, data) => (Entity)method.Invoke(null, [level, levelData, offset, data]);
-        }
-
-        private static EventLoader EventConstructor(Type type)
-        {
-            ConstructorInfo ctor = type.GetConstructor(AnyInstance, null, [typeof(EventTrigger), typeof(global::Celeste.Player), typeof(string)], null);
-            return ctor == null ? null : (trigger, player, eventID) => (Entity)ctor.Invoke([trigger, player, eventID]);
-        }
-
-        private static EventLoader EventGenerator(Type type, string name)
-        {
-            MethodInfo method = type.GetMethod(name, AnyStatic, null, [typeof(EventTrigger), typeof(global::Celeste.Player), typeof(string)], null);
-            return method == null ? null : (trigger, player, eventID) => (Entity)method.Invoke(null, [trigger, player, eventID]);
+            const BindingFlags anyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+            foreach (string id in ids)
+            {
+                ConstructorInfo ctor = parameterLists.Select(list => type.GetConstructor(anyInstance, null, list, null)).FirstOrDefault(c => c != null);
+                if (ctor != null) constructors[id] = ctor;
+                else Logger.Warn("loader", $"Custom entity or event {id} ({type.FullName}) has no usable constructor");
+            }
         }
     }
 
@@ -173,8 +126,7 @@ public static partial class Everest
     {
         public static partial class Level
         {
-            public delegate void CreatePauseMenuButtonsHandler(global::Celeste.Level level, TextMenu menu, bool minimal);
-            public static event CreatePauseMenuButtonsHandler OnCreatePauseMenuButtons;
+            public static event Action<global::Celeste.Level, TextMenu, bool> OnCreatePauseMenuButtons;
             public static event Action<global::Celeste.Level> OnAfterUpdate;
 
             public static void CreatePauseMenuButtons(global::Celeste.Level level, TextMenu menu, bool minimal) =>
@@ -192,8 +144,7 @@ public static partial class Everest
 
         public static partial class MainMenu
         {
-            public delegate void CreateButtonsHandler(OuiMainMenu menu, List<MenuButton> buttons);
-            public static event CreateButtonsHandler OnCreateButtons;
+            public static event Action<OuiMainMenu, List<MenuButton>> OnCreateButtons;
 
             public static void CreateButtons(OuiMainMenu menu, List<MenuButton> buttons) => OnCreateButtons?.Invoke(menu, buttons);
         }
@@ -219,18 +170,15 @@ public static partial class Everest
                     : null;
             }
             if (file == null) return false;
-            asset = new ModAsset(Path.ChangeExtension(relative, null), file);
+            asset = new ModAsset(file);
             return true;
         }
     }
 }
 
 /// <summary>One file of the mod's folder.</summary>
-public partial class ModAsset(string pathVirtual, string filePath)
+public partial class ModAsset(string filePath)
 {
-    public string PathVirtual { get; } = pathVirtual;
-    public string FilePath { get; } = filePath;
-
     /// <summary>A new stream over the file's bytes at every call.</summary>
-    public Stream Stream => new MemoryStream(File.ReadAllBytes(FilePath), false);
+    public Stream Stream => new MemoryStream(File.ReadAllBytes(filePath), false);
 }

@@ -81,26 +81,24 @@ public partial class EverestModuleMetadata
         set => Version = new Version(value);
     }
     public string DLL { get; set; }
-    [YamlIgnore]
-    public string PathDirectory { get; set; }
 }
 
 /// <summary>Reads and writes one object as a YAML file; a missing file gives a new object of the type.</summary>
 internal static class YamlFile
 {
-    public static readonly ISerializer Serializer = new SerializerBuilder().Build();
-    public static readonly IDeserializer Deserializer = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
+    private static readonly ISerializer serializer = new SerializerBuilder().Build();
+    private static readonly IDeserializer deserializer = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
 
     public static object Read(string path, Type type)
     {
         if (!File.Exists(path)) return Activator.CreateInstance(type);
         using StreamReader reader = new(path);
-        return Deserializer.Deserialize(reader, type) ?? Activator.CreateInstance(type);
+        return deserializer.Deserialize(reader, type) ?? Activator.CreateInstance(type);
     }
 
     public static void Write(string path, object value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, Serializer.Serialize(value));
+        File.WriteAllText(path, serializer.Serialize(value));
     }
 }

@@ -8,7 +8,6 @@ namespace Celeste.Mod;
 public enum LogLevel
 {
     Verbose,
-    Debug,
     Info,
     Warn,
     Error

@@ -35,10 +35,7 @@ public partial class Atlas
                 placeholders[path] = texture = new MTexture(new VirtualTexture(""));
             return texture;
         }
-        set => Textures[path] = value;
     }
-
-    public bool Has(string path) => Textures.ContainsKey(path);
 
     /// <summary>The numbered frames "key0", "key00", "key01"… in order; one placeholder when there are none.</summary>
     public List<MTexture> GetAtlasSubtextures(string key)

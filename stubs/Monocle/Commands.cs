@@ -1,5 +1,5 @@
 // Stand-in for Monocle's debug console (Celeste's engine): runs [Command] static methods by name with arguments
-// converted from strings, and records what they log.
+// converted from strings, and prints what they log.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,17 +18,9 @@ public partial class Command(string name, string help) : Attribute
 
 public partial class Commands
 {
-    public readonly List<string> Lines = new();
     private Dictionary<string, MethodInfo> commands;
 
-    public void Log(object text) => Log(text, Color.White);
-
-    public void Log(object text, Color color)
-    {
-        string line = text?.ToString() ?? "null";
-        Lines.Add(line);
-        Console.WriteLine(line);
-    }
+    public void Log(object text, Color color) => Console.WriteLine(text?.ToString() ?? "null");
 
     /// <summary>Finds every [Command] static method in the loaded assemblies that can have one (again, so mods loaded later are seen).</summary>
     private void BuildCommandsList()

@@ -33,16 +33,12 @@ public partial class Component
 
     public virtual void EntityAdded(Scene scene) => scene.Tracker.ComponentAdded(this);
     public virtual void EntityRemoved(Scene scene) => scene.Tracker.ComponentRemoved(this);
-    public virtual void EntityAwake() { }
     public virtual void SceneEnd(Scene scene) { }
     public virtual void Update() { }
     public virtual void Render() { }
-    public virtual void DebugRender(Camera camera) { }
 
     public void RemoveSelf() => Entity?.Remove(this);
 
-    public T SceneAs<T>() where T : Scene => Scene as T;
-    public T EntityAs<T>() where T : Entity => Entity as T;
 }
 
 public partial class ComponentList : IEnumerable<Component>
@@ -51,9 +47,6 @@ public partial class ComponentList : IEnumerable<Component>
     private readonly List<Component> components = new();
 
     internal ComponentList(Entity entity) => Entity = entity;
-
-    public int Count => components.Count;
-    public Component this[int index] => components[index];
 
     public void Add(Component component)
     {
@@ -89,7 +82,6 @@ public partial class ComponentList : IEnumerable<Component>
     }
 
     public T Get<T>() where T : Component => components.OfType<T>().FirstOrDefault();
-    public IEnumerable<T> GetAll<T>() where T : Component => components.OfType<T>().ToList();
 
     public IEnumerator<Component> GetEnumerator() => components.ToList().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

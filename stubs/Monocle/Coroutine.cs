@@ -7,7 +7,6 @@ namespace Monocle;
 
 public partial class Coroutine : Component
 {
-    public bool Finished { get; private set; }
     public bool RemoveOnComplete = true;
     private readonly Stack<IEnumerator> enumerators = new();
     private float waitTimer;
@@ -22,7 +21,6 @@ public partial class Coroutine : Component
     public Coroutine(bool removeOnComplete = true) : base(false, false)
     {
         RemoveOnComplete = removeOnComplete;
-        Finished = true;
     }
 
     public override void Update()
@@ -57,7 +55,6 @@ public partial class Coroutine : Component
 
     private void Finish()
     {
-        Finished = true;
         Active = false;
         if (RemoveOnComplete) RemoveSelf();
     }
@@ -65,7 +62,6 @@ public partial class Coroutine : Component
     public void Cancel()
     {
         Active = false;
-        Finished = true;
         waitTimer = 0f;
         enumerators.Clear();
         ended = true;
@@ -74,7 +70,6 @@ public partial class Coroutine : Component
     public void Replace(IEnumerator functionCall)
     {
         Active = true;
-        Finished = false;
         waitTimer = 0f;
         enumerators.Clear();
         enumerators.Push(functionCall);

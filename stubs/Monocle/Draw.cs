@@ -16,7 +16,7 @@ public static partial class Draw
         SpriteBatch = new SpriteBatch(device);
         Texture2D white = new Texture2D(device, 1, 1);
         white.SetData(new[] { Color.White });
-        Pixel = new MTexture(new VirtualTexture("pixel", white));
+        Pixel = new MTexture(new VirtualTexture(white));
     }
 
     public static void Point(Vector2 at, Color color) => Rect(at.X, at.Y, 1, 1, color);
@@ -46,7 +46,6 @@ public static partial class Draw
         SpriteBatch.Draw(Pixel.Texture.Texture, start, null, color, (float)Math.Atan2(d.Y, d.X), new Vector2(0f, 0.5f),
             new Vector2(d.Length(), thickness), SpriteEffects.None, 0f);
     }
-
 
     public static void Circle(Vector2 position, float radius, Color color, int resolution)
     {

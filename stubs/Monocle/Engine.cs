@@ -17,13 +17,11 @@ public partial class Engine : Game
     public static Commands Commands { get; private set; } = new Commands();
     public static int Width { get; private set; } = 1920;
     public static int Height { get; private set; } = 1080;
-    public static int ViewWidth { get; private set; } = 1920;
     public static int ViewHeight { get; private set; } = 1080;
     public static float DeltaTime { get; private set; } = 1f / 60f;
     public static float RawDeltaTime { get; private set; } = 1f / 60f;
     public static float TimeRate = 1f;
     public static Matrix ScreenMatrix = Matrix.Identity;
-    public static Color ClearColor = Color.Black;
     public static string ContentDirectory = Directory.GetCurrentDirectory();
 
     private static Scene scene;
@@ -52,7 +50,6 @@ public partial class Engine : Game
     {
         PresentationParameters buffer = Instance.GraphicsDevice.PresentationParameters;
         float scale = Math.Min(buffer.BackBufferWidth / (float)Width, buffer.BackBufferHeight / (float)Height);
-        ViewWidth = (int)(Width * scale);
         ViewHeight = (int)(Height * scale);
         ScreenMatrix = Matrix.CreateScale(scale);
     }
@@ -105,7 +102,7 @@ public partial class Engine : Game
         GraphicsDevice device = Instance.GraphicsDevice;
         scene?.BeforeRender();
         device.SetRenderTarget(null);
-        device.Clear(ClearColor);
+        device.Clear(Color.Black);
         scene?.Render();
         scene?.AfterRender();
     }

@@ -50,21 +50,16 @@ public partial class Entity : IEnumerable<Component>
     }
 
     public float Width => collider?.Width ?? 0f;
-    public float Height => collider?.Height ?? 0f;
-    public float Left { get => collider == null ? X : X + collider.Left; set => X = collider == null ? value : value - collider.Left; }
-    public float Right { get => collider == null ? X : X + collider.Right; set => X = collider == null ? value : value - collider.Right; }
-    public float Top { get => collider == null ? Y : Y + collider.Top; set => Y = collider == null ? value : value - collider.Top; }
-    public float Bottom { get => collider == null ? Y : Y + collider.Bottom; set => Y = collider == null ? value : value - collider.Bottom; }
+    public float Left => collider == null ? X : X + collider.Left;
+    public float Right => collider == null ? X : X + collider.Right;
+    public float Top => collider == null ? Y : Y + collider.Top;
+    public float Bottom => collider == null ? Y : Y + collider.Bottom;
     public float CenterX { get => collider == null ? X : X + collider.CenterX; set => X = collider == null ? value : value - collider.CenterX; }
     public float CenterY { get => collider == null ? Y : Y + collider.CenterY; set => Y = collider == null ? value : value - collider.CenterY; }
     public Vector2 Center { get => new Vector2(CenterX, CenterY); set { CenterX = value.X; CenterY = value.Y; } }
-    public Vector2 TopLeft => new Vector2(Left, Top);
-    public Vector2 TopCenter => new Vector2(CenterX, Top);
-    public Vector2 BottomCenter => new Vector2(CenterX, Bottom);
 
     public bool TagCheck(int tag) => (Tag & tag) != 0;
     public void AddTag(int tag) => Tag |= tag;
-    public void RemoveTag(int tag) => Tag &= ~tag;
 
     public virtual void Added(Scene scene)
     {
@@ -80,13 +75,7 @@ public partial class Entity : IEnumerable<Component>
         Scene = null;
     }
 
-    public virtual void Awake(Scene scene)
-    {
-        foreach (Component component in Components.ToArray())
-            component.EntityAwake();
-    }
-
-    public virtual void SceneBegin(Scene scene) { }
+    public virtual void Awake(Scene scene) { }
 
     public virtual void SceneEnd(Scene scene)
     {
@@ -100,9 +89,7 @@ public partial class Entity : IEnumerable<Component>
 
     public virtual void DebugRender(Camera camera) => collider?.Render(camera, Color.Red);
 
-    public void Add(Component component) => Components.Add(component);
     public void Add(params Component[] components) { foreach (Component c in components) Components.Add(c); }
-    public void Remove(Component component) => Components.Remove(component);
     public void Remove(params Component[] components) { foreach (Component c in components) Components.Remove(c); }
 
     public T Get<T>() where T : Component => Components.Get<T>();
@@ -112,13 +99,6 @@ public partial class Entity : IEnumerable<Component>
     public T SceneAs<T>() where T : Scene => Scene as T;
 
     public bool CollideCheck(Entity other) => Collide.Check(this, other);
-    public bool CollideCheck(Entity other, Vector2 at)
-    {
-        Vector2 old = Position; Position = at;
-        bool result = Collide.Check(this, other);
-        Position = old;
-        return result;
-    }
 
     public bool CollideCheck<T>() where T : Entity => Scene != null && Scene.Tracker.GetEntities<T>().Any(e => e != this && Collide.Check(this, e));
     public bool CollideCheck<T>(Vector2 at) where T : Entity
@@ -129,12 +109,8 @@ public partial class Entity : IEnumerable<Component>
         return result;
     }
 
-    public T CollideFirst<T>() where T : Entity => Scene?.Tracker.GetEntities<T>().OfType<T>().FirstOrDefault(e => e != this && Collide.Check(this, e));
-
     public List<Entity> CollideAll<T>() where T : Entity =>
         Scene == null ? new List<Entity>() : Scene.Tracker.GetEntities<T>().Where(e => e != this && Collide.Check(this, e)).ToList();
-
-    public bool CollidePoint(Vector2 point) => collider != null && Collidable && collider.Collide(point);
 
     public IEnumerator<Component> GetEnumerator() => Components.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

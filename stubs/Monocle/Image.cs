@@ -16,9 +16,6 @@ public partial class GraphicsComponent : Component
 
     public GraphicsComponent(bool active) : base(active, true) { }
 
-    public float X { get => Position.X; set => Position.X = value; }
-    public float Y { get => Position.Y; set => Position.Y = value; }
-
     public bool FlipX
     {
         get => (Effects & SpriteEffects.FlipHorizontally) != 0;

@@ -35,7 +35,6 @@ public static partial class MInput
 
         public bool Check(Keys key) => CurrentState.IsKeyDown(key);
         public bool Pressed(Keys key) => CurrentState.IsKeyDown(key) && !PreviousState.IsKeyDown(key);
-        public bool Released(Keys key) => !CurrentState.IsKeyDown(key) && PreviousState.IsKeyDown(key);
     }
 
     public partial class MouseData

@@ -8,14 +8,13 @@ namespace Monocle;
 
 public partial class ParticleType
 {
-    public enum ColorModes { Static, Choose, Blink, Fade }
-    public enum FadeModes { None, Linear, Late, InAndOut }
+    public enum ColorModes { Static, Choose }
+    public enum FadeModes { None, Late }
 
     public Color Color = Color.White;
     public Color Color2 = Color.White;
     public ColorModes ColorMode;
     public FadeModes FadeMode;
-    public float Direction;
     public float DirectionRange;
     public float Friction;
     public float LifeMin = 1f;
@@ -23,7 +22,6 @@ public partial class ParticleType
     public float Size = 2f;
     public float SpeedMin;
     public float SpeedMax;
-    public Vector2 Acceleration;
 }
 
 public partial class ParticleSystem : Entity
@@ -50,7 +48,7 @@ public partial class ParticleSystem : Entity
         for (int i = 0; i < amount; i++)
         {
             if (particles.Count >= maxParticles) particles.RemoveAt(0);
-            float angle = type.Direction + Calc.Random.Range(-type.DirectionRange / 2f, type.DirectionRange / 2f);
+            float angle = Calc.Random.Range(-type.DirectionRange / 2f, type.DirectionRange / 2f);
             float life = Calc.Random.Range(type.LifeMin, type.LifeMax);
             particles.Add(new Particle
             {
@@ -71,7 +69,7 @@ public partial class ParticleSystem : Entity
         {
             p.Life -= dt;
             p.Position += p.Speed * dt;
-            p.Speed = Calc.Approach(p.Speed, Vector2.Zero, p.Type.Friction * dt) + p.Type.Acceleration * dt;
+            p.Speed = Calc.Approach(p.Speed, Vector2.Zero, p.Type.Friction * dt);
         }
         particles.RemoveAll(p => p.Life <= 0f);
     }
@@ -80,14 +78,7 @@ public partial class ParticleSystem : Entity
     {
         foreach (Particle p in particles)
         {
-            float left = p.Life / p.StartLife;
-            float alpha = p.Type.FadeMode switch
-            {
-                ParticleType.FadeModes.Linear => left,
-                ParticleType.FadeModes.Late => Math.Min(1f, left / 0.25f),
-                ParticleType.FadeModes.InAndOut => left > 0.75f ? 1f - (left - 0.75f) / 0.25f : Math.Min(1f, left / 0.25f),
-                _ => 1f
-            };
+            float alpha = p.Type.FadeMode == ParticleType.FadeModes.Late ? Math.Min(1f, p.Life / p.StartLife / 0.25f) : 1f;
             Draw.Rect(p.Position.X - p.Type.Size / 2f, p.Position.Y - p.Type.Size / 2f, p.Type.Size, p.Type.Size, p.Color * alpha);
         }
     }

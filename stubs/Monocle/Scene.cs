@@ -10,12 +10,10 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace Monocle;
 
-public partial class Scene : IEnumerable<Entity>
+public partial class Scene
 {
     public bool Paused;
     public float TimeActive;
-    public float RawTimeActive;
-    public bool Focused;
     public EntityList Entities { get; }
     public Tracker Tracker { get; }
     public readonly List<Renderer> Renderers = new();
@@ -27,16 +25,10 @@ public partial class Scene : IEnumerable<Entity>
         Entities = new EntityList(this);
     }
 
-    public virtual void Begin()
-    {
-        Focused = true;
-        foreach (Entity entity in Entities.ToArray())
-            entity.SceneBegin(this);
-    }
+    public virtual void Begin() { }
 
     public virtual void End()
     {
-        Focused = false;
         foreach (Entity entity in Entities.ToArray())
             entity.SceneEnd(this);
     }
@@ -44,7 +36,6 @@ public partial class Scene : IEnumerable<Entity>
     public virtual void BeforeUpdate()
     {
         if (!Paused) TimeActive += Engine.DeltaTime;
-        RawTimeActive += Engine.RawDeltaTime;
         Entities.UpdateLists();
     }
 
@@ -95,16 +86,8 @@ public partial class Scene : IEnumerable<Entity>
     public bool OnInterval(float interval) =>
         (int)((TimeActive - Engine.DeltaTime) / interval) < (int)(TimeActive / interval);
 
-    public bool OnInterval(float interval, float offset) =>
-        Math.Floor((TimeActive - offset - Engine.DeltaTime) / interval) < Math.Floor((TimeActive - offset) / interval);
-
-    public void Add(Entity entity) => Entities.Add(entity);
     public void Add(params Entity[] entities) { foreach (Entity e in entities) Entities.Add(e); }
-    public void Add(IEnumerable<Entity> entities) { foreach (Entity e in entities) Entities.Add(e); }
     public void Remove(Entity entity) => Entities.Remove(entity);
-
-    public IEnumerator<Entity> GetEnumerator() => Entities.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public partial class EntityList : IEnumerable<Entity>
@@ -115,9 +98,6 @@ public partial class EntityList : IEnumerable<Entity>
     private readonly List<Entity> toRemove = new();
 
     internal EntityList(Scene scene) => Scene = scene;
-
-    public int Count => entities.Count;
-    public Entity this[int index] => entities[index];
 
     public void Add(Entity entity)
     {
@@ -224,45 +204,31 @@ public partial class Tracker
         }
     }
 
-    internal void EntityAdded(Entity entity)
+    private static void Track<T>(Dictionary<Type, List<T>> lists, T item)
     {
-        foreach (Type t in TrackedAs(entity.GetType()))
+        foreach (Type t in TrackedAs(item.GetType()))
         {
-            if (!Entities.TryGetValue(t, out List<Entity> list)) Entities[t] = list = new List<Entity>();
-            if (!list.Contains(entity)) list.Add(entity);
+            if (!lists.TryGetValue(t, out List<T> list)) lists[t] = list = new List<T>();
+            if (!list.Contains(item)) list.Add(item);
         }
     }
 
-    internal void EntityRemoved(Entity entity)
+    private static void Untrack<T>(Dictionary<Type, List<T>> lists, T item)
     {
-        foreach (Type t in TrackedAs(entity.GetType()))
-            if (Entities.TryGetValue(t, out List<Entity> list)) list.Remove(entity);
+        foreach (Type t in TrackedAs(item.GetType()))
+            if (lists.TryGetValue(t, out List<T> list)) list.Remove(item);
     }
 
-    internal void ComponentAdded(Component component)
-    {
-        foreach (Type t in TrackedAs(component.GetType()))
-        {
-            if (!Components.TryGetValue(t, out List<Component> list)) Components[t] = list = new List<Component>();
-            if (!list.Contains(component)) list.Add(component);
-        }
-    }
-
-    internal void ComponentRemoved(Component component)
-    {
-        foreach (Type t in TrackedAs(component.GetType()))
-            if (Components.TryGetValue(t, out List<Component> list)) list.Remove(component);
-    }
+    internal void EntityAdded(Entity entity) => Track(Entities, entity);
+    internal void EntityRemoved(Entity entity) => Untrack(Entities, entity);
+    internal void ComponentAdded(Component component) => Track(Components, component);
+    internal void ComponentRemoved(Component component) => Untrack(Components, component);
 
     public List<Entity> GetEntities<T>() where T : Entity =>
         Entities.TryGetValue(typeof(T), out List<Entity> list) ? list : new List<Entity>();
 
-    public T GetEntity<T>() where T : Entity =>
-        Entities.TryGetValue(typeof(T), out List<Entity> list) ? list.OfType<T>().FirstOrDefault() : null;
+    public T GetEntity<T>() where T : Entity => GetEntities<T>().OfType<T>().FirstOrDefault();
 
     public List<Component> GetComponents<T>() where T : Component =>
         Components.TryGetValue(typeof(T), out List<Component> list) ? list : new List<Component>();
-
-    public T GetComponent<T>() where T : Component =>
-        Components.TryGetValue(typeof(T), out List<Component> list) ? list.OfType<T>().FirstOrDefault() : null;
 }

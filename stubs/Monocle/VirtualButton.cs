@@ -32,7 +32,6 @@ public partial class VirtualButton
     public bool Check => Keys.Any(MInput.Keyboard.Check);
     private bool RawPressed => Keys.Any(MInput.Keyboard.Pressed);
     public bool Pressed => !consumed && (bufferCounter > 0f || Repeating || RawPressed);
-    public bool Released => Keys.Any(MInput.Keyboard.Released) && !Check;
 
     public void ConsumePress()
     {

@@ -13,14 +13,13 @@ public static partial class VirtualContent
     public static VirtualTexture CreateTexture(string path) => new VirtualTexture(path);
 
     public static VirtualRenderTarget CreateRenderTarget(string name, int width, int height, bool depth = false, bool preserve = true, int multiSampleCount = 0) =>
-        new VirtualRenderTarget(name, width, height, depth, preserve, multiSampleCount);
+        new VirtualRenderTarget(width, height, depth, preserve, multiSampleCount);
 }
 
 /// <summary>A texture made on first use (so it can be declared before the GraphicsDevice exists).</summary>
 public partial class VirtualTexture : IDisposable
 {
     public const int PlaceholderSize = 16;
-    public string Path { get; }
     public int Width { get; }
     public int Height { get; }
     private readonly string file;
@@ -28,8 +27,7 @@ public partial class VirtualTexture : IDisposable
 
     public VirtualTexture(string path)
     {
-        Path = path;
-        string full = System.IO.Path.IsPathRooted(path) ? path : System.IO.Path.Combine(Engine.ContentDirectory, path);
+        string full = Path.IsPathRooted(path) ? path : Path.Combine(Engine.ContentDirectory, path);
         if (File.Exists(full) && ReadPngSize(full, out int w, out int h))
         {
             file = full;
@@ -42,9 +40,8 @@ public partial class VirtualTexture : IDisposable
         }
     }
 
-    public VirtualTexture(string name, Texture2D texture)
+    public VirtualTexture(Texture2D texture)
     {
-        Path = name;
         this.texture = texture;
         Width = texture.Width;
         Height = texture.Height;
@@ -94,15 +91,13 @@ public partial class VirtualTexture : IDisposable
 
 public partial class VirtualRenderTarget : IDisposable
 {
-    public string Name { get; }
     public RenderTarget2D Target { get; private set; }
     public int Width => Target.Width;
     public int Height => Target.Height;
     public Rectangle Bounds => Target.Bounds;
 
-    public VirtualRenderTarget(string name, int width, int height, bool depth, bool preserve, int multiSampleCount)
+    public VirtualRenderTarget(int width, int height, bool depth, bool preserve, int multiSampleCount)
     {
-        Name = name;
         Target = new RenderTarget2D(Engine.Instance.GraphicsDevice, width, height, false, SurfaceFormat.Color,
             depth ? DepthFormat.Depth24Stencil8 : DepthFormat.None, multiSampleCount,
             preserve ? RenderTargetUsage.PreserveContents : RenderTargetUsage.DiscardContents);

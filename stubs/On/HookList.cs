@@ -32,11 +32,15 @@ public abstract class HookList
     }
 }
 
-public sealed class HookList<THook> : HookList where THook : Delegate
+public sealed class HookList<THook, TOrig> : HookList where THook : Delegate where TOrig : Delegate
 {
     private readonly List<THook> hooks = new();
+    private readonly Func<THook, TOrig, TOrig> wrap;
 
-    public HookList(string name) : base(name) { }
+    /// <param name="wrap">wrap(hook, next) makes the orig-shaped call of one hook around next.</param>
+    /// <remarks>The list's name comes from the hook type: "Level.Begin" for On.Celeste.Level.hook_Begin.</remarks>
+    public HookList(Func<THook, TOrig, TOrig> wrap) : base(typeof(THook).DeclaringType.Name + "." + typeof(THook).Name["hook_".Length..]) =>
+        this.wrap = wrap;
 
     public override int Count => hooks.Count;
 
@@ -51,8 +55,8 @@ public sealed class HookList<THook> : HookList where THook : Delegate
         if (index >= 0) hooks.RemoveAt(index);
     }
 
-    /// <summary>The original wrapped by every hook: wrap(hook, next) makes the orig-shaped call of one hook around next.</summary>
-    public TOrig Chain<TOrig>(TOrig orig, Func<THook, TOrig, TOrig> wrap) where TOrig : Delegate
+    /// <summary>The original wrapped by every hook, the last added outermost.</summary>
+    public TOrig Chain(TOrig orig)
     {
         TOrig call = orig;
         foreach (THook hook in hooks.ToArray())

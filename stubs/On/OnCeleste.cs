@@ -1,5 +1,5 @@
 // Stand-in for MonoMod's generated On.Celeste.* hook events (orig_/hook_ delegate pairs) of the Celeste methods the
-// mod hooks; the stand-in methods call the *_Invoke helpers so the hooks run exactly where Celeste runs the method.
+// mod hooks; the stand-in methods call through *_Hooks.Chain so the hooks run exactly where Celeste runs the method.
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -14,22 +14,13 @@ public static partial class Level
     public delegate void orig_LoadLevel(global::Celeste.Level self, global::Celeste.Player.IntroTypes playerIntro, bool isFromLoader);
     public delegate void hook_LoadLevel(orig_LoadLevel orig, global::Celeste.Level self, global::Celeste.Player.IntroTypes playerIntro, bool isFromLoader);
 
-    public static readonly HookList<hook_Begin> Begin_Hooks = new("Level.Begin");
-    public static readonly HookList<hook_Update> Update_Hooks = new("Level.Update");
-    public static readonly HookList<hook_LoadLevel> LoadLevel_Hooks = new("Level.LoadLevel");
+    internal static readonly HookList<hook_Begin, orig_Begin> Begin_Hooks = new((hook, next) => s => hook(next, s));
+    internal static readonly HookList<hook_Update, orig_Update> Update_Hooks = new((hook, next) => s => hook(next, s));
+    internal static readonly HookList<hook_LoadLevel, orig_LoadLevel> LoadLevel_Hooks = new((hook, next) => (s, i, l) => hook(next, s, i, l));
 
     public static event hook_Begin Begin { add => Begin_Hooks.Add(value); remove => Begin_Hooks.Remove(value); }
     public static event hook_Update Update { add => Update_Hooks.Add(value); remove => Update_Hooks.Remove(value); }
     public static event hook_LoadLevel LoadLevel { add => LoadLevel_Hooks.Add(value); remove => LoadLevel_Hooks.Remove(value); }
-
-    internal static void Begin_Invoke(orig_Begin orig, global::Celeste.Level self) =>
-        Begin_Hooks.Chain(orig, (hook, next) => s => hook(next, s))(self);
-
-    internal static void Update_Invoke(orig_Update orig, global::Celeste.Level self) =>
-        Update_Hooks.Chain(orig, (hook, next) => s => hook(next, s))(self);
-
-    internal static void LoadLevel_Invoke(orig_LoadLevel orig, global::Celeste.Level self, global::Celeste.Player.IntroTypes playerIntro, bool isFromLoader) =>
-        LoadLevel_Hooks.Chain(orig, (hook, next) => (s, i, l) => hook(next, s, i, l))(self, playerIntro, isFromLoader);
 }
 
 public static partial class LevelLoader
@@ -37,12 +28,9 @@ public static partial class LevelLoader
     public delegate void orig_ctor(global::Celeste.LevelLoader self, global::Celeste.Session session, Vector2? startPosition);
     public delegate void hook_ctor(orig_ctor orig, global::Celeste.LevelLoader self, global::Celeste.Session session, Vector2? startPosition);
 
-    public static readonly HookList<hook_ctor> ctor_Hooks = new("LevelLoader.ctor");
+    internal static readonly HookList<hook_ctor, orig_ctor> ctor_Hooks = new((hook, next) => (s, se, p) => hook(next, s, se, p));
 
     public static event hook_ctor ctor { add => ctor_Hooks.Add(value); remove => ctor_Hooks.Remove(value); }
-
-    internal static void ctor_Invoke(orig_ctor orig, global::Celeste.LevelLoader self, global::Celeste.Session session, Vector2? startPosition) =>
-        ctor_Hooks.Chain(orig, (hook, next) => (s, se, p) => hook(next, s, se, p))(self, session, startPosition);
 }
 
 public static partial class Player
@@ -54,22 +42,13 @@ public static partial class Player
     public delegate global::Celeste.PlayerDeadBody orig_Die(global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
     public delegate global::Celeste.PlayerDeadBody hook_Die(orig_Die orig, global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats);
 
-    public static readonly HookList<hook_Added> Added_Hooks = new("Player.Added");
-    public static readonly HookList<hook_SwimUpdate> SwimUpdate_Hooks = new("Player.SwimUpdate");
-    public static readonly HookList<hook_Die> Die_Hooks = new("Player.Die");
+    internal static readonly HookList<hook_Added, orig_Added> Added_Hooks = new((hook, next) => (s, sc) => hook(next, s, sc));
+    internal static readonly HookList<hook_SwimUpdate, orig_SwimUpdate> SwimUpdate_Hooks = new((hook, next) => s => hook(next, s));
+    internal static readonly HookList<hook_Die, orig_Die> Die_Hooks = new((hook, next) => (s, d, e, r) => hook(next, s, d, e, r));
 
     public static event hook_Added Added { add => Added_Hooks.Add(value); remove => Added_Hooks.Remove(value); }
     public static event hook_SwimUpdate SwimUpdate { add => SwimUpdate_Hooks.Add(value); remove => SwimUpdate_Hooks.Remove(value); }
     public static event hook_Die Die { add => Die_Hooks.Add(value); remove => Die_Hooks.Remove(value); }
-
-    internal static void Added_Invoke(orig_Added orig, global::Celeste.Player self, Scene scene) =>
-        Added_Hooks.Chain(orig, (hook, next) => (s, sc) => hook(next, s, sc))(self, scene);
-
-    internal static int SwimUpdate_Invoke(orig_SwimUpdate orig, global::Celeste.Player self) =>
-        SwimUpdate_Hooks.Chain(orig, (hook, next) => s => hook(next, s))(self);
-
-    internal static global::Celeste.PlayerDeadBody Die_Invoke(orig_Die orig, global::Celeste.Player self, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats) =>
-        Die_Hooks.Chain(orig, (hook, next) => (s, d, e, r) => hook(next, s, d, e, r))(self, direction, evenIfInvincible, registerDeathInStats);
 }
 
 public static partial class SaveData
@@ -77,12 +56,9 @@ public static partial class SaveData
     public delegate void orig_RegisterHeartGem(global::Celeste.SaveData self, global::Celeste.AreaKey area);
     public delegate void hook_RegisterHeartGem(orig_RegisterHeartGem orig, global::Celeste.SaveData self, global::Celeste.AreaKey area);
 
-    public static readonly HookList<hook_RegisterHeartGem> RegisterHeartGem_Hooks = new("SaveData.RegisterHeartGem");
+    internal static readonly HookList<hook_RegisterHeartGem, orig_RegisterHeartGem> RegisterHeartGem_Hooks = new((hook, next) => (s, a) => hook(next, s, a));
 
     public static event hook_RegisterHeartGem RegisterHeartGem { add => RegisterHeartGem_Hooks.Add(value); remove => RegisterHeartGem_Hooks.Remove(value); }
-
-    internal static void RegisterHeartGem_Invoke(orig_RegisterHeartGem orig, global::Celeste.SaveData self, global::Celeste.AreaKey area) =>
-        RegisterHeartGem_Hooks.Chain(orig, (hook, next) => (s, a) => hook(next, s, a))(self, area);
 }
 
 public static partial class Session
@@ -90,12 +66,9 @@ public static partial class Session
     public delegate void orig_SetFlag(global::Celeste.Session self, string flag, bool setTo);
     public delegate void hook_SetFlag(orig_SetFlag orig, global::Celeste.Session self, string flag, bool setTo);
 
-    public static readonly HookList<hook_SetFlag> SetFlag_Hooks = new("Session.SetFlag");
+    internal static readonly HookList<hook_SetFlag, orig_SetFlag> SetFlag_Hooks = new((hook, next) => (s, f, t) => hook(next, s, f, t));
 
     public static event hook_SetFlag SetFlag { add => SetFlag_Hooks.Add(value); remove => SetFlag_Hooks.Remove(value); }
-
-    internal static void SetFlag_Invoke(orig_SetFlag orig, global::Celeste.Session self, string flag, bool setTo) =>
-        SetFlag_Hooks.Chain(orig, (hook, next) => (s, f, t) => hook(next, s, f, t))(self, flag, setTo);
 }
 
 public static partial class Strawberry
@@ -103,12 +76,9 @@ public static partial class Strawberry
     public delegate void orig_OnCollect(global::Celeste.Strawberry self);
     public delegate void hook_OnCollect(orig_OnCollect orig, global::Celeste.Strawberry self);
 
-    public static readonly HookList<hook_OnCollect> OnCollect_Hooks = new("Strawberry.OnCollect");
+    internal static readonly HookList<hook_OnCollect, orig_OnCollect> OnCollect_Hooks = new((hook, next) => s => hook(next, s));
 
     public static event hook_OnCollect OnCollect { add => OnCollect_Hooks.Add(value); remove => OnCollect_Hooks.Remove(value); }
-
-    internal static void OnCollect_Invoke(orig_OnCollect orig, global::Celeste.Strawberry self) =>
-        OnCollect_Hooks.Chain(orig, (hook, next) => s => hook(next, s))(self);
 }
 
 public static partial class HeartGem
@@ -116,10 +86,7 @@ public static partial class HeartGem
     public delegate void orig_RegisterAsCollected(global::Celeste.HeartGem self, global::Celeste.Level level, string poemID);
     public delegate void hook_RegisterAsCollected(orig_RegisterAsCollected orig, global::Celeste.HeartGem self, global::Celeste.Level level, string poemID);
 
-    public static readonly HookList<hook_RegisterAsCollected> RegisterAsCollected_Hooks = new("HeartGem.RegisterAsCollected");
+    internal static readonly HookList<hook_RegisterAsCollected, orig_RegisterAsCollected> RegisterAsCollected_Hooks = new((hook, next) => (s, l, p) => hook(next, s, l, p));
 
     public static event hook_RegisterAsCollected RegisterAsCollected { add => RegisterAsCollected_Hooks.Add(value); remove => RegisterAsCollected_Hooks.Remove(value); }
-
-    internal static void RegisterAsCollected_Invoke(orig_RegisterAsCollected orig, global::Celeste.HeartGem self, global::Celeste.Level level, string poemID) =>
-        RegisterAsCollected_Hooks.Chain(orig, (hook, next) => (s, l, p) => hook(next, s, l, p))(self, level, poemID);
 }

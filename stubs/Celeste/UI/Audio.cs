@@ -15,42 +15,37 @@ public static partial class Audio
 
     public static EventInstance Play(string path) => Play(path, Vector2.Zero);
 
-    /// <summary>Starts the event with up to two parameters; an empty path plays nothing.</summary>
+    /// <summary>Plays the event with up to two parameters; an empty path plays nothing.</summary>
     public static EventInstance Play(string path, Vector2 position, string param = null, float value = 0f, string param2 = null, float value2 = 0f)
     {
         if (string.IsNullOrEmpty(path)) return null;
         EventInstance instance = new EventInstance(path);
         if (param != null) instance.setParameterValue(param, value);
         if (param2 != null) instance.setParameterValue(param2, value2);
-        instance.start();
         Played.Add(instance);
         return instance;
     }
 
+    /// <summary>A snapshot, kept in Snapshots until released (no sound device, so start changes nothing).</summary>
     public static EventInstance CreateSnapshot(string name, bool start = true)
     {
         EventInstance snapshot = new EventInstance(name);
-        if (start) snapshot.start();
         Snapshots.Add(snapshot);
         return snapshot;
     }
 
     public static void ReleaseSnapshot(EventInstance snapshot)
     {
-        if (snapshot == null || !Snapshots.Remove(snapshot)) return;
-        snapshot.stop(STOP_MODE.ALLOWFADEOUT);
-        snapshot.release();
+        if (snapshot != null && Snapshots.Remove(snapshot)) snapshot.release();
     }
 
     /// <summary>Changes the music event (null or empty stops it); false when that event already plays.</summary>
-    public static bool SetMusic(string path, bool startPlaying = true, bool allowFadeOut = true)
+    public static bool SetMusic(string path)
     {
         if (string.IsNullOrEmpty(path)) path = null;
         if (path == CurrentMusic) return false;
-        CurrentMusicEventInstance?.stop(allowFadeOut ? STOP_MODE.ALLOWFADEOUT : STOP_MODE.IMMEDIATE);
         CurrentMusicEventInstance?.release();
         CurrentMusicEventInstance = path == null ? null : new EventInstance(path);
-        if (startPlaying) CurrentMusicEventInstance?.start();
         return true;
     }
 

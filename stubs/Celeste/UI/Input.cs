@@ -7,18 +7,12 @@ namespace Celeste;
 
 public enum RumbleStrength
 {
-    Light,
-    Medium,
-    Strong,
-    Climb
+    Medium
 }
 
 public enum RumbleLength
 {
-    Short,
-    Medium,
-    Long,
-    FullSecond
+    Medium
 }
 
 public static partial class Input

@@ -33,23 +33,11 @@ public partial class TextMenu : Entity
     {
         Item current = Current;
         Items.Insert(index, item);
-        Reselect(current);
+        Selection = current != null ? Items.IndexOf(current) : 0;
     }
-
-    public void Remove(Item item)
-    {
-        Item current = Current == item ? null : Current;
-        Items.Remove(item);
-        Reselect(current);
-    }
-
-    private void Reselect(Item current) => Selection = current != null ? Items.IndexOf(current) : Items.Count > 0 ? 0 : -1;
 
     /// <summary>Moves the selection up (-1) or down (+1), wrapping round.</summary>
     private void MoveSelection(int direction) => Selection = ((Selection + direction) % Items.Count + Items.Count) % Items.Count;
-
-    /// <summary>Presses the selected item.</summary>
-    public void Confirm() => Current?.ConfirmPressed();
 
     public void Close() => RemoveSelf();
 
@@ -62,7 +50,7 @@ public partial class TextMenu : Entity
         if (Input.MenuConfirm.Pressed)
         {
             Input.MenuConfirm.ConsumePress();
-            Confirm();
+            Current?.ConfirmPressed();
         }
         else if (Input.MenuCancel.Pressed && OnCancel != null)
         {

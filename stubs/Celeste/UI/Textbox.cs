@@ -17,7 +17,6 @@ public partial class Textbox : Entity
     private readonly List<List<object>> pages = new();
     private readonly Func<IEnumerator>[] events;
     public bool Opened { get; private set; } = true;
-    public int Page { get; private set; } = -1;
     public string Text { get; private set; } = "";
 
     public Textbox(string dialog, params Func<IEnumerator>[] events)
@@ -58,7 +57,6 @@ public partial class Textbox : Entity
     {
         foreach (List<object> page in pages)
         {
-            Page++;
             Text = "";
             bool instant = false;
             foreach (object part in page)

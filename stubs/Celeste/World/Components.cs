@@ -46,7 +46,6 @@ public partial class Leader : Component
         follower.Leader?.LoseFollower(follower);
         Followers.Add(follower);
         follower.Leader = this;
-        follower.OnGainLeader?.Invoke();
     }
 
     public void LoseFollower(Follower follower)
@@ -78,14 +77,9 @@ public partial class Leader : Component
 public partial class Follower : Component
 {
     public Leader Leader;
-    public Action OnGainLeader;
     public Action OnLoseLeader;
 
-    public Follower(Action onGainLeader = null, Action onLoseLeader = null) : base(false, false)
-    {
-        OnGainLeader = onGainLeader;
-        OnLoseLeader = onLoseLeader;
-    }
+    public Follower(Action onLoseLeader = null) : base(false, false) => OnLoseLeader = onLoseLeader;
 
     public bool HasLeader => Leader != null;
 

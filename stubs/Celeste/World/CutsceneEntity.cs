@@ -9,20 +9,12 @@ namespace Celeste;
 public abstract partial class CutsceneEntity : Entity
 {
     public bool WasSkipped;
-    public bool RemoveOnSkipped = true;
-    public bool FadeInOnSkip;
-    public bool EndingChapterAfter;
     public bool RestoreTime;
     private float timeRateAtStart = 1f;
     public bool Running { get; private set; }
     public Level Level;
 
-    public CutsceneEntity(bool fadeInOnSkip = true, bool endingChapterAfter = false, bool restoreTime = false)
-    {
-        FadeInOnSkip = fadeInOnSkip;
-        EndingChapterAfter = endingChapterAfter;
-        RestoreTime = restoreTime;
-    }
+    public CutsceneEntity(bool fadeInOnSkip = true, bool endingChapterAfter = false, bool restoreTime = false) => RestoreTime = restoreTime;
 
     public override void Added(Scene scene)
     {
@@ -37,7 +29,7 @@ public abstract partial class CutsceneEntity : Entity
     private void SkipCutscene(Level level)
     {
         WasSkipped = true;
-        EndCutscene(level, RemoveOnSkipped);
+        EndCutscene(level);
     }
 
     /// <summary>Ends the cutscene (once): OnEnd, the level leaves cutscene mode, the time rate goes back to the one at the

@@ -21,7 +21,6 @@ public partial class Level : Scene
     public FormationBackdrop FormationBackdrop = new FormationBackdrop();
     public bool PauseLock;
     public bool CanRetry = true;
-    public bool Frozen;
     public bool Completed;
     public bool InCutscene;
     public bool SkippingCutscene;
@@ -35,13 +34,13 @@ public partial class Level : Scene
 
     public Rectangle Bounds => Session.LevelData?.Bounds ?? Rectangle.Empty;
 
-    public bool FrozenOrPaused => Frozen || Paused;
+    public bool FrozenOrPaused => Paused;
 
     public bool IsInCamera(Vector2 position, float expand) =>
         position.X >= Camera.Left - expand && position.X <= Camera.Right + expand
         && position.Y >= Camera.Top - expand && position.Y <= Camera.Bottom + expand;
 
-    public override void Begin() => On.Celeste.Level.Begin_Invoke(self => self.BeginBody(), this);
+    public override void Begin() => On.Celeste.Level.Begin_Hooks.Chain(self => self.BeginBody())(this);
 
     private void BeginBody()
     {
@@ -58,7 +57,7 @@ public partial class Level : Scene
     }
 
     public void LoadLevel(Player.IntroTypes playerIntro, bool isFromLoader = false) =>
-        On.Celeste.Level.LoadLevel_Invoke((self, intro, fromLoader) => self.LoadLevelBody(intro), this, playerIntro, isFromLoader);
+        On.Celeste.Level.LoadLevel_Hooks.Chain((self, intro, fromLoader) => self.LoadLevelBody(intro))(this, playerIntro, isFromLoader);
 
     private void LoadLevelBody(Player.IntroTypes playerIntro)
     {
@@ -79,7 +78,6 @@ public partial class Level : Scene
         Player player = Tracker.GetEntity<Player>();
         if (player == null) Add(player = new Player(Session.RespawnPoint.Value));
         else if (!keepPlayerPosition) player.Position = Session.RespawnPoint.Value;
-        player.IntroType = playerIntro;
         if (playerIntro == Player.IntroTypes.WalkInLeft) player.Facing = Facings.Right;
         if (playerIntro == Player.IntroTypes.WalkInRight) player.Facing = Facings.Left;
         Entities.UpdateLists();
@@ -150,7 +148,7 @@ public partial class Level : Scene
         keepPlayerPosition = false;
     }
 
-    public override void Update() => On.Celeste.Level.Update_Invoke(self => self.UpdateBody(), this);
+    public override void Update() => On.Celeste.Level.Update_Hooks.Chain(self => self.UpdateBody())(this);
 
     private void UpdateBody()
     {

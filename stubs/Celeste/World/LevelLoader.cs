@@ -9,10 +9,9 @@ public partial class LevelLoader : Scene
 {
     public Level Level { get; private set; }
     public Session Session { get; private set; }
-    public Player.IntroTypes PlayerIntro = Player.IntroTypes.Respawn;
 
     public LevelLoader(Session session, Vector2? startPosition = null) =>
-        On.Celeste.LevelLoader.ctor_Invoke((self, s, at) => self.Create(s, at), this, session, startPosition);
+        On.Celeste.LevelLoader.ctor_Hooks.Chain((self, s, at) => self.Create(s, at))(this, session, startPosition);
 
     private void Create(Session session, Vector2? startPosition)
     {
@@ -25,7 +24,7 @@ public partial class LevelLoader : Scene
     public override void Begin()
     {
         base.Begin();
-        Level.LoadLevel(PlayerIntro, true);
+        Level.LoadLevel(Player.IntroTypes.Respawn, true);
         Engine.Scene = Level;
     }
 }

@@ -24,7 +24,6 @@ public partial class Player : Actor
     public readonly Leader Leader = new Leader();
     public readonly PlayerSprite Sprite = new PlayerSprite();
     public Level level;
-    public IntroTypes IntroType;
     public int Dashes = 1;
     public int MaxDashes = 1;
     public bool Dead;
@@ -80,7 +79,7 @@ public partial class Player : Actor
         return true;
     }
 
-    public override void Added(Scene scene) => On.Celeste.Player.Added_Invoke((self, s) => self.AddedBody(s), this, scene);
+    public override void Added(Scene scene) => On.Celeste.Player.Added_Hooks.Chain((self, s) => self.AddedBody(s))(this, scene);
 
     private void AddedBody(Scene scene)
     {
@@ -162,7 +161,7 @@ public partial class Player : Actor
         return StNormal;
     }
 
-    private int SwimUpdate() => On.Celeste.Player.SwimUpdate_Invoke(self => self.SwimUpdateBody(), this);
+    private int SwimUpdate() => On.Celeste.Player.SwimUpdate_Hooks.Chain(self => self.SwimUpdateBody())(this);
 
     private int SwimUpdateBody()
     {
@@ -197,7 +196,7 @@ public partial class Player : Actor
     /// <summary>Kills her (unless invincible by assist, when not forced): followers are lost, the death counted, and a
     /// dead body reloads the room.</summary>
     public PlayerDeadBody Die(Vector2 direction, bool evenIfInvincible = false, bool registerDeathInStats = true) =>
-        On.Celeste.Player.Die_Invoke((self, d, e, r) => self.DieBody(d, e, r), this, direction, evenIfInvincible, registerDeathInStats);
+        On.Celeste.Player.Die_Hooks.Chain((self, d, e, r) => self.DieBody(d, e, r))(this, direction, evenIfInvincible, registerDeathInStats);
 
     private PlayerDeadBody DieBody(Vector2 direction, bool evenIfInvincible, bool registerDeathInStats)
     {
@@ -209,7 +208,7 @@ public partial class Player : Actor
             level.Session.Deaths++;
             SaveData.Instance.AddDeath(level.Session.Area);
         }
-        PlayerDeadBody body = new PlayerDeadBody(this, direction);
+        PlayerDeadBody body = new PlayerDeadBody(this);
         Scene.Add(body);
         RemoveSelf();
         return body;
@@ -239,13 +238,7 @@ public partial class PlayerSprite : Sprite
 /// <summary>What is left when the player dies: after a moment it reloads the room.</summary>
 public partial class PlayerDeadBody : Entity
 {
-    public readonly Vector2 Direction;
-
-    public PlayerDeadBody(Player player, Vector2 direction) : base(player.Position)
-    {
-        Direction = direction;
-        Add(new Coroutine(Routine()));
-    }
+    public PlayerDeadBody(Player player) : base(player.Position) => Add(new Coroutine(Routine()));
 
     private IEnumerator Routine()
     {

@@ -21,7 +21,6 @@ public partial class AreaModeStats
     public int TotalStrawberries;
     public bool Completed;
     public bool SingleRunCompleted;
-    public bool FullClear;
     public int Deaths;
     public long TimePlayed;
     public long BestTime;
@@ -104,9 +103,9 @@ public partial class SaveData
     public void AddTime(AreaKey area, long ticks) => ModeStats(area).TimePlayed += ticks;
 
     public void RegisterHeartGem(AreaKey area) =>
-        On.Celeste.SaveData.RegisterHeartGem_Invoke((self, key) => self.ModeStats(key).HeartGem = true, this, area);
+        On.Celeste.SaveData.RegisterHeartGem_Hooks.Chain((self, key) => self.ModeStats(key).HeartGem = true)(this, area);
 
-    /// <summary>Records a finished run: completion, and the best deaths/dashes/time and full clear of a run from the start.</summary>
+    /// <summary>Records a finished run: completion, and the best deaths/dashes/time of a run from the start.</summary>
     public void RegisterCompletion(Session session)
     {
         AreaModeStats mode = ModeStats(session.Area);
@@ -115,8 +114,6 @@ public partial class SaveData
             if (!mode.SingleRunCompleted || session.Deaths < mode.BestDeaths) mode.BestDeaths = session.Deaths;
             if (!mode.SingleRunCompleted || session.Dashes < mode.BestDashes) mode.BestDashes = session.Dashes;
             if (!mode.SingleRunCompleted || session.Time < mode.BestTime) mode.BestTime = session.Time;
-            int total = AreaData.Get(session.Area)?.Mode.ElementAtOrDefault((int)session.Area.Mode)?.TotalStrawberries ?? 0;
-            if (session.HeartGem && session.Strawberries.Count >= total) mode.FullClear = true;
             mode.SingleRunCompleted = true;
         }
         mode.Completed = true;

@@ -80,7 +80,7 @@ public partial class Session
 
     public bool GetFlag(string flag) => Flags.Contains(flag);
 
-    public void SetFlag(string flag, bool setTo = true) => On.Celeste.Session.SetFlag_Invoke(SetFlagBody, this, flag, setTo);
+    public void SetFlag(string flag, bool setTo = true) => On.Celeste.Session.SetFlag_Hooks.Chain(SetFlagBody)(this, flag, setTo);
 
     private static void SetFlagBody(Session self, string flag, bool setTo)
     {

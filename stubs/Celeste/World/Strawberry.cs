@@ -32,7 +32,7 @@ public partial class Strawberry : Entity
         sprite.Play("idle");
         Add(sprite);
         Add(wiggler = Wiggler.Create(0.4f, 4f, v => sprite.Scale = Vector2.One * (1f + v * 0.35f)));
-        Add(Follower = new Follower(null, OnLoseLeader));
+        Add(Follower = new Follower(OnLoseLeader));
         Add(new PlayerCollider(OnPlayer));
     }
 
@@ -62,7 +62,7 @@ public partial class Strawberry : Entity
     }
 
     /// <summary>Collects the berry: kept in the session (not loaded again) and the save file, then the collect animation removes it.</summary>
-    public void OnCollect() => On.Celeste.Strawberry.OnCollect_Invoke(self => self.OnCollectBody(), this);
+    public void OnCollect() => On.Celeste.Strawberry.OnCollect_Hooks.Chain(self => self.OnCollectBody())(this);
 
     private void OnCollectBody()
     {
@@ -120,7 +120,7 @@ public partial class HeartGem : Entity
 
     /// <summary>The heart counts for the session (not loaded again) and the save file.</summary>
     public void RegisterAsCollected(Level level, string poemID) =>
-        On.Celeste.HeartGem.RegisterAsCollected_Invoke((self, l, poem) => self.RegisterAsCollectedBody(l), this, level, poemID);
+        On.Celeste.HeartGem.RegisterAsCollected_Hooks.Chain((self, l, poem) => self.RegisterAsCollectedBody(l))(this, level, poemID);
 
     private void RegisterAsCollectedBody(Level level)
     {

@@ -91,7 +91,10 @@ public partial class TalkComponent : Component
         {
             if (!Highlighted || !Handler.Visible || Handler.Entity is not { Visible: true } || Scene is not Level level) return;
             Vector2 at = (Handler.Entity.Position + Handler.DrawAt - level.Camera.Position) * (Engine.Width / (float)Level.GameWidth);
-            GFX.Gui["hover/highlight"].DrawJustified(at, new Vector2(0.5f, 1f));
+            DrawIcon(GFX.Gui["hover/highlight"], at);
         }
+
+        /// <summary>The icon above its point (GravityHelper's upside-down one flips it below).</summary>
+        protected virtual void DrawIcon(MTexture icon, Vector2 at) => icon.DrawJustified(at, new Vector2(0.5f, 1f));
     }
 }

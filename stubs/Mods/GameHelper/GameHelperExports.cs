@@ -9,7 +9,7 @@ namespace Celeste.Mod.GameHelper;
 [ModExportName("GameHelper")]
 public static partial class GameHelperExports
 {
-    public static readonly List<Func<Session, LevelData, EntityData, Dictionary<string, object>>> DebugDecalEvents = new();
+    private static readonly List<Func<Session, LevelData, EntityData, Dictionary<string, object>>> DebugDecalEvents = new();
 
     public static void AddGenerateDebugDecalEvent(Func<Session, LevelData, EntityData, Dictionary<string, object>> generate) =>
         DebugDecalEvents.Add(generate);

@@ -15,12 +15,6 @@ public static partial class GravityHelperExports
 
 public partial class UpsideDownTalkComponentUI(TalkComponent handler) : TalkComponent.TalkComponentUI(handler)
 {
-    public override void Render()
-    {
-        if (!Highlighted || !Handler.Visible || Handler.Entity is not { Visible: true } || Scene is not Level level)
-            return;
-        Vector2 at = (Handler.Entity.Position + Handler.DrawAt - level.Camera.Position) * (Engine.Width / (float)Level.GameWidth);
-        MTexture icon = GFX.Gui["hover/highlight"];
+    protected override void DrawIcon(MTexture icon, Vector2 at) =>
         icon.Draw(at, new Vector2(icon.Width / 2f, 0f), Color.White, 1f, 0f, SpriteEffects.FlipVertically);
-    }
 }

@@ -23,10 +23,8 @@ public partial class KelperNailCollider : Component
     {
         if (Entity == null || !Entity.Collidable)
             return false;
-        if (Collider == null)
-            return player.CollideCheck(Entity);
         Collider entityCollider = Entity.Collider;
-        Entity.Collider = Collider;
+        Entity.Collider = Collider ?? entityCollider;
         bool result = player.CollideCheck(Entity);
         Entity.Collider = entityCollider;
         return result;

@@ -1,4 +1,4 @@
-// Stand-in for XaphanHelper's bomb: a holdable bomb whose fuse burns while not held, or that explodes at once when told to.
+// Stand-in for XaphanHelper's bomb: a holdable bomb that explodes (goes) once told to explode immediately.
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -8,8 +8,6 @@ namespace Celeste.Mod.XaphanHelper.Entities;
 public partial class Bomb : Actor
 {
     public Holdable Hold;
-    public float Fuse = 1.5f;
-    public bool Exploded;
     private bool shouldExplodeImmediately;
 
     public Bomb(Vector2 position) : base(position)
@@ -21,15 +19,7 @@ public partial class Bomb : Actor
     public override void Update()
     {
         base.Update();
-        if (!Hold.IsHeld)
-            Fuse -= Engine.DeltaTime;
-        if (shouldExplodeImmediately || Fuse <= 0f)
-            Explode();
-    }
-
-    private void Explode()
-    {
-        Exploded = true;
-        RemoveSelf();
+        if (shouldExplodeImmediately)
+            RemoveSelf();
     }
 }
