@@ -106,6 +106,8 @@ public class AppsMediaTests : System.IDisposable
         Host.ClickOnBerryOS(316, 34); // Progression+
         Host.ClickOnBerryOS(316, 34);
         Assert.Equal(2, track.Progress);
+        Audio.CurrentMusicEventInstance.getParameterValue("progress", out float progress, out _);
+        Assert.Equal(2f, progress);
     });
 
     [Fact]

@@ -142,17 +142,25 @@ public class DesktopTests
         Level level = Host.StartBerryOS().SceneAs<Level>();
         Host.ClickOnBerryOS(StartButton);
         AssertPlayerGivenBack(level);
+        Assert.Equal(new Vector2(160, 160), Host.Player.Position);
 
         PointsModule.SaveData.Settings_SkipIntro = false;
         Host.Press(Keys.X);
         Host.Step(10);
-        Host.Press(Keys.P);
+        Host.Keys(Keys.Escape);
+        Host.Step();
+        Host.Keys(Keys.Escape);
+        Host.Step(26);
+        Host.Keys();
+        Host.Step();
+        Assert.True(level.Paused);
         Host.Press(Keys.Down);
         Host.Press(Keys.Down);
         Assert.Equal(Dialog.Clean("CrossoverCollab_ExitBerryOS"), ((TextMenu.Button)level.Entities.OfType<TextMenu>().Single().Current).Label);
         Host.Press(Keys.Enter);
         Host.Step(300);
         AssertPlayerGivenBack(level);
+        Assert.Equal(new Vector2(160, 160), Host.Player.Position);
         Assert.False(level.Paused || level.InCutscene);
     });
 

@@ -57,7 +57,7 @@ public class MapMechanicsMoreTests
         inner.ID = 2;
         Host.AddRoom(level, "b", new Rectangle(320, 0, 320, 184), inner);
         Player player = Host.Player;
-        player.Position = new Vector2(110, 165);
+        player.Position = new Vector2(110, 170);
         Host.Press(Keys.X);
         Assert.Single(level.Entities.OfType<MiniTextbox>());
         Assert.Equal(Player.StNormal, player.StateMachine.State);

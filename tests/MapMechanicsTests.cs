@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Celeste;
 using Celeste.Mod;
@@ -57,6 +59,15 @@ public class MapMechanicsTests
         Assert.Equal(2, Host.Player.Leader.Followers.Count);
         Assert.All(Host.Player.Leader.Followers, f => Assert.IsType<DeathwishBerry>(f.Entity));
         Assert.Equal(2, level.Tracker.GetEntities<DeathwishBerry>().Count);
+
+        level.Add(new DeathwishBerry(Host.Data("CrossoverCollab/DeathwishBerry", 160, 155, ("typeIndex", 3), ("flag", "pon")), Vector2.Zero, new EntityID("a", 9)));
+        Host.Step(2);
+        level.CanRetry = false;
+        level.Session.SetFlag("pon");
+        Host.Step(30);
+        Assert.Equal(2, level.Tracker.GetEntities<DeathwishBerry>().Count);
+        Assert.Equal(2, Host.Player.Leader.Followers.Count);
+        Assert.Single(Audio.Played, e => e.Path == "event:/game/general/strawberry_get");
     });
 
     [Fact]
@@ -207,6 +218,12 @@ public class MapMechanicsTests
         Assert.Equal(3, PointsModule.SaveData.terrariaBestPercent);
         Host.Press(Keys.P);
         Assert.All(texts, t => Assert.True(t.Leaving));
+        TextWriter console = Console.Out;
+        StringWriter printed = new();
+        Console.SetOut(printed);
+        Engine.Commands.ExecuteCommand("crossover_plant_stats", []);
+        Console.SetOut(console);
+        Assert.StartsWith("Clear: 3 % (", printed.ToString());
     });
 
     [Fact]

@@ -51,11 +51,12 @@ public class ModStartTests
     });
 
     [Fact]
-    public void MainMenuLogsAMissingCommodoreFont() => Host.Run(() =>
+    public void MainMenuLoadsTheCommodoreFont() => Host.Run(() =>
     {
         Logger.Lines.Clear();
+        CrossoverCollabModule.Instance.CommodoreFont = null;
         new OuiMainMenu().CreateButtons();
-        Assert.Null(CrossoverCollabModule.Instance.CommodoreFont);
-        Assert.Contains(Logger.Lines, line => line.Contains("Failed to load Commodore font"));
+        Assert.Equal("Commodore 64", CrossoverCollabModule.Instance.CommodoreFont.Face);
+        Assert.DoesNotContain(Logger.Lines, line => line.Contains("Failed to load Commodore font"));
     });
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Celeste;
+using Celeste.Mod;
 using Celeste.Mod.CrossoverCollab;
 using Celeste.Mod.CrossoverCollab.Code.Pets;
 using Celeste.Mod.CrossoverCollab.Code.PointsStuff;
@@ -37,6 +38,12 @@ public class PointsTests
         Assert.Contains("Dadish_heart", Save.Flags);
         Assert.Equal(20, Save.pointsTotal);
         SaveData.Instance.RegisterHeartGem(level.Session.Area);
+        Assert.Equal(20, Save.pointsTotal);
+        GameHost.SaveAndUnload();
+        GameHost.LoadSave();
+        Everest.Loader.LoadMod(Host.ModRoot, typeof(CrossoverCollabModule).Assembly);
+        Host.Enter("CrossoverCollab/1-Submissions/Dadish", Host.Data("blackGem", 160, 152));
+        Host.Step(2);
         Assert.Equal(20, Save.pointsTotal);
         Engine.Commands.ExecuteCommand("crossover_give_points", ["30"]);
         Engine.Commands.ExecuteCommand("crossover_give_money", ["25"]);

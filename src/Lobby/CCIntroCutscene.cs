@@ -1,4 +1,4 @@
-// The start of BerryOS: the player sits at the computer, the screen turns on, the BerryOS logo fades in and out
+// The start of BerryOS: the player sits at the computer (14 px up), the screen turns on, the BerryOS logo fades in and out
 // (not with Quick Start), then the desktop shows. Created by LobbyEntity.Interact; "Exit BerryOS" ends it early.
 using System.Collections;
 using Celeste.Mod.CrossoverCollab.Code.PointsStuff;
@@ -18,6 +18,7 @@ public class CCIntroCutscene() : CutsceneEntity(fadeInOnSkip: false)
         {
             player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
+            player.Position.Y -= 14f; // seated at the computer: both ways out of BerryOS put her 14 px lower again
         }
         CrossoverCollabModule.Session.IsUsingComputer = true;
         level.CanRetry = false;

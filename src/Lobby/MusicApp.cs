@@ -509,6 +509,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
             {
                 OnReleased = () => {
                     lobby.SceneAs<Level>().Session.Audio.Music.SetProgress(lobby.SceneAs<Level>().Session.Audio.Music.Progress+1);
+                    lobby.SceneAs<Level>().Session.Audio.Apply();
                 }
             };
 

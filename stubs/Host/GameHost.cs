@@ -1,7 +1,8 @@
 // Stand-in for Celeste's game class with Everest: the Engine that, once its window and GraphicsDevice exist, loads the
-// game's content (atlases, dialog, input) and the mod like Everest, builds the main menu, enters levels, and saves and
-// unloads on exit.
+// game's content (atlases, dialog, input), Celeste's save file and the mod like Everest, builds the main menu, enters
+// levels, and saves and unloads on exit.
 using System;
+using System.IO;
 using System.Reflection;
 using Celeste.Mod;
 using Monocle;
@@ -26,6 +27,7 @@ public partial class GameHost : Engine
         GFX.Load(ModRoot);
         Dialog.Load(ModRoot);
         Input.Initialize();
+        LoadSave();
         Everest.Loader.LoadMod(ModRoot, mod);
         new OuiMainMenu().CreateButtons();
     }
@@ -38,14 +40,16 @@ public partial class GameHost : Engine
         return session;
     }
 
-    /// <summary>Writes every module's settings and save data, then unloads the mods.</summary>
+    /// <summary>Reads Celeste's save file of slot 0 under Everest.SavePath (a new file when there is none).</summary>
+    public static void LoadSave() =>
+        SaveData.Instance = (SaveData)YamlFile.Read(Path.Combine(Everest.SavePath, "0.celeste"), typeof(SaveData));
+
+    /// <summary>Writes Celeste's save file and every module's settings, save data and session, then unloads the mods.</summary>
     public static void SaveAndUnload()
     {
+        SaveData.Instance.Save();
         foreach (EverestModule module in Everest.Modules)
-        {
             module.SaveSettings();
-            module.WriteSaveData(0);
-        }
         Everest.Loader.UnloadMods();
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Monocle's VirtualButton and VirtualJoystick (Celeste's engine): a button made of keyboard keys, with
-// press buffering, consuming and key repeat, and a direction made of four keys; both read from MInput.
+// press buffering, consuming and key repeat (when set), and a direction made of four keys; both read from MInput.
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
@@ -13,7 +13,7 @@ public partial class VirtualButton
 
     public readonly List<Keys> Keys = new();
     public float BufferTime;
-    public float RepeatFirst = 0.4f;
+    public float RepeatFirst; // no repeat unless set (Celeste sets it on the menu directions)
     public float RepeatMulti = 0.1f;
     public bool Repeating { get; private set; }
     private float bufferCounter;

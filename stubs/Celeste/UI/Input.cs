@@ -24,7 +24,7 @@ public static partial class Input
     static Input() => Initialize();
 
     /// <summary>(Re)makes every button on its keys: confirm Enter/C, cancel Escape/X, arrows, Jump C, Dash X, Talk X,
-    /// Pause P, ESC Escape; Aim and Feather on the arrows.</summary>
+    /// Pause P, ESC Escape; Aim and Feather on the arrows. Only the menu directions repeat while held.</summary>
     public static void Initialize()
     {
         foreach (VirtualButton button in new[] { MenuConfirm, MenuCancel, MenuUp, MenuDown, MenuLeft, MenuRight, Jump, Dash, Talk, Pause, ESC })
@@ -42,6 +42,8 @@ public static partial class Input
         Talk = new VirtualButton(Keys.X);
         Pause = new VirtualButton(Keys.P);
         ESC = new VirtualButton(Keys.Escape);
+        foreach (VirtualButton direction in new[] { MenuUp, MenuDown, MenuLeft, MenuRight })
+            direction.RepeatFirst = 0.4f;
         Aim = new VirtualJoystick(Keys.Up, Keys.Down, Keys.Left, Keys.Right);
         Feather = new VirtualJoystick(Keys.Up, Keys.Down, Keys.Left, Keys.Right);
     }

@@ -84,6 +84,13 @@ public partial class Follower : Component
     public bool HasLeader => Leader != null;
 
     public int FollowIndex => Leader?.Followers.IndexOf(this) ?? -1;
+
+    /// <summary>An entity that leaves the scene (collected, say) stops following.</summary>
+    public override void EntityRemoved(Scene scene)
+    {
+        Leader?.LoseFollower(this);
+        base.EntityRemoved(scene);
+    }
 }
 
 /// <summary>OnOutBegin runs when the player walks out of the room into another one.</summary>

@@ -26,12 +26,12 @@ public partial class TalkComponent : Component
         OnTalk = onTalk;
     }
 
-    /// <summary>Whether the player stands (feet) in the bounds, in her normal state, facing the entity when she must.</summary>
+    /// <summary>Whether the player's hitbox overlaps the bounds, in her normal state, facing the entity when she must.</summary>
     public bool PlayerInRange(Player player)
     {
         if (!Enabled || player == null || player.Dead || player.StateMachine.State != Player.StNormal) return false;
         Rectangle area = new Rectangle((int)Entity.X + Bounds.X, (int)Entity.Y + Bounds.Y, Bounds.Width, Bounds.Height);
-        if (!area.Contains((int)player.X, (int)player.Y)) return false;
+        if (!player.Collider.Collide(area)) return false;
         float toEntity = Entity.X + DrawAt.X - player.X;
         return !PlayerMustBeFacing || Math.Abs(toEntity) < 16f || Math.Sign(toEntity) == (int)player.Facing;
     }

@@ -1,4 +1,4 @@
-// Stand-in for GameHelper's flag collect berry: a strawberry collected by its own rules (its flag) instead of on the ground.
+// Stand-in for GameHelper's flag collect berry: a strawberry collected by its own rules (its flag, once) instead of on the ground.
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -10,6 +10,7 @@ public abstract partial class FlagCollectBerry : Strawberry
     protected Vector2 levelOffset;
     protected bool hadLeader;
     private readonly string flag;
+    private bool flagCollected;
 
     public FlagCollectBerry(EntityData data, Vector2 levelOffset, EntityID id) : base(data, levelOffset, id)
     {
@@ -30,8 +31,11 @@ public abstract partial class FlagCollectBerry : Strawberry
             hadLeader = true;
             AddStored();
         }
-        if (flag != "" && SceneAs<Level>().Session.GetFlag(flag))
+        if (flag != "" && !flagCollected && SceneAs<Level>().Session.GetFlag(flag))
+        {
+            flagCollected = true;
             CollectBerry();
+        }
     }
 
     public virtual void CollectBerry() => OnCollect();

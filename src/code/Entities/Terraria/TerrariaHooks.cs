@@ -278,6 +278,7 @@ public static class TerrariaHooks
         return clear;
     }
 
+    [Command("crossover_plant_stats", "Shows the Terraria map's clear percentage and what is missing.")]
     internal static void PlantStatsCommand()
     {
         int total = PLANTS.Length + UPGRADES.Length + FLAGS.Length + BERRIES;
