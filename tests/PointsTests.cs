@@ -1,6 +1,5 @@
 using System.Linq;
 using Celeste;
-using Celeste.Mod;
 using Celeste.Mod.CrossoverCollab;
 using Celeste.Mod.CrossoverCollab.Code.Pets;
 using Celeste.Mod.CrossoverCollab.Code.PointsStuff;
@@ -40,8 +39,8 @@ public class PointsTests
         SaveData.Instance.RegisterHeartGem(level.Session.Area);
         Assert.Equal(20, Save.pointsTotal);
         GameHost.SaveAndUnload();
-        GameHost.LoadSave();
-        Everest.Loader.LoadMod(Host.ModRoot, typeof(CrossoverCollabModule).Assembly);
+        SaveData.Instance = null; // as a new run: only the files remain
+        GameHost.LoadSaveAndMod(Host.ModRoot, typeof(CrossoverCollabModule).Assembly);
         Host.Enter("CrossoverCollab/1-Submissions/Dadish", Host.Data("blackGem", 160, 152));
         Host.Step(2);
         Assert.Equal(20, Save.pointsTotal);

@@ -27,8 +27,7 @@ public partial class GameHost : Engine
         GFX.Load(ModRoot);
         Dialog.Load(ModRoot);
         Input.Initialize();
-        LoadSave();
-        Everest.Loader.LoadMod(ModRoot, mod);
+        LoadSaveAndMod(ModRoot, mod);
         new OuiMainMenu().CreateButtons();
     }
 
@@ -40,9 +39,13 @@ public partial class GameHost : Engine
         return session;
     }
 
-    /// <summary>Reads Celeste's save file of slot 0 under Everest.SavePath (a new file when there is none).</summary>
-    public static void LoadSave() =>
+    /// <summary>Reads Celeste's save file of slot 0 under Everest.SavePath (a new file when there is none), then loads the
+    /// mod like Everest.</summary>
+    public static void LoadSaveAndMod(string modRoot, Assembly mod)
+    {
         SaveData.Instance = (SaveData)YamlFile.Read(Path.Combine(Everest.SavePath, "0.celeste"), typeof(SaveData));
+        Everest.Loader.LoadMod(modRoot, mod);
+    }
 
     /// <summary>Writes Celeste's save file and every module's settings, save data and session, then unloads the mods.</summary>
     public static void SaveAndUnload()
