@@ -147,6 +147,10 @@ public class AppsGameTests
         Assert.True(patch.buildCost > 10);
         Host.Step(60);
         Assert.Equal(patch.buildActualSPS, PointsModule.SaveData.StrawberryClickerAmount, 6);
+        PointsModule.SaveData.StrawberryClickerAmount = 11;
+        Host.Step();
+        Host.ClickOnBerryOS(480, 50);
+        Assert.Equal((2, 12u), (patch.buildAmount, patch.buildCost)); // 10 x 1.05^2, rounded up
     });
 
     [Fact]
@@ -175,6 +179,7 @@ public class AppsGameTests
     {
         PointsModule.SaveData.AddPoints(100);
         PointsModule.SaveData.buildings.Add(new BuildingType("Strawberry Patch") { buildAmount = 4 });
+        PointsModule.SaveData.buildings.Add(new BuildingType("Strawberry Farm") { buildAmount = 4 });
         PointsModule.SaveData.StrawberryClickerAmount = 3500;
         Host.OpenIcon<StrawberryClicker>(Host.StartBerryOS(), 2, 0);
         Host.ClickOnBerryOS(244, 48); // Double Click Power; Triple moves up into its place

@@ -3,6 +3,7 @@ using Celeste;
 using Celeste.Mod.CrossoverCollab.Lobby;
 using Celeste.Mod.CrossoverCollab.Lobby.DreamJournal;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Monocle;
 using Xunit;
@@ -50,12 +51,19 @@ public class CutsceneTests
         Host.Step(69);
         Host.Step(1, true);
         Assert.Equal(120f, memo.Y, 1f);
+        Go(Keys.Down);
+        Host.Step(60);
+        Assert.Equal(-280f, memo.Y, 5f);
+        Go(Keys.Up);
+        Host.Step(60);
+        RenderTarget2D target = Host.Field<VirtualRenderTarget>(memo, "target");
 
         Go(Keys.Enter);
         Host.Step(20);
         Assert.True(memo.Y < 0f);
         Host.Step(30);
         Assert.Null(memo.Scene);
+        Assert.True(target.IsDisposed);
         Host.Step(12);
         Assert.NotNull(level.Tracker.GetEntity<DreamJournalMenu>());
         Go(Keys.X);
@@ -119,6 +127,7 @@ public class CutsceneTests
         Assert.Empty(level.Entities.OfType<CreditsCutscene>());
         Assert.Empty(level.Entities.OfType<CreditsItem>());
         Assert.Equal(1f, level.FormationBackdrop.Alpha);
+        Assert.False(level.FormationBackdrop.Display);
         Assert.Equal(new Vector2(118, 160), player.Position);
         Assert.Equal(Player.StNormal, player.StateMachine.State);
         Assert.False(player.StateMachine.Locked);

@@ -49,6 +49,9 @@ public class DesktopTests
         Host.Step(150);
         Assert.Equal((0f, true), (lobby.BerryOSLogoAlpha, lobby.RenderMainDesktop));
         Assert.True(PointsModule.SaveData.HasSeenStartCutscene);
+        Host.Player.Die(Vector2.Zero); // until she respawns, the lobby runs with no player
+        Host.Step(5);
+        Assert.Same(level, lobby.Scene);
     });
 
     [Fact]

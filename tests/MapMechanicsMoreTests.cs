@@ -91,10 +91,12 @@ public class MapMechanicsMoreTests
         Host.Step();
         Assert.IsType<UpsideDownTalkComponentUI>(level.Tracker.GetEntity<MarioDoor.PMDoor>().Get<TalkComponent>().UI);
         Host.Player.Position = new Vector2(110, 165);
+        SaveData.Instance.Assists.Invincible = true;
         Host.Press(Keys.X);
         Host.Step(120);
         Assert.Equal("b", level.Session.Level);
         Assert.True(level.Session.GetFlag("GravityHelper_PlayerInverted"));
+        Assert.True(SaveData.Instance.Assists.Invincible);
         Assert.Equal(Player.StNormal, Host.Player.StateMachine.State);
     });
 

@@ -48,6 +48,7 @@ public class PointsTests
         Engine.Commands.ExecuteCommand("crossover_give_money", ["25"]);
         Assert.Equal(50, Save.pointsTotal);
         Assert.Contains("points50", Save.Flags);
+        Assert.Equal((true, false), (Save.CheckPoints(20), Save.CheckPoints(51)));
         Assert.Equal(25, Save.GetMoney());
         Save.SpendMoney(10);
         Assert.Equal((15, true, false), (Save.GetMoney(), Save.CheckMoney(15), Save.CheckMoney(16)));

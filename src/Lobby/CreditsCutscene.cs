@@ -455,6 +455,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby {
                 player.StateMachine.Locked = false;
                 player.StateMachine.State = 0;
                 player.Position = new Vector2(118, 160);
+                level.FormationBackdrop.Display = false;
             }
             else {
                 SaveData.Instance.RegisterHeartGem(level.Session.Area);

@@ -120,6 +120,14 @@ public class Lobby : Entity
         {
             app.OnSceneEnd();
         }
+        desktopTarget.Dispose();
+        PixelSpriteBatch.Dispose();
+    }
+    public override void Removed(Scene scene)
+    {
+        base.Removed(scene);
+        desktopTarget.Dispose();
+        PixelSpriteBatch.Dispose();
     }
     public void End()
     {
@@ -130,7 +138,7 @@ public class Lobby : Entity
         base.Update();
         SceneAs<Level>().PauseLock = RenderMainDesktop && Apps.Any(app => app.Selected && (app is Notepad or BerryChat));
         Level level = SceneAs<Level>();
-        level.Tracker.GetEntity<Player>().idleTimer = 0f;
+        level.Tracker.GetEntity<Player>()?.idleTimer = 0f;
 
         Transformer = ScreenGuiTransform.Location.ToVector2() * PointsModule.Instance.lobbyScale;
         mouseScreenTransform = new Rectangle(

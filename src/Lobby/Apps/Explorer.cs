@@ -375,7 +375,7 @@ public class Explorer : LobbyApp {
             NameList = Name.Split(["{n}"], StringSplitOptions.RemoveEmptyEntries);
             App = app;
             if (name.Contains("Door")) { /// its a door
-                canOpen = PointsModule.SaveData.IsFlagTrue(name.Substring(0, name.Length - "_door".Length));
+                this.canOpen = PointsModule.SaveData.IsFlagTrue(name.Substring(0, name.Length - "_door".Length));
                 return;
             }
             if (name == "Strange_Wall") {

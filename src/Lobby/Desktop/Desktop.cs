@@ -134,6 +134,8 @@ public class Desktop : Lobby.Component
                 focusedIcon = icon;
                 focusedX = 0;
                 focusedY = 0;
+                Icons.ForEachIcon(info => { info.Icon.iconSelected = info.Icon == focusedIcon; });
+                return;
             }
         }
         Icon prevIcon = focusedIcon;
@@ -347,7 +349,7 @@ public class Desktop : Lobby.Component
             
             else
             {
-                Font3.Draw(PixelFont.Cleanup(Font2, Icon.Name, 64), Position + new Point(0, 32), Color.White, null, new(0.5f, 0));
+                Font3.Draw(PixelFont.Cleanup(Font3, Icon.Name, 64), Position + new Point(0, 32), Color.White, null, new(0.5f, 0));
             }
 
         });

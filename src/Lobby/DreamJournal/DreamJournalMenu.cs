@@ -117,8 +117,8 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal {
         public override void Render() {
             Draw.Rect(0f, 0f, Engine.Width + 1, Engine.Height + 1, screenBgColor * fadeAlpha);
 
-            int totalWidth = columns * cellWidth + (columns - 1) * cellHorizontalDistance;
-            int totalHeight = rows * cellHeight + (rows - 1) * cellVerticalDistance;
+            int totalWidth = cellWidth + (columns - 1) * cellHorizontalDistance;
+            int totalHeight = cellHeight + (rows - 1) * cellVerticalDistance;
 
             Vector2 gridOrigin = new Vector2(
                 (Engine.Width - totalWidth) / 2f + xOffset,

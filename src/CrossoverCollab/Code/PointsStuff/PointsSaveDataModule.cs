@@ -47,7 +47,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
                 {
                     b.buildAmount += 1;
                     double costMultiplier = 1.05;
-                    b.buildCost = (uint)Math.Ceiling(b.buildCost * Math.Pow(costMultiplier, b.buildAmount));
+                    b.buildCost = (uint)Math.Ceiling(new BuildingType(type).buildCost * Math.Pow(costMultiplier, b.buildAmount));
                     return;
                 }
             }
@@ -99,6 +99,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
             "decillion", "undecillion", "duodecillion", "tredecillion", "quattuordecillion", "quindecillion", "sexdecillion", "septendecillion", 
             "octodecillion", "novemdecillion", "vigintillion" };
             int suffixIndex = 0;
+            double original = number;
             number /= BillionThreshold;
             while (number >= 1000 && suffixIndex < suffixes.Length - 1)
             {
@@ -106,9 +107,9 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
                 suffixIndex++;
             }
 
-            if (suffixIndex >= suffixes.Length - 1)
+            if (number >= 1000)
             {
-                return number.ToString("E1"); // Scientific notation
+                return original.ToString("E1"); // Scientific notation
             }
 
             return $"{number:F1} {suffixes[suffixIndex]}";
@@ -186,7 +187,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
                             break;
 
                         case "Triple Click Power":
-                            var strawberryFarm = buildings.FirstOrDefault(b => b.buildName == "Strawberry Patch");
+                            var strawberryFarm = buildings.FirstOrDefault(b => b.buildName == "Strawberry Farm");
                             if (strawberryFarm != null && strawberryFarm.buildAmount >= 4)
                             {
                                 unlockedUpgrades.Add(upgrade);
@@ -302,7 +303,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
         }
         public bool CheckPoints(int points)
         {
-            if(points >= pointsTotal)
+            if(pointsTotal >= points)
             {
                 return true;
             }
@@ -522,7 +523,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
                 {
                     foreach (FurnitureItem item in Instance.FurnitureCheck.ToList())
                     {
-                        if (!SaveData.Furniture.Any(f => f.Level == level.Session.Area.SID))
+                        if (!SaveData.Furniture.Any(f => f.Name == item.Name && f.Level == level.Session.Area.SID))
                             Instance.FurnitureCheck.Remove(item);
                     }
                 }

@@ -149,6 +149,8 @@ public class LobbyApp : Lobby.Component
 
 	public virtual void Close()
 	{
+		lobby.Mouse.Pressed -= onMousePressed;
+		lobby.Mouse.Released -= onMouseReleased;
 		lobby.Scene.OnEndOfFrame += () =>
 		{
 			lobby.Apps.Remove(this);
@@ -360,13 +362,13 @@ public class LobbyApp : Lobby.Component
 				int availableDragArea = innerDimensions.Width - 36 - horizontalScrollDragButton.Dimensions.Width;
 				if (scrollDragStartPos is float sdp)
 				{
-					horizontalScrollDragButton.Dimensions.X = (int)Calc.Clamp(app.lobby.Mouse.VecPos.X - sdp, 18, innerDimensions.Width - 34 - horizontalScrollDragButton.Dimensions.Width);
+					horizontalScrollDragButton.Dimensions.X = (int)Calc.Clamp(app.lobby.Mouse.VecPos.X - sdp, 18, innerDimensions.Width - 18 - horizontalScrollDragButton.Dimensions.Width);
 					scrollAmount = Calc.Clamp(-((float)(horizontalScrollDragButton.Dimensions.X - LobbyApp.TitleHeight) / availableDragArea) * (contentHeight - innerDimensions.Width), -contentHeight + innerDimensions.Width, 0);
 				}
 				else if (app.Selected && Input.Aim.Value.X != 0)
 					scrollAmount = Calc.Clamp(scrollAmount - (10 * Input.Aim.Value.X), -contentHeight + innerDimensions.Width, 0);
 				if (scrollDragStartPos is null)
-					horizontalScrollDragButton.Dimensions.X = (int)Calc.Clamp(18 + (-scrollAmount / (contentHeight - innerDimensions.Width) * availableDragArea), 18, innerDimensions.Width - 34 - horizontalScrollDragButton.Dimensions.Width);
+					horizontalScrollDragButton.Dimensions.X = (int)Calc.Clamp(18 + (-scrollAmount / (contentHeight - innerDimensions.Width) * availableDragArea), 18, innerDimensions.Width - 18 - horizontalScrollDragButton.Dimensions.Width);
 
 				horizontalScrollDragButton.Render(innerDimensions, Side.BottomLeft);
 			}

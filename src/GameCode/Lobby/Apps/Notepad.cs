@@ -167,6 +167,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
                     break;
             }
             verticalScrollBar.contentHeight = TextHeight;
+            horizontalScrollBar.contentHeight = GetMaxLineWidth();
         }
 
         public override void InnerRender(Rectangle innerDimensions)

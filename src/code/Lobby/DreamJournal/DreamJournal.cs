@@ -275,7 +275,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
                     {
                         index--;
                     }
-                    else if (index < 0)
+                    else if (index < 1)
                     {
                         if ((Input.MenuDown.Pressed && !Input.MenuDown.Repeating) || Input.MenuConfirm.Pressed)
                         {
@@ -331,12 +331,16 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
             {
                 virtualTexture?.Dispose();
                 virtualTexture = null;
+                target?.Dispose();
+                target = null;
                 base.Removed(scene);
             }
             public override void SceneEnd(Scene scene)
             {
                 virtualTexture?.Dispose();
                 virtualTexture = null;
+                target?.Dispose();
+                target = null;
                 base.SceneEnd(scene);
             }
 

@@ -30,6 +30,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
             private string lockSound;
             private string openSound;
             private string closeSound;
+            private bool wasInvincible;
 
             public PMDoor(EntityData data, Vector2 offset, EntityID id)
                 : base(data.Position + offset)
@@ -95,6 +96,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
             }
             private void Interact(Player player)
             {                this.player = player;
+                wasInvincible = SaveData.Instance.Assists.Invincible;
                 var level = base.SceneAs<Level>();
 
                 if (lockEnabled)
@@ -161,18 +163,18 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
                 level.PauseLock = true;
                 level.Session.SetFlag("PMDoor_" + id.Key, true);
                 if(transitionRight) {
-                    SaveData.Instance.Assists.Invincible = false;
+                    SaveData.Instance.Assists.Invincible = wasInvincible;
                     level.PauseLock = false;
                     level.TeleportTo(player, TProom, Player.IntroTypes.WalkInRight, new Vector2(tpX, tpY));
                     return;
                 } if(transitionLeft) {
-                    SaveData.Instance.Assists.Invincible = false;
+                    SaveData.Instance.Assists.Invincible = wasInvincible;
                     level.PauseLock = false;
                     level.TeleportTo(player, TProom, Player.IntroTypes.WalkInLeft, new Vector2(tpX, tpY));
                     return;
                 }
 
-                SaveData.Instance.Assists.Invincible = false;
+                SaveData.Instance.Assists.Invincible = wasInvincible;
                 level.PauseLock = false;
                 level.TeleportTo(player, TProom, Player.IntroTypes.Transition, new Vector2(tpX, tpY));
 				player.Position = new Vector2(level.Bounds.X + tpX, level.Bounds.Y + tpY);

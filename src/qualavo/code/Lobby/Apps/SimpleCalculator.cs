@@ -61,7 +61,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
 			}
 
 			// Input deletion watch
-			if (MInput.Keyboard.Pressed(Keys.Delete))
+			if (Selected && MInput.Keyboard.Pressed(Keys.Delete))
 			{
 				if (currentInput.Length > 0)
 					currentInput = currentInput.Substring(0, currentInput.Length - 1);

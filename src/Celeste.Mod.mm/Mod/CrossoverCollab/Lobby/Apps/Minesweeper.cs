@@ -188,7 +188,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
             isMousePressed = true;
         }
         private void OnMousePressedRight() {
-            if (lobby.Mouse.MouseOnApp(lobby.Apps) && !isMousePressed)
+            if (lobby.Mouse.MouseOnApp(lobby.Apps) && !isMousePressed && !isMenuOpened && this.Selected)
                 field.MousePressed(InnerDimensions, lobby.Mouse.Position, false);
 
             isMousePressed = true;

@@ -89,7 +89,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
             // Mouse events
             // mousepressed
             public void MousePressed(Rectangle innerDimensions, Point mouse, bool is_left_button) {
-                if (is_gameover)
+                if (is_gameover || is_win)
                     return;
 
                 // click coords in window

@@ -28,7 +28,7 @@ public class TestCrossoverWipes : Scene
             new DadishWipe(this, wipeIn).Duration = dur;
             yield return dur;
             lastColor = ScreenWipe.WipeColor;
-            ScreenWipe.WipeColor = Calc.HexToColor("ff0034");
+            ScreenWipe.WipeColor = Calc.HexToColor("0b0960");
             new DadishWipe(this, wipeIn).Duration = dur;
             yield return dur;
             lastColor = ScreenWipe.WipeColor;
