@@ -233,7 +233,6 @@ public class CrossoverCollabModule : EverestModule {
             self.Session.LevelFlags.Add("elvabex_sj/custom_dusties_outline_DO_NOT_USE_I_WILL_NOT_SUPPORT");
         } else if (isFromLoader) {
             longerSwing?.Dispose();
-            longerSwing = null;
         }
 
         orig(self, playerIntro, isFromLoader);

@@ -134,8 +134,7 @@ public class Desktop : Lobby.Component
                 focusedIcon = icon;
                 focusedX = 0;
                 focusedY = 0;
-                Icons.ForEachIcon(info => { info.Icon.iconSelected = info.Icon == focusedIcon; });
-                return;
+                dirX = dirY = 0; // this press only focuses it
             }
         }
         Icon prevIcon = focusedIcon;
