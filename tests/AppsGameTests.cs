@@ -99,7 +99,7 @@ public class AppsGameTests
     public void BerryPaintSavesItsDrawingAsAPng() => Host.Run(() =>
     {
         Lobby lobby = Host.StartBerryOS();
-        Host.OpenIcon<BerryPaint>(lobby, 1, 2);
+        BerryPaint paint = Host.OpenIcon<BerryPaint>(lobby, 1, 2);
         Host.ClickOnBerryOS(103, 51); // red
         Host.ClickOnBerryOS(261, 51); // Line
         Host.DragOnBerryOS(new(50, 100), new(150, 100));
@@ -107,6 +107,8 @@ public class AppsGameTests
         Assert.Equal(Framework.Color98.Red, pixels[34 * width + 96]); // the canvas starts at (4, 66)
         Assert.Equal(Color.Transparent, pixels[10 * width + 96]);
         Assert.IsType<InfoMessage>(lobby.Apps.Last());
+        Host.DragOnBerryOS(new(150, 110), new(200, 110)); // on the message, over the canvas
+        Assert.Single(Host.Field<System.Collections.ICollection>(paint, "drawnLines"));
     });
 
     [Fact]

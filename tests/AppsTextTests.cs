@@ -83,6 +83,10 @@ public class AppsTextTests
         Host.Press(Keys.C); // Jump: up
         Assert.Equal("MyMountain", Path(e));
         Host.Press(Keys.Right);
+        Host.Press(Keys.C); // confirm, and not up again
+        Assert.Equal("C:\\", Path(e));
+        Host.Press(Keys.C);
+        Host.Press(Keys.Right);
         Host.Press(Keys.Right);
         Host.Press(Keys.Enter);
         Assert.Equal("D:\\", Path(e));

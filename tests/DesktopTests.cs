@@ -142,9 +142,12 @@ public class DesktopTests
     [Fact]
     public void StartButtonAndExitBerryOSGiveThePlayerBack() => Host.Run(() =>
     {
-        Level level = Host.StartBerryOS().SceneAs<Level>();
+        Lobby lobby = Host.StartBerryOS();
+        Level level = lobby.SceneAs<Level>();
+        Host.OpenIcon<Notepad>(lobby, 0, 4); // Readme, focused
         Host.ClickOnBerryOS(StartButton);
         AssertPlayerGivenBack(level);
+        Assert.False(level.PauseLock);
         Assert.Equal(new Vector2(160, 160), Host.Player.Position);
 
         PointsModule.SaveData.Settings_SkipIntro = false;

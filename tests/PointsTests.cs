@@ -63,6 +63,8 @@ public class PointsTests
         SaveData.Instance.RegisterHeartGem(Area("CrossoverCollab/2-Extras/Brutal_Orchestra"));
         Assert.Equal(70, Save.pointsTotal);
         Assert.Equal(["Brutal_Orchestra_heart", "points50"], Save.Flags.Order());
+        SaveData.Instance.RegisterHeartGem(Area("CrossoverCollab/1-Submissions/Ralnotro_B"));
+        Assert.Equal(100, Save.pointsTotal);
         Save.AddPoints(1000);
         Assert.Equal(20, Save.Flags.Count(f => f.StartsWith("points")));
     });

@@ -101,6 +101,7 @@ public class Explorer : LobbyApp {
             }
             iconSelected = null;
             selectedIconIndex = -1;
+            jumpPressed = false; // the same press is not also a step back
         }
 
         if (jumpPressed && !prevJumpPressed) {

@@ -232,6 +232,7 @@ public class Desktop : Lobby.Component
             lobby.Scene.Tracker.GetEntity<Player>().Position.Y += 14f;
             lobby.RemoveSelf();
             lobby.SceneAs<Level>().CanRetry = true;
+            lobby.SceneAs<Level>().PauseLock = false;
         }
         
 

@@ -549,18 +549,18 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
 
         private static readonly Dictionary<string, int> HeartGemPoints = new Dictionary<string, int>
         {
-            { "user_one", 40 },
+            { "lorsator", 40 },
             { "Terraria", 65 },
             { "LastLocationUnknown", 45 },
             { "QueenOfThievesNew", 25 },
-            { "user_three", 35 },
+            { "lannemex", 35 },
             { "CatAndComparator", 35 },
-            { "user_two", 25 },
+            { "Ralnotro", 25 },
             { "GeometryDash", 45 },
             { "earthblade", 50 },
             { "vvvvvv", 50 },
             { "Echo", 25 },
-            { "user_four", 55 },
+            { "Ghajestis", 55 },
             { "Inferno_", 30 },
             { "Dadish", 20 },
             { "Brutal_Orchestra", 70 },
@@ -576,7 +576,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
             { "CCKids", 10 },
             { "Sample Author", 10 },
             { "pointside", 60 },
-            { "user_two_B", 30 },
+            { "Ralnotro_B", 30 },
             { "Terracraft", 20 },
             { "CatbirdDadish", 10 },
             { "evaFusion", 10 }

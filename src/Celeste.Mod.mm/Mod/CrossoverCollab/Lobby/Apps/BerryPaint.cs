@@ -125,7 +125,7 @@ public class BerryPaint : LobbyApp {
         Vector2 canvasOrigin = new Vector2(canvas.X, canvas.Y);
         Vector2 innerMousePos = mousePos - canvasOrigin;
 
-        if (canvas.Contains(mouseScreen)) {
+        if (Selected && canvas.Contains(mouseScreen)) {
             if (MInput.Mouse.PressedLeftButton) {
                 if (currentMode == DrawMode.Line || currentMode == DrawMode.Circle || currentMode == DrawMode.Rectangle) {
                     lineStart = innerMousePos;
