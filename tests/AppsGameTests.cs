@@ -180,7 +180,7 @@ public class AppsGameTests
     public void StrawberryClickerUpgradesMultiplyClickPowerOnce() => Host.Run(() =>
     {
         PointsModule.SaveData.AddPoints(100);
-        PointsModule.SaveData.buildings.Add(new BuildingType("Strawberry Patch") { buildAmount = 4 });
+        PointsModule.SaveData.buildings.Add(new BuildingType("Strawberry Patch") { buildAmount = 2 });
         PointsModule.SaveData.buildings.Add(new BuildingType("Strawberry Farm") { buildAmount = 4 });
         PointsModule.SaveData.StrawberryClickerAmount = 3500;
         Host.OpenIcon<StrawberryClicker>(Host.StartBerryOS(), 2, 0);

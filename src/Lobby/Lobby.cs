@@ -126,6 +126,7 @@ public class Lobby : Entity
     public override void Removed(Scene scene)
     {
         base.Removed(scene);
+        ((Level)scene).PauseLock = false;
         desktopTarget.Dispose();
         PixelSpriteBatch.Dispose();
     }

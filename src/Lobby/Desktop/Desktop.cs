@@ -232,7 +232,6 @@ public class Desktop : Lobby.Component
             lobby.Scene.Tracker.GetEntity<Player>().Position.Y += 14f;
             lobby.RemoveSelf();
             lobby.SceneAs<Level>().CanRetry = true;
-            lobby.SceneAs<Level>().PauseLock = false;
         }
         
 
