@@ -164,13 +164,6 @@ public class BerryPaint : LobbyApp {
             var thickness = line.thickness;
             Draw.Line(from + canvasOrigin, to + canvasOrigin, color, thickness);
         }
-        if (currentMode == DrawMode.Line && lineStart != null) {
-            if (canvas.Contains(mouseScreen)) {
-                if (MInput.Mouse.CheckLeftButton) {
-                    Draw.Line(lineStart.Value + canvasOrigin, innerMousePos + canvasOrigin, currentColor * currentAlpha * 0.5f, lineThickness);
-                }
-            }
-        }
         if (lineStart != null && canvas.Contains(mouseScreen) && MInput.Mouse.CheckLeftButton) {
             Vector2 start = lineStart.Value;
             Vector2 end = innerMousePos;

@@ -26,6 +26,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.lobby
 
         private void Interact(Player player)
         {
+            Audio.ReleaseSnapshot(computerSnapshot);
             computerSnapshot = Audio.CreateSnapshot("snapshot:/game_10_inside_cafe", start: true);
             Scene.Add(new Mod.CrossoverCollab.Lobby.CCIntroCutscene());
         }
