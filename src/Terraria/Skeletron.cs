@@ -69,7 +69,7 @@ namespace Celeste.Mod.CrossoverCollab.Terraria {
                 sprite.RenderPosition += renderPositionOffset;
             }, start: true, visibleOnly: false));
             sprite.RenderPosition -= new Vector2(18f, 7.75f);
-            Depth = state_Dead;
+            Depth = 10;
             centerOffset = Center - Position;
 
             homePos = target;
@@ -386,7 +386,7 @@ namespace Celeste.Mod.CrossoverCollab.Terraria {
                 MoveTo(Center + 8f * Vector2.UnitY);
                 if (!CollideCheck<Solid>()) {
                     Collidable = true;
-                    Depth = state_Dead;
+                    Depth = 10;
                 }
             }
             if (collidedY) {
@@ -435,7 +435,7 @@ namespace Celeste.Mod.CrossoverCollab.Terraria {
             invincible = false;
             wigglerY.Start();
             Collidable = true;
-            Depth = state_Dead;
+            Depth = 10;
         }
         #endregion
 
@@ -444,8 +444,7 @@ namespace Celeste.Mod.CrossoverCollab.Terraria {
             Player player = SceneAs<Level>().Tracker.GetEntity<Player>();
             target = player.Center;
             target.Y = Calc.Min(target.Y, 404f);
-            Vector2 vector = Calc.Approach(Center, target, 1.4f);
-            MoveTo(vector);
+            MoveTo(Calc.Approach(Center, target, 1.4f));
             if (CollideCheck<Player>(Center + 20f * Vector2.UnitY)) {
                 abovePlayerTimer += Engine.DeltaTime;
             }
@@ -535,16 +534,15 @@ namespace Celeste.Mod.CrossoverCollab.Terraria {
         #region Follow Player
 
         private int FollowPlayerUpdate() {
-            float add;
+            float speedTarget;
             Player player = SceneAs<Level>().Tracker.GetEntity<Player>();
             target = player.Center;
             target.Y = Calc.Min(target.Y, 407f);
             if (speed <= 1.1f && (player.Center - Center).Length() <= 130f) {
-                add = 1f;
+                speedTarget = 1f;
             } else {
-                add = 2f;
+                speedTarget = 2f;
             }
-            float speedTarget = add;
             speed = Calc.Approach(speed, speedTarget, 0.05f);
             Vector2 destination = Calc.Approach(Center, target, speed);
             if (moveDirection != Math.Sign(target.X - Center.X)) {
@@ -705,16 +703,16 @@ namespace Celeste.Mod.CrossoverCollab.Terraria {
 
         private void MoveTo(Vector2 pos) {
             if (Collidable) {
-                bool movedX = MoveH(pos.X - centerOffset.X - base.X);
-                bool movedY = MoveV(pos.Y - centerOffset.Y - base.Y);
-                if ((movedX || movedY) && !bumpSoundPlayed) {
+                bool blockedX = MoveH(pos.X - centerOffset.X - base.X);
+                bool blockedY = MoveV(pos.Y - centerOffset.Y - base.Y);
+                if ((blockedX || blockedY) && !bumpSoundPlayed) {
                     Audio.Play(Crack_Sound);
                     bumpSoundPlayed = true;
                 }
-                if (movedX && !collidedX) {
+                if (blockedX && !collidedX) {
                     collidedX = true;
                 }
-                if (movedY && !collidedY) {
+                if (blockedY && !collidedY) {
                     collidedY = true;
                 }
             } else {

@@ -202,15 +202,13 @@ public static class TerrariaHooks
 
         if (current != last)
         {
-            string tag = $"CrossoverCollab";
-            Logger.Info(tag, $"Storing previous Xaphan data for {last}");
+            Logger.Info("CrossoverCollab", $"Storing previous Xaphan data for {last}");
             SetStorage(last, XaphanModule.ModSaveData);
         }
 
         if (session.FirstLevel && session.StartedFromBeginning && session.JustStarted)
         {
-            string tag = $"CrossoverCollab";
-            Logger.Info(tag, $"Resetting Xaphan data for {current}");
+            Logger.Info("CrossoverCollab", $"Resetting Xaphan data for {current}");
             XaphanModule.Instance._SaveData = new XaphanModuleSaveData();
             SetStorage(current, new XaphanModuleSaveData());
             if (current == TERRARIA_SID)
@@ -220,13 +218,11 @@ public static class TerrariaHooks
         }
         else if (current == last)
         {
-            string tag = $"CrossoverCollab";
-            Logger.Info(tag, $"Not changing Xaphan data for {current}");
+            Logger.Info("CrossoverCollab", $"Not changing Xaphan data for {current}");
         }
         else
         {
-            string tag = $"CrossoverCollab";
-            Logger.Info(tag, $"Swapping Xaphan data for {current}");
+            Logger.Info("CrossoverCollab", $"Swapping Xaphan data for {current}");
             XaphanModule.Instance._SaveData = toStore;
         }
     }
@@ -339,8 +335,8 @@ public static class TerrariaHooks
     {
         if (level.Session.Area.SID == TERRARIA_SID)
         {
-            bool drone = level.Tracker.GetEntity<Drone>() == null;
-            CollabModule.Instance.Session.SaveAndReturnToLobbyAllowed = drone;
+            bool noDrone = level.Tracker.GetEntity<Drone>() == null;
+            CollabModule.Instance.Session.SaveAndReturnToLobbyAllowed = noDrone;
             if (level.Paused || level.Tracker.GetEntity<FleshWall>()?.Get<Coroutine>() != null)
             {
                 int percent = UpdatePlantStats(level);
@@ -349,7 +345,7 @@ public static class TerrariaHooks
                 {
                     PauseTimer = 101;
                     PlantsInfoText(level, true, percent);
-                    if (!drone)
+                    if (!noDrone)
                     {
                         DroneInfoText(level, true);
                     }

@@ -27,7 +27,7 @@ public class WeatherMusicController : Entity
     private static string jungleMusic;
     private static string crimsonMusic;
     private static string overworldMusic;
-    private static string[] nonRainMusic;
+    private static string[] rainRoomPrefixes;
     private static int rainChance;
     private static int snowChance;
     private static int sandstormChance;
@@ -51,8 +51,8 @@ public class WeatherMusicController : Entity
         snowRooms = data.Attr("snowRooms", "Snow");
         desertRooms = data.Attr("desertRooms", "Desert");
         rainRooms = data.Attr("rainRooms", "Forest,Crimson,Jungle,Ocean");
-        rainRoomAreas = rainRooms.Split(',').Select(flag => flag.Trim()).ToList();
-        rainRoomAreasNoMusicChange = rainRooms.Split(',').Select(flag => flag.Trim()).Skip(1).ToList();
+        rainRoomAreas = rainRooms.Split(',').Select(room => room.Trim()).ToList();
+        rainRoomAreasNoMusicChange = rainRooms.Split(',').Select(room => room.Trim()).Skip(1).ToList();
         snowMusic = data.Attr("snowMusic", "event:/CC/CC_TordeRen_Snow");
         desertMusic = data.Attr("desertMusic", "event:/CC/CC_TordeRen_Desert");
         rainMusic = data.Attr("rainMusic", "event:/CC/CC_TordeRen_Rain");
@@ -60,7 +60,7 @@ public class WeatherMusicController : Entity
         oceanMusic = data.Attr("oceanMusic", "event:/CC/CC_TordeRen_Ocean");
         jungleMusic = data.Attr("jungleMusic", "event:/CC/CC_TordeRen_Jungle");
         crimsonMusic = data.Attr("crimsonMusic", "event:/CC/CC_TordeRen_Corruption");
-        nonRainMusic = rainRooms.Split(',').Select(noForestMusic => noForestMusic.Trim()).ToArray();
+        rainRoomPrefixes = rainRooms.Split(',').Select(room => room.Trim()).ToArray();
         rainChance = data.Int("rainChance", 15);
         snowChance = data.Int("snowChance", 12);
         sandstormChance = data.Int("sandstormChance", 8);
@@ -128,17 +128,17 @@ public class WeatherMusicController : Entity
             }
         }
 
-        if (nonRainMusic.Length > 1 && levelName.StartsWith(nonRainMusic[1]) && session.Audio.Music.Event != crimsonMusic && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+        if (rainRoomPrefixes.Length > 1 && levelName.StartsWith(rainRoomPrefixes[1]) && session.Audio.Music.Event != crimsonMusic && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
         {
             session.Audio.Music.Event = SFX.EventnameByHandle(crimsonMusic);
             session.Audio.Apply();
         }
-        if (nonRainMusic.Length > 2 && levelName.StartsWith(nonRainMusic[2]) && session.Audio.Music.Event != jungleMusic && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+        if (rainRoomPrefixes.Length > 2 && levelName.StartsWith(rainRoomPrefixes[2]) && session.Audio.Music.Event != jungleMusic && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
         {
             session.Audio.Music.Event = SFX.EventnameByHandle(jungleMusic);
             session.Audio.Apply();
         }
-        if (nonRainMusic.Length > 3 && levelName.StartsWith(nonRainMusic[3]) && session.Audio.Music.Event != oceanMusic && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+        if (rainRoomPrefixes.Length > 3 && levelName.StartsWith(rainRoomPrefixes[3]) && session.Audio.Music.Event != oceanMusic && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
         {
             session.Audio.Music.Event = SFX.EventnameByHandle(oceanMusic);
             session.Audio.Apply();
@@ -151,7 +151,7 @@ public class WeatherMusicController : Entity
                 if (Calc.Random.Next(10000) < rainChance && !session.GetFlag(rainFlag) && rainCooldown == 0)
                 {
                     Logger.Log(LogLevel.Info, "CrossoverCollab", "It's starting to rain! Better bring an umbrella.");
-                    if (levelName.StartsWith(nonRainMusic[0]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+                    if (levelName.StartsWith(rainRoomPrefixes[0]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
                     {
                         session.Audio.Music.Event = SFX.EventnameByHandle(rainMusic);
                         session.Audio.Apply();
@@ -166,7 +166,7 @@ public class WeatherMusicController : Entity
                 if (rainCooldown == 0 && session.GetFlag(rainFlag))
                 {
                     Logger.Log(LogLevel.Info, "CrossoverCollab", "It's a nice day outside! You should go touch some grass.");
-                    if (levelName.StartsWith(nonRainMusic[0]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+                    if (levelName.StartsWith(rainRoomPrefixes[0]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
                     {
                         session.Audio.Music.Event = SFX.EventnameByHandle(overworldMusic);
                         session.Audio.Apply();
@@ -180,15 +180,15 @@ public class WeatherMusicController : Entity
                 }
                 else if (session.Audio.Music.Event != rainMusic && session.Audio.Music.Event != overworldMusic)
                 {
-                    if (nonRainMusic.Length > 1 && levelName.StartsWith(nonRainMusic[1]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+                    if (rainRoomPrefixes.Length > 1 && levelName.StartsWith(rainRoomPrefixes[1]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
                     {
                         session.Audio.Music.Event = SFX.EventnameByHandle(crimsonMusic);
                     }
-                    else if (nonRainMusic.Length > 2 && levelName.StartsWith(nonRainMusic[2]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+                    else if (rainRoomPrefixes.Length > 2 && levelName.StartsWith(rainRoomPrefixes[2]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
                     {
                         session.Audio.Music.Event = SFX.EventnameByHandle(jungleMusic);
                     }
-                    else if (nonRainMusic.Length > 3 && levelName.StartsWith(nonRainMusic[3]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
+                    else if (rainRoomPrefixes.Length > 3 && levelName.StartsWith(rainRoomPrefixes[3]) && !session.GetFlag(partyFlag) && !session.GetFlag(fogFlag))
                     {
                         session.Audio.Music.Event = SFX.EventnameByHandle(oceanMusic);
                     }
