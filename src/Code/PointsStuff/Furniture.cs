@@ -30,17 +30,17 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
             Visible = item.Visible;
         }
 
-        // PointsModule.FurnitureCheck holds the pieces shown now: forget this one so it is spawned again when needed.
+        // PointsModule.SpawnedFurniture holds the pieces shown now: forget this one so it is spawned again when needed.
         public override void Removed(Scene scene)
         {
             base.Removed(scene);
-            PointsModule.Instance.FurnitureCheck.RemoveWhere(f => f.Name == Name);
+            PointsModule.Instance.SpawnedFurniture.RemoveWhere(f => f.Name == Name);
         }
 
         public override void SceneEnd(Scene scene)
         {
             base.SceneEnd(scene);
-            PointsModule.Instance.FurnitureCheck.RemoveWhere(f => f.Name == Name);
+            PointsModule.Instance.SpawnedFurniture.RemoveWhere(f => f.Name == Name);
         }
     }
 }

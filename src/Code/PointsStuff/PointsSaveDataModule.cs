@@ -60,8 +60,8 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
             {
                 buildings.Add(new BuildingType("Strawberry Patch"));
             }
-            bool hasPatch2 = buildings.Any(b => b.buildName == "Troll Berry Printer");
-            if (PointsModule.SaveData.berryTimesClicked >= 100 && !hasPatch2)
+            bool hasPrinter = buildings.Any(b => b.buildName == "Troll Berry Printer");
+            if (PointsModule.SaveData.berryTimesClicked >= 100 && !hasPrinter)
             {
                 buildings.Add(new BuildingType("Troll Berry Printer"));
             }
@@ -345,17 +345,17 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
         public HashSet<Fish> fishes = new HashSet<Fish>();
         public void AddFish(string name, int amount, int price = 0)
         {
-            bool isFirst = false;
+            bool found = false;
             foreach (Fish fish in fishes)
             {
                 if (string.Equals(fish.Name, name))
                 {
-                    isFirst = true;
+                    found = true;
                     fish.Value += amount;
                     fish.Price += price;
                 }
             }
-            if (!isFirst)
+            if (!found)
             {
                 fishes.Add(new Fish(name, amount) { Price = price });
             }
@@ -477,7 +477,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
         public static PointSaveData SaveData => (PointSaveData)Instance._SaveData;
         public float lobbyScale;
 
-        public HashSet<FurnitureItem> FurnitureCheck = new HashSet<FurnitureItem>();
+        public HashSet<FurnitureItem> SpawnedFurniture = new HashSet<FurnitureItem>();
         public PointsModule() {
             Instance = this;
         }
@@ -508,23 +508,23 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
             }
             if (level.Session.Area.SID.Contains("CrossoverCollab/")) {
                 Instance.lobbyScale = Calc.Max(Engine.ViewHeight / 180f, 6f);
-                if (Instance.FurnitureCheck.Count < SaveData.Furniture.Count(f => f.Level == level.Session.Area.SID))
+                if (Instance.SpawnedFurniture.Count < SaveData.Furniture.Count(f => f.Level == level.Session.Area.SID))
                 {
                     foreach (FurnitureItem item in SaveData.Furniture.Where(f => f.Level == level.Session.Area.SID))
                     {
-                        if (!Instance.FurnitureCheck.Contains(item))
+                        if (!Instance.SpawnedFurniture.Contains(item))
                         {
-                            Instance.FurnitureCheck.Add(item);
+                            Instance.SpawnedFurniture.Add(item);
                             level.Add(new Furniture(item.Texture, new(item.Xpos, item.Ypos), new(item.Xscale, item.Yscale), item.Depth, item.Name, item.Level));
                         }
                     }
                 }
-                else if (Instance.FurnitureCheck.Count > SaveData.Furniture.Count(f => f.Level == level.Session.Area.SID))
+                else if (Instance.SpawnedFurniture.Count > SaveData.Furniture.Count(f => f.Level == level.Session.Area.SID))
                 {
-                    foreach (FurnitureItem item in Instance.FurnitureCheck.ToList())
+                    foreach (FurnitureItem item in Instance.SpawnedFurniture.ToList())
                     {
                         if (!SaveData.Furniture.Any(f => f.Name == item.Name && f.Level == level.Session.Area.SID))
-                            Instance.FurnitureCheck.Remove(item);
+                            Instance.SpawnedFurniture.Remove(item);
                     }
                 }
             }
@@ -533,15 +533,15 @@ namespace Celeste.Mod.CrossoverCollab.Code.PointsStuff
         private static void Level_Begin(On.Celeste.Level.orig_Begin orig, Level self) {
             orig(self);
             if (self.Session.Area.SID.Contains("CrossoverCollab/")) {
-                foreach (string str in SaveData.Flags) {
-                    if (str.Contains("_heart")) {
-                        self.Session.SetFlag(str);
+                foreach (string flag in SaveData.Flags) {
+                    if (flag.Contains("_heart")) {
+                        self.Session.SetFlag(flag);
                     }
                 }
 
                 foreach (FurnitureItem item in SaveData.Furniture.Where(f => f.Level == self.Session.Area.SID))
                 {
-                    Instance.FurnitureCheck.Add(item);
+                    Instance.SpawnedFurniture.Add(item);
                     self.Add(new Furniture(item.Texture, new(item.Xpos, item.Ypos), new(item.Xscale, item.Yscale), item.Depth, item.Name, item.Level));
                 }
             }

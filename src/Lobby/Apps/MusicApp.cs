@@ -551,7 +551,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
             Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, null, rasterizerState);
             
             int ScrollY = startY;
-            int ScrollX = 16;
+            int buttonHeight = 16;
 
             // Render songs and labels with proper visibility checks
             foreach (var button in songButtons)
@@ -560,7 +560,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
                     innerDimensions.X + 4, 
                     ScrollY, 
                     innerDimensions.Width - 8, 
-                    ScrollX
+                    buttonHeight
                 );
 
                 // Only render if the button is *within the visible clip region*
@@ -583,7 +583,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
                     button.Render(buttonArea, Framework.Side.TopLeft);
                 }
                 
-                ScrollY += ScrollX;
+                ScrollY += buttonHeight;
             }
             
             // Restore the original scissor rectangle

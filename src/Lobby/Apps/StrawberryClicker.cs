@@ -37,7 +37,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps {
         }
         public override void InnerRender(Rectangle innerDimensions) {
             Draw.Rect(innerDimensions, Color98.LightGray);
-            if(PointsModule.SaveData.StrawberryClickerAmount > 1000000000) {
+            if(PointsModule.SaveData.StrawberryClickerAmount > PointSaveData.BillionThreshold) {
 
                 Font3.Draw(PointsModule.SaveData.GetStrawberryClickerAmount() + " strawberries\n" + PointsModule.SaveData.GetSPS() + " berries per second", new Point(innerDimensions.Left + 4, innerDimensions.Top + 4), Color98.Red, innerDimensions);
             } else {
