@@ -102,10 +102,10 @@ public class Lobby : Entity
 
         foreach (XmlNode node in Framework.FileSystem.Desktop.ChildNodes)
         {
-            ReadFileSystemIcons.IconInfo? returnNode = ReadFileSystemIcons.CreateIcon(node, this);
-            if (returnNode.HasValue)
+            ReadFileSystemIcons.IconInfo? createdIcon = ReadFileSystemIcons.CreateIcon(node, this);
+            if (createdIcon.HasValue)
             {
-                ReadFileSystemIcons.IconInfo icon = returnNode.Value;
+                ReadFileSystemIcons.IconInfo icon = createdIcon.Value;
                 int x = int.Parse(node.Attributes["x"]?.Value ?? "0");
                 int y = int.Parse(node.Attributes["y"]?.Value ?? "0");
 
@@ -244,16 +244,16 @@ public class Lobby : Entity
             Draw.Rect(startBounds.Right + 3, startBounds.Top, 1, startBounds.Height, Framework.Color98.DarkGray);
 
             string time = DateTime.Now.ToString("t");
-            Rectangle darkBounds2 = Framework.RectPositionToAbsolute(
+            Rectangle trayBounds = Framework.RectPositionToAbsolute(
                 new Rectangle(-2, -2, 98, 22),
                 ScreenDimensions, Framework.Side.BottomRight);
-            dateNAudioImage.Draw(new Vector2(darkBounds2.X+3, darkBounds2.Y + 3));
-            Framework.DrawLitRect(darkBounds2, new(Framework.Color98.DarkGray, Framework.Color98.White, Framework.Color98.LightGray, Framework.Color98.LightGray));
+            dateNAudioImage.Draw(new Vector2(trayBounds.X+3, trayBounds.Y + 3));
+            Framework.DrawLitRect(trayBounds, new(Framework.Color98.DarkGray, Framework.Color98.White, Framework.Color98.LightGray, Framework.Color98.LightGray));
             {
-                Framework.Font2.Draw(time, new Point(desktopTarget.Width - 11, darkBounds2.Center.Y), Color.Black, null, new Vector2(1.0f, 0.5f));
+                Framework.Font2.Draw(time, new Point(desktopTarget.Width - 11, trayBounds.Center.Y), Color.Black, null, new Vector2(1.0f, 0.5f));
             }
-            Draw.Rect(darkBounds2.Left - 3, darkBounds2.Top, 1, darkBounds2.Height, Framework.Color98.White);
-            Draw.Rect(darkBounds2.Left - 4, darkBounds2.Top, 1, darkBounds2.Height, Framework.Color98.DarkGray);
+            Draw.Rect(trayBounds.Left - 3, trayBounds.Top, 1, trayBounds.Height, Framework.Color98.White);
+            Draw.Rect(trayBounds.Left - 4, trayBounds.Top, 1, trayBounds.Height, Framework.Color98.DarkGray);
 
             Mouse.Texture.DrawCentered(Mouse.VecPos, Color.White, 0.5f);
         }

@@ -396,8 +396,7 @@ public class LobbyApp : Lobby.Component
 					scrollAmount = Calc.Clamp(scrollAmount - (10 * Input.Aim.Value.Y), -contentHeight + innerDimensions.Height, 0);
 				if (scrollDragStartPos is null)
 				{
-					int s = (int)Calc.Clamp(18 + (-scrollAmount / (contentHeight - innerDimensions.Height) * availableDragArea), 18, LobbyApp.TitleHeight + availableDragArea);
-					verticalScrollDragButton.Dimensions.Y = s;
+					verticalScrollDragButton.Dimensions.Y = (int)Calc.Clamp(18 + (-scrollAmount / (contentHeight - innerDimensions.Height) * availableDragArea), 18, LobbyApp.TitleHeight + availableDragArea);
 				}
 
 				verticalScrollDragButton.Render(innerDimensions, Side.TopRight);

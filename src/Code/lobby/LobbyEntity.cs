@@ -19,9 +19,9 @@ namespace Celeste.Mod.CrossoverCollab.Code.lobby
             : base(data.Position + offset)
         {
             Collider = new Hitbox(16f, 28f, -8f, -14f);
-            TalkComponent talkComponent = (this.talker = new TalkComponent(new Rectangle(-24, -16, 48, 32), new Vector2(-0.5f, -20f), Interact));
-            talkComponent.PlayerMustBeFacing = false;
-            Add(talkComponent);
+            talker = new TalkComponent(new Rectangle(-24, -16, 48, 32), new Vector2(-0.5f, -20f), Interact);
+            talker.PlayerMustBeFacing = false;
+            Add(talker);
         }
 
         private void Interact(Player player)

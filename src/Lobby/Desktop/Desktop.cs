@@ -87,7 +87,7 @@ public class Desktop : Lobby.Component
         #endregion
     }
 
-    public static readonly Rectangle ScreenDimensions = new(0, 0, 540, 405);
+    public static readonly Rectangle ScreenDimensions = new(0, 0, ScreenWidth, ScreenHeight);
     public static readonly Color Color = Calc.HexToColor("0078D7");
     public readonly IconLayout Icons;
     public string wallpaper;
@@ -227,7 +227,7 @@ public class Desktop : Lobby.Component
             Audio.ReleaseSnapshot(lobby.Scene.Tracker.GetEntity<LobbyEntity>().computerSnapshot);
             if (PointsModule.SaveData.Settings_Sounds == true) { Audio.Play("event:/CC/CC_Lobby/CC_ShuttingDown_Chime"); }
             lobby.Scene.Tracker.GetEntity<Player>().StateMachine.Locked = false;
-            lobby.Scene.Tracker.GetEntity<Player>().StateMachine.State = 0;
+            lobby.Scene.Tracker.GetEntity<Player>().StateMachine.State = Player.StNormal;
             CrossoverCollabModule.Session.IsUsingComputer = false;
             lobby.Scene.Tracker.GetEntity<Player>().Position.Y += 14f;
             lobby.RemoveSelf();
