@@ -29,10 +29,10 @@ namespace Celeste.Mod.CrossoverCollab
                 }
                 
                 Vector2 feather = Input.Feather.Value;
-                float num = (self.SceneAs<Level>().Session.GetFlag("hasBike") ? 100f : 60f);
-                self.Speed = feather.SafeNormalize() * num;
+                float speed = (self.SceneAs<Level>().Session.GetFlag("hasBike") ? 100f : 60f);
+                self.Speed = feather.SafeNormalize() * speed;
                 
-                return 3; // StSwim
+                return Player.StSwim;
             }
             
             // Fall back to original behavior

@@ -114,7 +114,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby {
 
         public override void OnBegin(Level level) {
             Add(new Coroutine(creditsRoutine()));
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
             player.ForceCameraUpdate = true;
         }
@@ -453,7 +453,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby {
         public override void OnEnd(Level level) {
             if (LOBBY_SID.Equals(level.Session.Area.SID)) {
                 player.StateMachine.Locked = false;
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.Position = new Vector2(118, 160);
                 level.FormationBackdrop.Display = false;
             }

@@ -104,7 +104,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
                     if(level.Session.GetFlag(flag)) {
                         SaveData.Instance.Assists.Invincible = true;
                         level.PauseLock = true;
-                        player.StateMachine.State = 11;
+                        player.StateMachine.State = Player.StDummy;
                         Add(new Coroutine(UnlockRoutine()));
                         return;
                     }
@@ -116,7 +116,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
                 else {
                     SaveData.Instance.Assists.Invincible = true;
                     level.PauseLock = true;
-                    player.StateMachine.State = 11;      
+                    player.StateMachine.State = Player.StDummy;      
                     Add(new Coroutine(OpenDoorRoutine()));
                     return;
                 }
@@ -142,7 +142,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
             }
             public IEnumerator OpenClose()   {
                 Player player = (this.Scene as Level).Tracker.GetEntity<Player>();
-                player.StateMachine.State = 11;
+                player.StateMachine.State = Player.StDummy;
                 Audio.Play(closeSound);
                 Door.Play("Open");
                 yield return 0.35f;
@@ -156,7 +156,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
                 player.StateMachine.State = Player.StNormal;
             }
             private void Transition() {
-                bool f = false;
+                bool doorFound = false;
                 var level = base.SceneAs<Level>();
 
                 SaveData.Instance.Assists.Invincible = true;
@@ -181,7 +181,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
                 level.Session.SetFlag("GravityHelper_PlayerInverted", flip);
                 foreach (PMDoor door in level.Tracker.GetEntities<PMDoor>()) {
                     if (door.CollideCheck(player)) {
-                                f = true;
+                                doorFound = true;
                                 if(door.lockEnabled) {
                                     door.Remove(door.Lock);
                                     door.lockEnabled = false;
@@ -191,7 +191,7 @@ namespace Celeste.Mod.CrossoverCollab.Code.mario {
                                 door.Add(new Coroutine(door.OpenClose()));
                             }
                         }
-                if(!f) {
+                if(!doorFound) {
                     player.StateMachine.State = Player.StNormal;
                 }
             }

@@ -11,7 +11,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
             var l = lobby.SceneAs<Level>();
             Audio.ReleaseSnapshot(l.Tracker.GetEntity<LobbyEntity>().computerSnapshot);
             l.Tracker.GetEntity<Player>().StateMachine.Locked = false;
-            l.Tracker.GetEntity<Player>().StateMachine.State = 0;
+            l.Tracker.GetEntity<Player>().StateMachine.State = Player.StNormal;
             CrossoverCollabModule.Session.IsUsingComputer = false;
             l.Session.SetFlag("creditsStyle", true);
             l.Tracker.GetEntity<Player>().Position = new Vector2(136f, 496f);

@@ -137,7 +137,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
 
         private IEnumerator Routine()
         {
-            player.StateMachine.State = 11;
+            player.StateMachine.State = Player.StDummy;
             player.StateMachine.Locked = true;
 
             bool[] unlockStates = new bool[levelNames.Length];
@@ -210,7 +210,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
                 level.Tracker.GetEntity<DreamJournalMenu>()?.RemoveSelf();
             }
             player.StateMachine.Locked = false;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             level.Session.SetFlag("memo_read", true);
             memo?.RemoveSelf();
         }
@@ -219,7 +219,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
         {
             yield return 0.02f;
             player.StateMachine.Locked = false;
-            player.StateMachine.State = 0;
+            player.StateMachine.State = Player.StNormal;
             memo?.RemoveSelf();
             SceneAs<Level>().Session.SetFlag("memo_read", true);
             base.EndCutscene(Level, true);
@@ -239,7 +239,7 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
 
             public MemoPage(string level, string textureName)
             {
-                Tag = (int)Tags.HUD;
+                Tag = Tags.HUD;
                 string texturePath = Path.Combine("Graphics", "Atlases", "Memo", "CC", "Lobby", "DreamJournal", textureName + ".png");
                 virtualTexture = VirtualContent.CreateTexture(texturePath);
                 paper = new MTexture(virtualTexture);
@@ -269,8 +269,8 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.DreamJournal
 
                 while (!Input.MenuCancel.Pressed && !Input.MenuConfirm.Pressed)
                 {
-                    var at = start - (float)index * 400f;
-                    Position.Y += (at - Position.Y) * (1f - (float)Math.Pow(0.009999999776482582, Engine.DeltaTime));
+                    var at = start - index * 400f;
+                    Position.Y += (at - Position.Y) * (1f - (float)Math.Pow(0.01f, Engine.DeltaTime));
                     if (Input.MenuUp.Pressed && index > 0)
                     {
                         index--;
