@@ -10,7 +10,7 @@ namespace Celeste.Mod.CrossoverCollab.Wipes;
 public class DadishWipe : ScreenWipe
 {
     private const int TRIANGLE_RESOLUTION = 20;
-    private const int TRIANGLE_COUNT = 20 * 20;
+    private const int TRIANGLE_COUNT = TRIANGLE_RESOLUTION * TRIANGLE_RESOLUTION;
     private const float TRIANGLE_INTERVAL = 2f / (TRIANGLE_RESOLUTION - 1f);
 
     private Matrix SCR_SPACE_MATRIX = Matrix.CreateScale(Engine.Graphics.GraphicsDevice.Viewport.Width / 2f, -Engine.Graphics.GraphicsDevice.Viewport.Width / 2f, 1)
@@ -67,9 +67,9 @@ public class DadishWipe : ScreenWipe
 
             vertexBuffer[x].Position = new Vector3(tripos, 0);
             vertexBuffer[x++].Color = WipeColor;
-            vertexBuffer[x].Position = new Vector3(tripos + (float)Math.Sign(tripos.X) * -Vector2.UnitX * boi, 0);
+            vertexBuffer[x].Position = new Vector3(tripos + Math.Sign(tripos.X) * -Vector2.UnitX * boi, 0);
             vertexBuffer[x++].Color = WipeColor;
-            vertexBuffer[x].Position = new Vector3(tripos + (float)Math.Sign(tripos.Y) * -Vector2.UnitY * boi, 0);
+            vertexBuffer[x].Position = new Vector3(tripos + Math.Sign(tripos.Y) * -Vector2.UnitY * boi, 0);
             vertexBuffer[x++].Color = WipeColor;
 
 

@@ -194,13 +194,13 @@ public class BerryPaint : LobbyApp {
         graphicsDevice.ScissorRectangle = oldScissor;
         Draw.SpriteBatch.Begin();
         buttonClearDrawing.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, toolbarHeight), Side.TopLeft);
-        buttonSaveDrawing.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, 40), Side.TopLeft);
+        buttonSaveDrawing.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, toolbarHeight), Side.TopLeft);
         buttonThickness.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, toolbarHeight), Side.TopLeft);
         buttonTransparency.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, toolbarHeight), Side.TopLeft);
 
         foreach (var button in buttons) {
             if (button != buttonClearDrawing && button != buttonSaveDrawing) {
-                button.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, 40), Side.TopLeft);
+                button.Render(new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width, toolbarHeight), Side.TopLeft);
             }
         }
     }

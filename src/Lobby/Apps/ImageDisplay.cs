@@ -27,12 +27,12 @@ public class ImageDisplay : LobbyApp {
             imagePath = image;
             imageBaseName = ExtractBaseName(image, out frameFormat);
 
-            var ifrst = Framework.GetTexture(GetFramePath(currentFrame), false);
-            scale = System.Math.Min(1f, System.Math.Min(524f / ifrst.Width, 369f / ifrst.Height));
-            ifrst.ScaleFix = scale;
+            var firstFrame = Framework.GetTexture(GetFramePath(currentFrame), false);
+            scale = System.Math.Min(1f, System.Math.Min(524f / firstFrame.Width, 369f / firstFrame.Height));
+            firstFrame.ScaleFix = scale;
 
-            var w = ((int)(ifrst.Width * scale)) + 8;
-            var h = ((int)(ifrst.Height * scale)) + 30;
+            var w = ((int)(firstFrame.Width * scale)) + 8;
+            var h = ((int)(firstFrame.Height * scale)) + 30;
 
             MinimumSize = new(w, h);
             WindowDimensions = windowDimensions ?? new Rectangle(4, 4, w, h);

@@ -176,18 +176,18 @@ namespace Celeste.Mod.CrossoverCollab.Lobby.Apps
 
             Rectangle textRect = new Rectangle(innerDimensions.X, innerDimensions.Y, innerDimensions.Width - 16, innerDimensions.Height - 16);
 
-            int lineCount = Math.Max(0, -(int)Math.Floor(verticalScrollBar.scrollAmount) / Framework.Font1.FontCharacterHeight);
+            int firstVisibleLine = Math.Max(0, -(int)Math.Floor(verticalScrollBar.scrollAmount) / Framework.Font1.FontCharacterHeight);
 
             int textLines = (textRect.Height / Framework.Font1.FontCharacterHeight) + 1;
 
-            string[] text = Text.Split('\n');
+            string[] lines = Text.Split('\n');
 
             int horizontalScrollAdjust = (int)Math.Floor(horizontalScrollBar.scrollAmount);
 
-            for (int i = lineCount; i < lineCount + textLines && i < text.Length; i++)
+            for (int i = firstVisibleLine; i < firstVisibleLine + textLines && i < lines.Length; i++)
             {
-                string line = text[i];
-                Point point = new Point(textRect.Left + 4 + horizontalScrollAdjust, textRect.Top + 4 + (i - lineCount) * Framework.Font1.FontCharacterHeight);
+                string line = lines[i];
+                Point point = new Point(textRect.Left + 4 + horizontalScrollAdjust, textRect.Top + 4 + (i - firstVisibleLine) * Framework.Font1.FontCharacterHeight);
                 Framework.Font1.Draw(line, point, !darkTheme ? Framework.Color98.Black : Framework.Color98.White, textRect);
             }
 
