@@ -227,7 +227,7 @@ namespace Celeste.Mod.CrossoverCollab.Deathwish {
             else {
                 CountdownDisplay display = s.SceneAs<Level>().Tracker.GetEntity<CountdownDisplay>();
                 if (display != null) {
-                    display.ChapterTimerAtStart += 1000 * 10000 * 10;
+                    display.ChapterTimerAtStart += 10 * Second;
                     Audio.Play("event:/VelletraCollabs/VelletraCrossover_AHiT/Sounds/Timer/Increase");
                 }
                 orig(s);
